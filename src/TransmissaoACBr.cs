@@ -391,7 +391,7 @@ namespace ACBrConfig
                 if (retConsulta != null && retConsulta.cStat == "100")
                 {
                     gravaReciboProtocolo(IdNfSaida, retConsulta.recibo, retConsulta.protocolo, Convert.ToInt32(retConsulta.cStat));
-                    atualizaXml(IdNfSaida, UteisForms.ComprimirXML(retConsulta.xml));
+                    atualizaXml(IdNfSaida, retConsulta.xml);
                     UteisForms.ArquivoLog(ArquivoMensagem, "[TransmissaoACBr] - ConsultarNFeXmlAutorizado - ConsultarNFeXmlAutorizado - idNota: " + IdNfSaida.ToString() + " ATUALIZOU XML");
                     retorno.Sucesso = true;
                 }

@@ -651,7 +651,7 @@ namespace ACBrConfig
                         ACBrBoleto.ConfigGravarValor(ACBrSessao.BoletoCedenteConfig, "Complemento", UteisEmpresa.complemento);
                         ACBrBoleto.ConfigGravarValor(ACBrSessao.BoletoCedenteConfig, "Logradouro", UteisEmpresa.Logradouro);
                         ACBrBoleto.ConfigGravarValor(ACBrSessao.BoletoCedenteConfig, "Nome", UteisEmpresa.RazaoSocial);
-                        ACBrBoleto.ConfigGravarValor(ACBrSessao.BoletoCedenteConfig, "NumeroRes", UteisEmpresa.Telefone);
+                        ACBrBoleto.ConfigGravarValor(ACBrSessao.BoletoCedenteConfig, "NumeroRes", UteisEmpresa.Numero);
                         ACBrBoleto.ConfigGravarValor(ACBrSessao.BoletoCedenteConfig, "Telefone", UteisEmpresa.Telefone);
                         ACBrBoleto.ConfigGravarValor(ACBrSessao.BoletoCedenteConfig, "UF", UteisEmpresa.Estado);
                         ACBrBoleto.ConfigGravarValor(ACBrSessao.BoletoCedenteConfig, "TipoCarteira", "1"); //aStr(C),carteira, Simples ou Registrada,

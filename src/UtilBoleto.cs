@@ -273,7 +273,7 @@ namespace ACBrConfig
 
                 rmRemessaEnviada.numero_remessa = _numero_remessa;
                 rmRemessaEnviada.empresa_id = UTEIS.UteisEmpresa.IdEmpresa;
-                rmRemessaEnviada.usuario_cadastro_id = ConfigRetaguarda.IdLogin;
+                rmRemessaEnviada.usuario_cadastro_id = ConfigRetaguarda.IdUsuario;
 
                 rmRemessaEnviadaDAO.InserirRegistro(rmRemessaEnviada, tran);
 
@@ -1091,15 +1091,14 @@ namespace ACBrConfig
         {
             try
             {
+                // _codigoBanco is set here because LeRetorno calls this method without setting it
+                // first; GetIndiceAcbr reads it.
+                _codigoBanco = Convert.ToInt32(rmContaBancaria.codbanco);
                 string IndiceAcbr = GetIndiceAcbr();
 
                 // Create a file to write to. 
                 using (fs = System.IO.File.Create(ArquivoCedente))
                 {
-                    // _codigoBanco is set again here because LeRetorno calls this method without
-                    // setting it first. GetIndiceAcbr, however, was already called above with the
-                    // previous value.
-                    _codigoBanco = Convert.ToInt32(rmContaBancaria.codbanco);
 
                     writer = new System.IO.StreamWriter(fs);
 
