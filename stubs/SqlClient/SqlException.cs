@@ -1,0 +1,15 @@
+// Stand-in for SQL Server's client (System.Data.SqlClient.SqlException): SQL Server can't run here,
+// so the errors SQLite raises through Mono.Data.Sqlite come out as this exception.
+using System;
+using Mono.Data.Sqlite;
+
+namespace System.Data.SqlClient
+{
+    /// <summary>A database error, carrying SQLite's message.</summary>
+    public class SqlException : Exception
+    {
+        internal SqlException(SqliteException erro) : base(erro.Message, erro)
+        {
+        }
+    }
+}
