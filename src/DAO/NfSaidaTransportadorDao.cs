@@ -1,0 +1,60 @@
+using System;
+using System.Data.SqlClient;
+
+namespace DAO
+{
+    /// <summary>Table nf_saida_transportador (carrier, vehicle and volumes of an invoice).</summary>
+    public class NfSaidaTransportadorDao
+    {
+        private readonly SqlConnection conexao;
+
+        public NfSaidaTransportadorDao(SqlConnection conexao)
+        {
+            this.conexao = conexao;
+        }
+
+        /// <summary>The invoice's carrier row, or null when it has none.</summary>
+        public POJOS.NfSaidaTransportador LocalizarRegistro(int nfSaidaId)
+        {
+            string sql = "SELECT transportador_id, placa, uf_placa, esp, qvol, marca, vol, peso_liquido, peso_bruto " +
+                         " FROM nf_saida_transportador WITH (NOLOCK) WHERE nf_saida_id = @nf_saida_id";
+            using (SqlCommand cmd = new SqlCommand(sql, conexao))
+            {
+                cmd.Parameters.AddWithValue("@nf_saida_id", nfSaidaId);
+                using (SqlDataReader dr = cmd.ExecuteReader())
+                {
+                    if (dr.Read())
+                    {
+                        POJOS.NfSaidaTransportador t = new POJOS.NfSaidaTransportador();
+                        t.transportador_id = Inteiro(dr, "transportador_id");
+                        t.placa = Texto(dr, "placa");
+                        t.uf_placa = Texto(dr, "uf_placa");
+                        t.esp = Texto(dr, "esp");
+                        t.qvol = Inteiro(dr, "qvol");
+                        t.marca = Texto(dr, "marca");
+                        t.vol = Texto(dr, "vol");
+                        t.peso_liquido = Valor(dr, "peso_liquido");
+                        t.peso_bruto = Valor(dr, "peso_bruto");
+                        return t;
+                    }
+                }
+            }
+            return null;
+        }
+
+        private static string Texto(SqlDataReader dr, string campo)
+        {
+            return dr[campo] == DBNull.Value ? "" : dr[campo].ToString();
+        }
+
+        private static int Inteiro(SqlDataReader dr, string campo)
+        {
+            return dr[campo] == DBNull.Value ? 0 : Convert.ToInt32(dr[campo]);
+        }
+
+        private static decimal Valor(SqlDataReader dr, string campo)
+        {
+            return dr[campo] == DBNull.Value ? 0 : Convert.ToDecimal(dr[campo]);
+        }
+    }
+}
