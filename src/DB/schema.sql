@@ -70,8 +70,7 @@ CREATE TABLE config_frente_caixa (
 CREATE TABLE config_retaguarda (
     empresa_id INT PRIMARY KEY,
     caminho_logo_empresa VARCHAR(255)
-
--- tables are added area by area
+);
 
 -- uteis
 CREATE TABLE empresa_contabilidade (
@@ -85,6 +84,7 @@ CREATE TABLE ibpt (
     aliquota_nacional DECIMAL(18,4),
     aliquota_estadual DECIMAL(18,4),
     aliquota_municipal DECIMAL(18,4)
+);
 
 -- boleto e financeiro
 CREATE TABLE conta_bancaria (
@@ -233,6 +233,7 @@ CREATE TABLE auditoria (
     descricao VARCHAR(500),
     tipo VARCHAR(10),
     empresa_id INT
+);
 
 -- nfe
 
