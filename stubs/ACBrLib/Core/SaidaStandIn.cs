@@ -35,6 +35,8 @@ namespace ACBrLib.Core
                 Directory.CreateDirectory(PastaEmail);
                 using (var smtp = new SmtpClient { DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory, PickupDirectoryLocation = PastaEmail })
                     smtp.Send(msg);
+                // Under Mono, disposing the message leaves the attached files open.
+                foreach (var a in msg.Attachments) a.Dispose();
             }
         }
     }
