@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using ACBr.Net.Core;
 using ACBr.Net.Core.Extensions;
 using ACBrLib.Core;
 using BLL;
