@@ -81,7 +81,8 @@ INSERT INTO nf_saida_itens (nf_saida_id, numero_item, produto_id, cfop, cst, cst
             using (var c = new DB.ConexaoSql().Open())
             using (var cmd = c.CreateCommand())
             {
-                cmd.CommandText = "SELECT chave_nfe, xml, status, status_sefaz FROM nf_saida WHERE nf_saida_id = " + idNota;
+                cmd.CommandText = "SELECT chave_nfe, xml, status, status_sefaz FROM nf_saida WHERE nf_saida_id = @id";
+                cmd.Parameters.AddWithValue("@id", idNota);
                 using (var dr = cmd.ExecuteReader())
                 {
                     dr.Read();
