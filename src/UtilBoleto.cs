@@ -100,6 +100,7 @@ namespace ACBrConfig
                 // GeraBoleto reads this field to choose the wallet and the nosso número size, so
                 // it must be set before GeraBoleto runs.
                 _codigoBanco = Convert.ToInt32(rmContaBancaria.codbanco);
+                _numero_remessa = Convert.ToInt32(rmContaBancaria.numero_remessa) + 1;
 
                 CarregaLibsImpressao.boleto_imp.LimparLista();
                 GeraCedente();
@@ -531,7 +532,7 @@ namespace ACBrConfig
 
                         // Only the first title creates the file. Every later title goes through
                         // the append branch below, which writes a shorter set of keys: no bank 104
-                        // nosso número or wallet handling, no e-mail, and the same payment-place
+                        // nosso número or wallet handling, and the same payment-place
                         // text for every bank.
                         if (!System.IO.File.Exists(ArquivoTitulo))
                         {
@@ -981,6 +982,7 @@ namespace ACBrConfig
                                 writer.WriteLine("Sacado.Cidade=" + cidade);
                                 writer.WriteLine("Sacado.UF=" + Estado);
                                 writer.WriteLine("Sacado.CEP=" + Cep);
+                                writer.WriteLine("Sacado.Email=" + Email);
                                 writer.WriteLine("CodigoMora=1");
 
                                 writer.WriteLine("Sacado.SacadoAvalista.Pessoa=0");
