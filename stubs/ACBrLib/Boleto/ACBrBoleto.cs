@@ -35,8 +35,8 @@
 //   "MotivoRejeicao1= <code>-<text>" (the value starts after one space).
 //   NossoNumero is written as in the file, for bank 237 at Bradesco's nosso número width (11 digits, zero-filled
 //   on the left).
-// Files: remittance and return in UTF-8 (positions count characters); Retorno.ini in Encoding.Default, the
-// encoding its reader uses.
+// Files: remittance and return in UTF-8 (positions count characters); Retorno.ini in UTF-8 with a BOM, which its
+// reader (a StreamReader given Encoding.Default) detects, so accents survive whatever the system's default is.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -138,7 +138,7 @@ namespace ACBrLib.Boleto
                     sb.Append("MotivoRejeicao1= ").Append(Campo(l, 161, 2).PadLeft(2, '0')).Append('-').Append(Campo(l, 163, 40)).Append("\r\n");
                 sb.Append("\r\n");
             }
-            File.WriteAllText(Path.Combine(eDir, "Retorno.ini"), sb.ToString(), Encoding.Default);
+            File.WriteAllText(Path.Combine(eDir, "Retorno.ini"), sb.ToString(), new UTF8Encoding(true));
         }
 
         private string Header(string tipo, int numero) =>
