@@ -3,7 +3,6 @@ using ACBrLib.Core.DFe;
 using BLL;
 using System;
 using System.Data.SqlClient;
-using UI.Gradial;
 using UTEIS;
 using static DB.ConexaoSql;
 

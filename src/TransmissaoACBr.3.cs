@@ -1,7 +1,6 @@
 using ACBrLib.CTe;
 using ACBrLib.MDFe;
 using ACBrLib.NFe;
-using ACBrLib.PosPrinter;
 using ACBrLib.Boleto;
 using ACBrLib.Sat;
 using DAO;
@@ -12,9 +11,6 @@ using System.Net.NetworkInformation;
 using System.Threading;
 using System.Windows.Forms;
 using ACBrLib.Core;
-using ACBrLib.Core.NFe;
-using ACBrLib.Core.CTe;
-using ACBrLib.BAL;
 using System.Data.SqlClient;
 using System.Net.Mail;
 using ACBrLib.Mail;
@@ -22,8 +18,6 @@ using System.Net.Mime;
 using BLL;
 using System.Xml;
 using UTEIS;
-using ACBr.Net.Core.Generics;
-using ACBr.Net.Core;
 
 namespace ACBrConfig
 {

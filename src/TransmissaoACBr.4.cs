@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using ACBrLib.Core.NFe;
 using ACBrLib.NFe;
 using UTEIS;
-using ACBrLib.Core.CTe;
 using POJOS;
 
 namespace ACBrConfig

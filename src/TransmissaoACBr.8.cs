@@ -1,4 +1,3 @@
-using ACBrLib.Core.BAL;
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
@@ -7,7 +6,6 @@ using ACBrLib.Core;
 using ACBrLib.NFe;
 using System.Net.NetworkInformation;
 using ACBrLib.CTe;
-using ACBrLib.Core.Config;
 using POJOS;
 using System.Xml.Serialization;
 

@@ -1,4 +1,3 @@
-using ACBrLib.Core.NFe;
 using BLL;
 using DAO;
 using DB;
@@ -12,9 +11,7 @@ using System.Xml.Serialization;
 using UTEIS;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement.TrackBar;
-using ACBrLib.Core.CTe;
 using ACBrLib.Core;
-using ACBrLib.Core.RetGerados;
 
 namespace ACBrConfig
 {
