@@ -82,7 +82,8 @@ namespace ACBrLib.NFe
         /// <summary>
         /// Authorizes a signed NF-e: 100 with the authorized nfeProc (proc), or a rejection: 225 for
         /// missing data, 204 for a key already authorized, 539 for the same CNPJ, model, series and
-        /// number under another key, 206 for a voided number.
+        /// number under another key, 206 for a voided number. An authorization's answer carries the
+        /// receipt (NRec) under which ConsultarRecibo finds it.
         /// </summary>
         public static ACBrIniFile Autorizar(XElement nfe, out XDocument proc)
         {
@@ -131,6 +132,7 @@ namespace ACBrLib.NFe
             }
 
             var ini = Resposta("Envio", cStat, xMotivo);
+            if (nProt != "") ini["Envio"]["NRec"] = Recibo(chave, nProt);
             ini["NFe" + chave]["chDFe"] = chave;
             ini["NFe" + chave]["cStat"] = cStat;
             ini["NFe" + chave]["xMotivo"] = xMotivo;
