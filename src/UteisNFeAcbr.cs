@@ -1,16 +1,10 @@
-using ACBrLib.BAL;
 using ACBrLib.Boleto;
 using ACBrLib.Core;
-using ACBrLib.Core.CTe;
 using ACBrLib.Core.DFe;
-using ACBrLib.Core.Mail;
-using ACBrLib.Core.NFe;
-using ACBrLib.Core.Sat;
 using ACBrLib.CTe;
 using ACBrLib.Mail;
 using ACBrLib.MDFe;
 using ACBrLib.NFe;
-using ACBrLib.PosPrinter;
 using ACBrLib.Sat;
 using BLL;
 using DAO;
