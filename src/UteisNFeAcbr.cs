@@ -715,8 +715,7 @@ namespace ACBrConfig
         }
 
         /// <summary>
-        /// Sets or clears PathLogo on a fresh instance. The instance is never saved with
-        /// ConfigGravar here.
+        /// Sets or clears PathLogo on a fresh instance and saves it with ConfigGravar.
         /// </summary>
         public void CarregaConfigLogo(Boolean carrega)
         {
@@ -738,6 +737,7 @@ namespace ACBrConfig
                 {
                     ACBrNFe.ConfigGravarValor(ACBrSessao.DANFE, "PathLogo", "");
                 }
+                ACBrNFe.ConfigGravar();
             }
             catch (Exception Es)
             {
