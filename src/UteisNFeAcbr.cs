@@ -1,16 +1,10 @@
-using ACBrLib.BAL;
 using ACBrLib.Boleto;
 using ACBrLib.Core;
-using ACBrLib.Core.CTe;
 using ACBrLib.Core.DFe;
-using ACBrLib.Core.Mail;
-using ACBrLib.Core.NFe;
-using ACBrLib.Core.Sat;
 using ACBrLib.CTe;
 using ACBrLib.Mail;
 using ACBrLib.MDFe;
 using ACBrLib.NFe;
-using ACBrLib.PosPrinter;
 using ACBrLib.Sat;
 using BLL;
 using DAO;
@@ -721,8 +715,7 @@ namespace ACBrConfig
         }
 
         /// <summary>
-        /// Sets or clears PathLogo on a fresh instance. The instance is never saved with
-        /// ConfigGravar here.
+        /// Sets or clears PathLogo on a fresh instance and saves it with ConfigGravar.
         /// </summary>
         public void CarregaConfigLogo(Boolean carrega)
         {
@@ -744,6 +737,7 @@ namespace ACBrConfig
                 {
                     ACBrNFe.ConfigGravarValor(ACBrSessao.DANFE, "PathLogo", "");
                 }
+                ACBrNFe.ConfigGravar();
             }
             catch (Exception Es)
             {
