@@ -17,7 +17,7 @@ namespace Exemplo
         {
             string banco = ConfigurationManager.ConnectionStrings["ERP"].ConnectionString.Replace("Data Source=", "");
             if (!File.Exists(banco))
-                Executar(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "schema.sql")) +
+                Executar(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DB", "schema.sql")) +
                          File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dados.sql")));
 
             int idNota = args.Length > 0 ? Convert.ToInt32(args[0]) : 1;
