@@ -1,5 +1,5 @@
-using System;
 using System.Data.SqlClient;
+using static DAO.LeitorDados;
 
 namespace BLL
 {
@@ -49,11 +49,6 @@ namespace BLL
                 }
             }
             return null;
-        }
-
-        private static bool Logico(SqlDataReader dr, string campo)
-        {
-            return dr[campo] != DBNull.Value && Convert.ToBoolean(dr[campo]);
         }
     }
 }

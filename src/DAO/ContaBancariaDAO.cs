@@ -1,6 +1,6 @@
-using System;
 using System.Data;
 using System.Data.SqlClient;
+using static DAO.LeitorDados;
 
 namespace DAO
 {
@@ -42,36 +42,36 @@ namespace DAO
                     }
 
                     POJOS.ContaBancaria conta = new POJOS.ContaBancaria();
-                    conta.codbanco = Texto(dr["codbanco"]);
-                    conta.agencia = Texto(dr["agencia"]);
-                    conta.digito_agencia = Texto(dr["digito_agencia"]);
-                    conta.numero_conta = Texto(dr["numero_conta"]);
-                    conta.digito_conta = Texto(dr["digito_conta"]);
-                    conta.codigo_cedente = Texto(dr["codigo_cedente"]);
-                    conta.digito_cedente = Texto(dr["digito_cedente"]);
-                    conta.convenio = Texto(dr["convenio"]);
-                    conta.carteira = Texto(dr["carteira"]);
-                    conta.variacao_carteira = Texto(dr["variacao_carteira"]);
-                    conta.codigo_transmissao = Texto(dr["codigo_transmissao"]);
-                    conta.CNAB = Inteiro(dr["cnab"]);
-                    conta.layout_boleto = Inteiro(dr["layout_boleto"]);
-                    conta.numero_remessa = Inteiro(dr["numero_remessa"]);
-                    conta.caminho_remessa = Texto(dr["caminho_remessa"]);
-                    conta.caminho_retorno = Texto(dr["caminho_retorno"]);
-                    conta.digito_inicial_nosso_numero = Inteiro(dr["digito_inicial_nosso_numero"]);
-                    conta.percentual_juros_mora = Valor(dr["percentual_juros_mora"]);
-                    conta.percentual_desconto = Valor(dr["percentual_desconto"]);
-                    conta.quantidade_dias_desconto = Inteiro(dr["quantidade_dias_desconto"]);
-                    conta.valor_multa = Valor(dr["valor_multa"]);
-                    conta.quantidade_dias_multa = Inteiro(dr["quantidade_dias_multa"]);
-                    conta.dias_protestar = Inteiro(dr["dias_protestar"]);
-                    conta.baixar_boleto_dias = Inteiro(dr["baixar_boleto_dias"]);
-                    conta.instrucao_1 = Texto(dr["instrucao_1"]);
-                    conta.instrucao_2 = Texto(dr["instrucao_2"]);
-                    conta.instrucao_3 = Texto(dr["instrucao_3"]);
-                    conta.instrucao_4 = Texto(dr["instrucao_4"]);
-                    conta.instrucao_5 = Texto(dr["instrucao_5"]);
-                    conta.instrucao_6 = Texto(dr["instrucao_6"]);
+                    conta.codbanco = Texto(dr, "codbanco");
+                    conta.agencia = Texto(dr, "agencia");
+                    conta.digito_agencia = Texto(dr, "digito_agencia");
+                    conta.numero_conta = Texto(dr, "numero_conta");
+                    conta.digito_conta = Texto(dr, "digito_conta");
+                    conta.codigo_cedente = Texto(dr, "codigo_cedente");
+                    conta.digito_cedente = Texto(dr, "digito_cedente");
+                    conta.convenio = Texto(dr, "convenio");
+                    conta.carteira = Texto(dr, "carteira");
+                    conta.variacao_carteira = Texto(dr, "variacao_carteira");
+                    conta.codigo_transmissao = Texto(dr, "codigo_transmissao");
+                    conta.CNAB = Inteiro(dr, "cnab");
+                    conta.layout_boleto = Inteiro(dr, "layout_boleto");
+                    conta.numero_remessa = Inteiro(dr, "numero_remessa");
+                    conta.caminho_remessa = Texto(dr, "caminho_remessa");
+                    conta.caminho_retorno = Texto(dr, "caminho_retorno");
+                    conta.digito_inicial_nosso_numero = Inteiro(dr, "digito_inicial_nosso_numero");
+                    conta.percentual_juros_mora = Valor(dr, "percentual_juros_mora");
+                    conta.percentual_desconto = Valor(dr, "percentual_desconto");
+                    conta.quantidade_dias_desconto = Inteiro(dr, "quantidade_dias_desconto");
+                    conta.valor_multa = Valor(dr, "valor_multa");
+                    conta.quantidade_dias_multa = Inteiro(dr, "quantidade_dias_multa");
+                    conta.dias_protestar = Inteiro(dr, "dias_protestar");
+                    conta.baixar_boleto_dias = Inteiro(dr, "baixar_boleto_dias");
+                    conta.instrucao_1 = Texto(dr, "instrucao_1");
+                    conta.instrucao_2 = Texto(dr, "instrucao_2");
+                    conta.instrucao_3 = Texto(dr, "instrucao_3");
+                    conta.instrucao_4 = Texto(dr, "instrucao_4");
+                    conta.instrucao_5 = Texto(dr, "instrucao_5");
+                    conta.instrucao_6 = Texto(dr, "instrucao_6");
                     return conta;
                 }
             }
@@ -90,21 +90,6 @@ namespace DAO
                 cmd.Parameters.Add("@conta_bancaria_id", SqlDbType.Int).Value = contaBancariaId;
                 cmd.ExecuteNonQuery();
             }
-        }
-
-        private static string Texto(object valor)
-        {
-            return valor == DBNull.Value ? "" : valor.ToString();
-        }
-
-        private static int Inteiro(object valor)
-        {
-            return valor == DBNull.Value ? 0 : Convert.ToInt32(valor);
-        }
-
-        private static decimal Valor(object valor)
-        {
-            return valor == DBNull.Value ? 0 : Convert.ToDecimal(valor);
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using static DAO.LeitorDados;
 
 namespace DAO
 {
@@ -44,14 +45,14 @@ namespace DAO
 
                 using (SqlDataReader dr = cmd.ExecuteReader())
                 {
-                    if (!dr.Read() || Inteiro(dr["parcelas"]) == 0)
+                    if (!dr.Read() || Inteiro(dr, "parcelas") == 0)
                     {
                         return null;
                     }
 
                     POJOS.ContaPagarReceber fatura = new POJOS.ContaPagarReceber();
-                    fatura.Parcelas = Inteiro(dr["parcelas"]);
-                    fatura.valor_nota = Valor(dr["valor_nota"]);
+                    fatura.Parcelas = Inteiro(dr, "parcelas");
+                    fatura.valor_nota = Valor(dr, "valor_nota");
                     return fatura;
                 }
             }
@@ -113,24 +114,23 @@ namespace DAO
                     for (int i = 0; i < dr.FieldCount; i++)
                     {
                         string coluna = dr.GetName(i);
-                        object valor = dr[coluna];
 
                         switch (coluna.ToLower())
                         {
-                            case "conta_pagar_receber_id": titulo.conta_pagar_receber_id = Inteiro(valor); break;
-                            case "data_vencimento": titulo.data_vencimento = Data(valor); break;
-                            case "valor": titulo.valor = Valor(valor); break;
-                            case "numero_documento": titulo.numero_documento = Texto(valor); break;
-                            case "nome_pessoa": titulo.nome_pessoa = Texto(valor); break;
-                            case "razao_social": titulo.nome_pessoa = Texto(valor); break;
-                            case "cpfcnpj": titulo.cpf = Texto(valor); break;
-                            case "logradouro": titulo.logradouro = Texto(valor); break;
-                            case "numero": titulo.numero = Texto(valor); break;
-                            case "bairro": titulo.bairro = Texto(valor); break;
-                            case "nome_cidade": titulo.cidade = Texto(valor); break;
-                            case "estado": titulo.estado = Texto(valor); break;
-                            case "cep": titulo.cep = Texto(valor); break;
-                            case "email": titulo.email = Texto(valor); break;
+                            case "conta_pagar_receber_id": titulo.conta_pagar_receber_id = Inteiro(dr, coluna); break;
+                            case "data_vencimento": titulo.data_vencimento = Data(dr, coluna); break;
+                            case "valor": titulo.valor = Valor(dr, coluna); break;
+                            case "numero_documento": titulo.numero_documento = Texto(dr, coluna); break;
+                            case "nome_pessoa": titulo.nome_pessoa = Texto(dr, coluna); break;
+                            case "razao_social": titulo.nome_pessoa = Texto(dr, coluna); break;
+                            case "cpfcnpj": titulo.cpf = Texto(dr, coluna); break;
+                            case "logradouro": titulo.logradouro = Texto(dr, coluna); break;
+                            case "numero": titulo.numero = Texto(dr, coluna); break;
+                            case "bairro": titulo.bairro = Texto(dr, coluna); break;
+                            case "nome_cidade": titulo.cidade = Texto(dr, coluna); break;
+                            case "estado": titulo.estado = Texto(dr, coluna); break;
+                            case "cep": titulo.cep = Texto(dr, coluna); break;
+                            case "email": titulo.email = Texto(dr, coluna); break;
                         }
                     }
 
@@ -240,8 +240,8 @@ namespace DAO
                     }
 
                     POJOS.ContaPagarReceber titulo = Mapear(dr);
-                    titulo.nome_pessoa = Texto(dr["nome_pessoa"]);
-                    titulo.cpfcnpj = Texto(dr["cpfcnpj"]);
+                    titulo.nome_pessoa = Texto(dr, "nome_pessoa");
+                    titulo.cpfcnpj = Texto(dr, "cpfcnpj");
                     return titulo;
                 }
             }
@@ -265,45 +265,25 @@ namespace DAO
         private static POJOS.ContaPagarReceber Mapear(SqlDataReader dr)
         {
             POJOS.ContaPagarReceber registro = new POJOS.ContaPagarReceber();
-            registro.conta_pagar_receber_id = Inteiro(dr["conta_pagar_receber_id"]);
-            registro.data_vencimento = Data(dr["data_vencimento"]);
-            registro.valor_documento = Valor(dr["valor_documento"]);
-            registro.numero_documento = Texto(dr["numero_documento"]);
-            registro.valor_desconto = Valor(dr["valor_desconto"]);
-            registro.valor_juros = Valor(dr["valor_juros"]);
-            registro.valor_pago = Valor(dr["valor_pago"]);
-            registro.valor_atual = Valor(dr["valor_atual"]);
-            registro.emitente_id = Inteiro(dr["emitente_id"]);
-            registro.usuario_baixa_id = Inteiro(dr["usuario_baixa_id"]);
-            registro.data_hora_baixa = Data(dr["data_hora_baixa"]);
-            registro.conta_bancaria_id = Inteiro(dr["conta_bancaria_id"]);
-            registro.data_pagamento = Data(dr["data_pagamento"]);
-            registro.forma_pagamento_id = Inteiro(dr["forma_pagamento_id"]);
-            registro.local_pagamento_id = Inteiro(dr["local_pagamento_id"]);
-            registro.pagamento_id = Inteiro(dr["pagamento_id"]);
-            registro.plano_conta_id = Inteiro(dr["plano_conta_id"]);
-            registro.centro_receita_id = Inteiro(dr["centro_receita_id"]);
+            registro.conta_pagar_receber_id = Inteiro(dr, "conta_pagar_receber_id");
+            registro.data_vencimento = Data(dr, "data_vencimento");
+            registro.valor_documento = Valor(dr, "valor_documento");
+            registro.numero_documento = Texto(dr, "numero_documento");
+            registro.valor_desconto = Valor(dr, "valor_desconto");
+            registro.valor_juros = Valor(dr, "valor_juros");
+            registro.valor_pago = Valor(dr, "valor_pago");
+            registro.valor_atual = Valor(dr, "valor_atual");
+            registro.emitente_id = Inteiro(dr, "emitente_id");
+            registro.usuario_baixa_id = Inteiro(dr, "usuario_baixa_id");
+            registro.data_hora_baixa = Data(dr, "data_hora_baixa");
+            registro.conta_bancaria_id = Inteiro(dr, "conta_bancaria_id");
+            registro.data_pagamento = Data(dr, "data_pagamento");
+            registro.forma_pagamento_id = Inteiro(dr, "forma_pagamento_id");
+            registro.local_pagamento_id = Inteiro(dr, "local_pagamento_id");
+            registro.pagamento_id = Inteiro(dr, "pagamento_id");
+            registro.plano_conta_id = Inteiro(dr, "plano_conta_id");
+            registro.centro_receita_id = Inteiro(dr, "centro_receita_id");
             return registro;
-        }
-
-        private static string Texto(object valor)
-        {
-            return valor == DBNull.Value ? "" : valor.ToString();
-        }
-
-        private static int Inteiro(object valor)
-        {
-            return valor == DBNull.Value ? 0 : Convert.ToInt32(valor);
-        }
-
-        private static decimal Valor(object valor)
-        {
-            return valor == DBNull.Value ? 0 : Convert.ToDecimal(valor);
-        }
-
-        private static DateTime Data(object valor)
-        {
-            return valor == DBNull.Value ? DateTime.MinValue : Convert.ToDateTime(valor);
         }
     }
 }

@@ -1,5 +1,5 @@
-using System;
 using System.Data.SqlClient;
+using static DAO.LeitorDados;
 
 namespace DAO
 {
@@ -24,7 +24,7 @@ namespace DAO
                     if (dr.Read())
                     {
                         POJOS.Cst cst = new POJOS.Cst();
-                        cst.csosn = dr["csosn"] == DBNull.Value ? "" : dr["csosn"].ToString();
+                        cst.csosn = Texto(dr, "csosn");
                         return cst;
                     }
                 }

@@ -1,5 +1,5 @@
-using System;
 using System.Data.SqlClient;
+using static DAO.LeitorDados;
 
 namespace DAO
 {
@@ -33,11 +33,6 @@ namespace DAO
                 }
             }
             return null;
-        }
-
-        private static string Texto(SqlDataReader dr, string campo)
-        {
-            return dr[campo] == DBNull.Value ? "" : dr[campo].ToString();
         }
     }
 }

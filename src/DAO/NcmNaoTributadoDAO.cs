@@ -1,5 +1,5 @@
-using System;
 using System.Data.SqlClient;
+using static DAO.LeitorDados;
 
 namespace DAO
 {
@@ -24,7 +24,7 @@ namespace DAO
                     if (dr.Read())
                     {
                         POJOS.NcmNaoTributado registro = new POJOS.NcmNaoTributado();
-                        registro.percentual_pis_cofins = dr["percentual_pis_cofins"] == DBNull.Value ? 0 : Convert.ToDecimal(dr["percentual_pis_cofins"]);
+                        registro.percentual_pis_cofins = Valor(dr, "percentual_pis_cofins");
                         return registro;
                     }
                 }

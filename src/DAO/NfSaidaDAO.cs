@@ -1,6 +1,6 @@
-using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using static DAO.LeitorDados;
 
 namespace DAO
 {
@@ -214,7 +214,7 @@ namespace DAO
             nf.nome_natureza = Texto(dr, "nome_natureza");
             nf.tipo_frete = Texto(dr, "tipo_frete");
             nf.cod_mun = Texto(dr, "cod_mun");
-            nf.ind_compra_gov = dr["ind_compra_gov"] != DBNull.Value && Convert.ToBoolean(dr["ind_compra_gov"]);
+            nf.ind_compra_gov = Logico(dr, "ind_compra_gov");
             nf.observacao = Texto(dr, "observacao");
             nf.base_icms = Valor(dr, "base_icms");
             nf.valor_icms = Valor(dr, "valor_icms");
@@ -247,26 +247,6 @@ namespace DAO
             nf.cbs_total_valor = Valor(dr, "cbs_total_valor");
             nf.cbs_total_credito = Valor(dr, "cbs_total_credito");
             return nf;
-        }
-
-        private static string Texto(SqlDataReader dr, string campo)
-        {
-            return dr[campo] == DBNull.Value ? "" : dr[campo].ToString();
-        }
-
-        private static int Inteiro(SqlDataReader dr, string campo)
-        {
-            return dr[campo] == DBNull.Value ? 0 : Convert.ToInt32(dr[campo]);
-        }
-
-        private static decimal Valor(SqlDataReader dr, string campo)
-        {
-            return dr[campo] == DBNull.Value ? 0 : Convert.ToDecimal(dr[campo]);
-        }
-
-        private static DateTime Data(SqlDataReader dr, string campo)
-        {
-            return dr[campo] == DBNull.Value ? DateTime.MinValue : Convert.ToDateTime(dr[campo]);
         }
     }
 }

@@ -1,6 +1,6 @@
-using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using static DAO.LeitorDados;
 
 namespace DAO
 {
@@ -58,14 +58,9 @@ namespace DAO
             doc.AAMM = Texto(dr, "AAMM");
             doc.CNPJ = Texto(dr, "CNPJ");
             doc.serie = Texto(dr, "serie");
-            doc.nNF = dr["nNF"] == DBNull.Value ? 0 : Convert.ToInt32(dr["nNF"]);
+            doc.nNF = Inteiro(dr, "nNF");
             doc.ie = Texto(dr, "ie");
             return doc;
-        }
-
-        private static string Texto(SqlDataReader dr, string campo)
-        {
-            return dr[campo] == DBNull.Value ? "" : dr[campo].ToString();
         }
     }
 }

@@ -1,6 +1,6 @@
-using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using static DAO.LeitorDados;
 
 namespace DAO
 {
@@ -152,21 +152,6 @@ namespace DAO
             item.cbs_credito_percent = Valor(dr, "cbs_credito_percent");
             item.is_valor = Valor(dr, "is_valor");
             return item;
-        }
-
-        private static string Texto(SqlDataReader dr, string campo)
-        {
-            return dr[campo] == DBNull.Value ? "" : dr[campo].ToString();
-        }
-
-        private static int Inteiro(SqlDataReader dr, string campo)
-        {
-            return dr[campo] == DBNull.Value ? 0 : Convert.ToInt32(dr[campo]);
-        }
-
-        private static decimal Valor(SqlDataReader dr, string campo)
-        {
-            return dr[campo] == DBNull.Value ? 0 : Convert.ToDecimal(dr[campo]);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using static DAO.LeitorDados;
 
 namespace DAO
 {
@@ -33,7 +34,7 @@ namespace DAO
                 while (dr.Read())
                 {
                     POJOS.NfSaidaPagamento pag = new POJOS.NfSaidaPagamento();
-                    pag.forma_pagamento_id = dr["forma_pagamento_id"] == DBNull.Value ? 0 : Convert.ToInt32(dr["forma_pagamento_id"]);
+                    pag.forma_pagamento_id = Inteiro(dr, "forma_pagamento_id");
                     pag.valor = Valor(dr, "valor");
                     pag.Troco = Valor(dr, "troco");
                     pag.forma_pagamento_nfe_id = Texto(dr, "forma_pagamento_nfe_id");
@@ -66,16 +67,6 @@ namespace DAO
                 cmd.Parameters.AddWithValue("@nf_saida_id", nfSaidaId);
                 return Convert.ToDecimal(cmd.ExecuteScalar());
             }
-        }
-
-        private static string Texto(SqlDataReader dr, string campo)
-        {
-            return dr[campo] == DBNull.Value ? "" : dr[campo].ToString();
-        }
-
-        private static decimal Valor(SqlDataReader dr, string campo)
-        {
-            return dr[campo] == DBNull.Value ? 0 : Convert.ToDecimal(dr[campo]);
         }
     }
 }

@@ -1,5 +1,5 @@
-using System;
 using System.Data.SqlClient;
+using static DAO.LeitorDados;
 
 namespace DAO
 {
@@ -40,21 +40,6 @@ namespace DAO
                 }
             }
             return null;
-        }
-
-        private static string Texto(SqlDataReader dr, string campo)
-        {
-            return dr[campo] == DBNull.Value ? "" : dr[campo].ToString();
-        }
-
-        private static int Inteiro(SqlDataReader dr, string campo)
-        {
-            return dr[campo] == DBNull.Value ? 0 : Convert.ToInt32(dr[campo]);
-        }
-
-        private static decimal Valor(SqlDataReader dr, string campo)
-        {
-            return dr[campo] == DBNull.Value ? 0 : Convert.ToDecimal(dr[campo]);
         }
     }
 }

@@ -1,6 +1,6 @@
-using System;
 using System.Data;
 using System.Data.SqlClient;
+using static DAO.LeitorDados;
 
 namespace DAO
 {
@@ -44,36 +44,31 @@ namespace DAO
                     }
 
                     POJOS.Pessoa pessoa = new POJOS.Pessoa();
-                    pessoa.nome_pessoa = Texto(dr["nome_pessoa"]);
-                    pessoa.razao_social = Texto(dr["razao_social"]);
+                    pessoa.nome_pessoa = Texto(dr, "nome_pessoa");
+                    pessoa.razao_social = Texto(dr, "razao_social");
 
                     pessoa.DocumentoPessoa = new POJOS.PessoaDocumento();
-                    pessoa.DocumentoPessoa.cpfCnpj = Texto(dr["cpfcnpj"]);
-                    pessoa.DocumentoPessoa.ie = Texto(dr["ie"]);
+                    pessoa.DocumentoPessoa.cpfCnpj = Texto(dr, "cpfcnpj");
+                    pessoa.DocumentoPessoa.ie = Texto(dr, "ie");
 
                     pessoa.EnderecoPessoa = new POJOS.PessoaEndereco();
-                    pessoa.EnderecoPessoa.logradouro = Texto(dr["logradouro"]);
-                    pessoa.EnderecoPessoa.numero = Texto(dr["numero"]);
-                    pessoa.EnderecoPessoa.complemento = Texto(dr["complemento"]);
-                    pessoa.EnderecoPessoa.bairro = Texto(dr["bairro"]);
-                    pessoa.EnderecoPessoa.cep = Texto(dr["cep"]);
-                    pessoa.EnderecoPessoa.codibge = Texto(dr["codibge"]);
-                    pessoa.EnderecoPessoa.codigo_pais = dr["codigo_pais"] == DBNull.Value ? 0 : Convert.ToInt32(dr["codigo_pais"]);
-                    pessoa.EnderecoPessoa.nome_pais = Texto(dr["nome_pais"]);
-                    pessoa.EnderecoPessoa.Cidade = Texto(dr["nome_cidade"]);
-                    pessoa.EnderecoPessoa.Estado = Texto(dr["estado"]);
+                    pessoa.EnderecoPessoa.logradouro = Texto(dr, "logradouro");
+                    pessoa.EnderecoPessoa.numero = Texto(dr, "numero");
+                    pessoa.EnderecoPessoa.complemento = Texto(dr, "complemento");
+                    pessoa.EnderecoPessoa.bairro = Texto(dr, "bairro");
+                    pessoa.EnderecoPessoa.cep = Texto(dr, "cep");
+                    pessoa.EnderecoPessoa.codibge = Texto(dr, "codibge");
+                    pessoa.EnderecoPessoa.codigo_pais = Inteiro(dr, "codigo_pais");
+                    pessoa.EnderecoPessoa.nome_pais = Texto(dr, "nome_pais");
+                    pessoa.EnderecoPessoa.Cidade = Texto(dr, "nome_cidade");
+                    pessoa.EnderecoPessoa.Estado = Texto(dr, "estado");
 
                     pessoa.ContatoPessoa = new POJOS.PessoaContato();
-                    pessoa.ContatoPessoa.telefone_celular = Texto(dr["telefone_celular"]);
+                    pessoa.ContatoPessoa.telefone_celular = Texto(dr, "telefone_celular");
 
                     return pessoa;
                 }
             }
-        }
-
-        private static string Texto(object valor)
-        {
-            return valor == DBNull.Value ? "" : valor.ToString();
         }
     }
 }

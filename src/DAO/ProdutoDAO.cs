@@ -1,5 +1,6 @@
 using System;
 using System.Data.SqlClient;
+using static DAO.LeitorDados;
 
 namespace DAO
 {
@@ -40,8 +41,8 @@ namespace DAO
                     if (dr.Read())
                     {
                         POJOS.Produto p = new POJOS.Produto();
-                        p.codigo_anp = dr["codigo_anp"] == DBNull.Value ? "" : dr["codigo_anp"].ToString();
-                        p.peso = dr["peso"] == DBNull.Value ? 0 : Convert.ToDecimal(dr["peso"]);
+                        p.codigo_anp = Texto(dr, "codigo_anp");
+                        p.peso = Valor(dr, "peso");
                         return p;
                     }
                 }

@@ -1,5 +1,5 @@
-using System;
 using System.Data.SqlClient;
+using static DAO.LeitorDados;
 
 namespace DAO
 {
@@ -27,9 +27,9 @@ namespace DAO
                     if (dr.Read())
                     {
                         POJOS.VendaCartao cartao = new POJOS.VendaCartao();
-                        cartao.Cnpj = dr["cnpj"] == DBNull.Value ? "" : dr["cnpj"].ToString();
-                        cartao.Nsu = dr["nsu"] == DBNull.Value ? "" : dr["nsu"].ToString();
-                        cartao.bandeira_nfe_id = dr["bandeira_nfe_id"] == DBNull.Value ? 0 : Convert.ToInt32(dr["bandeira_nfe_id"]);
+                        cartao.Cnpj = Texto(dr, "cnpj");
+                        cartao.Nsu = Texto(dr, "nsu");
+                        cartao.bandeira_nfe_id = Inteiro(dr, "bandeira_nfe_id");
                         return cartao;
                     }
                 }
