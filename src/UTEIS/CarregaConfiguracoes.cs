@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using POJOS;
+using static DAO.LeitorDados;
 
 namespace UTEIS
 {
@@ -17,7 +18,7 @@ namespace UTEIS
                     if (dr.Read())
                     {
                         UteisEmpresa.IdEmpresa = Convert.ToInt32(dr["empresa_id"]);
-                        UteisEmpresa.CodigoUf = Inteiro(dr["codigo_uf"]);
+                        UteisEmpresa.CodigoUf = Inteiro(dr, "codigo_uf");
                         UteisEmpresa.Cnpj = dr["cnpj"].ToString();
                         UteisEmpresa.Ie = dr["ie"].ToString();
                         UteisEmpresa.Im = dr["im"].ToString();
@@ -45,9 +46,9 @@ namespace UTEIS
                     if (dr.Read())
                     {
                         // Numbers the callers parse themselves are kept as text in the current culture.
-                        ConfiguracaoSistema.AliquotaICMSSimplesNacional = dr["aliquota_icms_simples_nacional"] == DBNull.Value ? 0 : Convert.ToDecimal(dr["aliquota_icms_simples_nacional"]);
+                        ConfiguracaoSistema.AliquotaICMSSimplesNacional = Valor(dr, "aliquota_icms_simples_nacional");
                         ConfiguracaoSistema.AliquotaInterEstadual = dr["aliquota_inter_estadual"].ToString();
-                        ConfiguracaoSistema.ContaBancariaIdBoleto = Inteiro(dr["conta_bancaria_id_boleto"]);
+                        ConfiguracaoSistema.ContaBancariaIdBoleto = Inteiro(dr, "conta_bancaria_id_boleto");
                         ConfiguracaoSistema.LocalPagamentoIdBoleto = dr["local_pagamento_id_boleto"].ToString();
                         ConfiguracaoSistema.PortaEmail = dr["porta_email"].ToString();
                         ConfiguracaoSistema.SenhaEmail = dr["senha_email"].ToString();
@@ -86,7 +87,7 @@ namespace UTEIS
                 {
                     if (dr.Read())
                     {
-                        ConfigFrenteCaixa.IdTerminal = Inteiro(dr["id_terminal"]);
+                        ConfigFrenteCaixa.IdTerminal = Inteiro(dr, "id_terminal");
                         ConfigFrenteCaixa.TpEmis = dr["tp_emis"].ToString();
                     }
                 }
@@ -107,11 +108,6 @@ namespace UTEIS
             SqlCommand comando = new SqlCommand(sql, conexao);
             comando.Parameters.Add("@empresa_id", SqlDbType.Int).Value = idEmpresa;
             return comando.ExecuteReader();
-        }
-
-        private static int Inteiro(object valor)
-        {
-            return valor == DBNull.Value ? 0 : Convert.ToInt32(valor);
         }
     }
 }

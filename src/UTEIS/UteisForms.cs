@@ -8,6 +8,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using static DAO.LeitorDados;
 
 namespace UTEIS
 {
@@ -205,7 +206,7 @@ namespace UTEIS
                     if (!dr.Read())
                         return null;
                     POJOS.EmpresaContabilidade registro = new POJOS.EmpresaContabilidade();
-                    registro.cnpj_empresa_contabilidade = dr["cnpj_empresa_contabilidade"] == DBNull.Value ? "" : dr["cnpj_empresa_contabilidade"].ToString();
+                    registro.cnpj_empresa_contabilidade = Texto(dr, "cnpj_empresa_contabilidade");
                     return registro;
                 }
             }
