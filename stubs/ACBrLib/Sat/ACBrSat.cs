@@ -21,6 +21,7 @@ using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using ACBrLib.Core;
+using ACBrLib.NFe;
 
 namespace ACBrLib.Sat
 {
@@ -29,7 +30,6 @@ namespace ACBrLib.Sat
         /// <summary>Serial number of the stand-in device: its identity, used as the series of every key.</summary>
         public const string NumeroSerie = "900000001";
 
-        private const string CodigosUF = "RO11AC12AM13RR14PA15AP16TO17MA21PI22CE23RN24PB25PE26AL27SE28BA29MG31ES32RJ33SP35PR41SC42RS43MS50MT51GO52DF53";
         private static readonly Random aleatorio = new Random();
         private bool inicializado;
 
@@ -102,7 +102,7 @@ namespace ACBrLib.Sat
             if (pago < vCFe)
                 return Recusa(sessao, "0408", "Rejeição: Valor total do CF-e-SAT maior que o somatório dos valores de Meio de Pagamento empregados em seu pagamento.");
 
-            string doc = new string(ini["Destinatario"]["CNPJCPF"].Where(char.IsDigit).ToArray());
+            string doc = NFeXml.Digitos(ini["Destinatario"]["CNPJCPF"]);
             var dest = new XElement("dest", doc == "" ? null : El(doc.Length == 11 ? "CPF" : "CNPJ", doc), El("xNome", ini["Destinatario"]["xNome"]));
 
             var agora = DateTime.Now;
@@ -234,14 +234,7 @@ namespace ACBrLib.Sat
             nCFe = ProximoNumero().ToString("000000");
             cNF = aleatorio.Next(0, 1000000).ToString("000000");
             string chave = cUF + data.ToString("yyMM") + cnpj + "59" + NumeroSerie + nCFe + cNF;
-            int soma = 0, peso = 2;
-            for (int i = chave.Length - 1; i >= 0; i--)
-            {
-                soma += (chave[i] - '0') * peso;
-                peso = peso == 9 ? 2 : peso + 1;
-            }
-            int resto = soma % 11;
-            return chave + (resto < 2 ? 0 : 11 - resto);
+            return chave + NFeXml.DigitoChave(chave);
         }
 
         private static int ProximoNumero()
@@ -256,9 +249,8 @@ namespace ACBrLib.Sat
 
         private string CodigoUF()
         {
-            string uf = Config(ACBrSessao.DFe, "UF").Trim().ToUpperInvariant();
-            int i = uf.Length == 2 ? CodigosUF.IndexOf(uf, StringComparison.Ordinal) : -1;
-            return i >= 0 && i % 4 == 0 ? CodigosUF.Substring(i + 2, 2) : "35";
+            string codigo = NFeXml.CodigoUF(Config(ACBrSessao.DFe, "UF"));
+            return codigo == "" ? "35" : codigo;
         }
 
         /// <summary>Writes the XML (UTF-8, creating the folder) and returns it in Base64, as the device hands it back.</summary>
