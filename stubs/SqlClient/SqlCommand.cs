@@ -61,14 +61,7 @@ namespace System.Data.SqlClient
         {
             using (SqliteCommand comando = Preparar())
             {
-                try
-                {
-                    return comando.ExecuteNonQuery();
-                }
-                catch (SqliteException e)
-                {
-                    throw new SqlException(e);
-                }
+                return SqlException.Traduzir(comando.ExecuteNonQuery);
             }
         }
 

@@ -30,14 +30,7 @@ namespace System.Data.SqlClient
 
         public void Open()
         {
-            try
-            {
-                Sqlite.Open();
-            }
-            catch (SqliteException e)
-            {
-                throw new SqlException(e);
-            }
+            SqlException.Traduzir(Sqlite.Open);
         }
 
         public SqlTransaction BeginTransaction()
@@ -47,15 +40,8 @@ namespace System.Data.SqlClient
 
         public SqlTransaction BeginTransaction(IsolationLevel iso)
         {
-            try
-            {
-                // SQLite has no isolation levels to choose; a deferred BEGIN takes its locks only when needed.
-                return new SqlTransaction(this, Sqlite.BeginTransaction(IsolationLevel.ReadCommitted));
-            }
-            catch (SqliteException e)
-            {
-                throw new SqlException(e);
-            }
+            // SQLite has no isolation levels to choose; a deferred BEGIN takes its locks only when needed.
+            return new SqlTransaction(this, SqlException.Traduzir(() => Sqlite.BeginTransaction(IsolationLevel.ReadCommitted)));
         }
 
         public SqlCommand CreateCommand()
@@ -68,14 +54,7 @@ namespace System.Data.SqlClient
             // As with SQL Server, closing the connection closes its open readers.
             foreach (SqlDataReader leitor in LeitoresAbertos.ToArray())
                 leitor.Close();
-            try
-            {
-                Sqlite.Close();
-            }
-            catch (SqliteException e)
-            {
-                throw new SqlException(e);
-            }
+            SqlException.Traduzir(Sqlite.Close);
         }
 
         public void Dispose()

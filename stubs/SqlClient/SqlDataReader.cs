@@ -45,14 +45,7 @@ namespace System.Data.SqlClient
 
         public bool Read()
         {
-            try
-            {
-                return leitor.Read();
-            }
-            catch (SqliteException e)
-            {
-                throw new SqlException(e);
-            }
+            return SqlException.Traduzir(leitor.Read);
         }
 
         public string GetName(int i)

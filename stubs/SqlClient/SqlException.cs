@@ -11,5 +11,22 @@ namespace System.Data.SqlClient
         internal SqlException(SqliteException erro) : base(erro.Message, erro)
         {
         }
+
+        internal static T Traduzir<T>(Func<T> chamada)
+        {
+            try
+            {
+                return chamada();
+            }
+            catch (SqliteException e)
+            {
+                throw new SqlException(e);
+            }
+        }
+
+        internal static void Traduzir(Action chamada)
+        {
+            Traduzir(() => { chamada(); return 0; });
+        }
     }
 }

@@ -20,26 +20,12 @@ namespace System.Data.SqlClient
 
         public void Commit()
         {
-            try
-            {
-                Sqlite.Commit();
-            }
-            catch (SqliteException e)
-            {
-                throw new SqlException(e);
-            }
+            SqlException.Traduzir(Sqlite.Commit);
         }
 
         public void Rollback()
         {
-            try
-            {
-                Sqlite.Rollback();
-            }
-            catch (SqliteException e)
-            {
-                throw new SqlException(e);
-            }
+            SqlException.Traduzir(Sqlite.Rollback);
         }
 
         public void Dispose()
