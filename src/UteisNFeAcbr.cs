@@ -789,7 +789,7 @@ namespace ACBrConfig
         }
 
         /// <summary>
-        /// The attachment argument is not used here. Only the address, subject and body are sent.
+        /// Sends the address, subject and body with ArquivoAnexo attached.
         /// </summary>
         public bool EnviarEmailACBrGeral(string ArquivoAnexo, string email, string Mensagem, string Assunto)
         {
@@ -801,6 +801,7 @@ namespace ACBrConfig
                 acBrMail.SetSubject(Assunto);
                 acBrMail.AddBody(Mensagem);
                 acBrMail.AddAltBody(Mensagem);
+                acBrMail.AddAttachment(ArquivoAnexo);
                 acBrMail.Send();
             }
             catch (Exception Ex)

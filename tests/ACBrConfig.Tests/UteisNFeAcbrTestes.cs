@@ -169,12 +169,14 @@ INSERT INTO manifestacao_nota (empresa_id, chave_nfe, ultimo_nsu) VALUES (1, '',
         {
             string xml = NotaParaEmpresa(302);
             string arquivo = Pasta("XML_VENDAS", "NFe", Fornecedor, "NFe", Chave(xml) + "-nfe.xml");
+            string anexo = Pasta("boleto_1201.pdf");
+            File.WriteAllText(anexo, "%PDF-1.4 boleto 1201");
             bool nfe = false, geral = false;
 
             var caixas = Dialogos.Responder(() =>
             {
                 nfe = new UteisNFeAcbr().EnviarEmailACBr(arquivo, "cliente" + Dominio, "Segue a nota fiscal", "NF-e 302");
-                geral = new UteisNFeAcbr().EnviarEmailACBrGeral("", "contato" + Dominio, "Mensagem geral da empresa", "Aviso geral");
+                geral = new UteisNFeAcbr().EnviarEmailACBrGeral(anexo, "contato" + Dominio, "Mensagem geral da empresa", "Aviso geral");
             });
 
             Assert.Empty(caixas);
@@ -185,7 +187,10 @@ INSERT INTO manifestacao_nota (empresa_id, chave_nfe, ultimo_nsu) VALUES (1, '',
             Assert.Contains("From: \"COMERCIAL UTEIS LTDA\" <fiscal" + Dominio + ">", daNota);
             Assert.Contains(Chave(xml) + "-nfe.xml", daNota);
             Assert.Contains(Chave(xml) + ".pdf", daNota);
-            Assert.Contains("Subject: Aviso geral", mensagens.Single(m => m.Contains("To: contato" + Dominio)));
+            string geralEnviada = mensagens.Single(m => m.Contains("To: contato" + Dominio));
+            Assert.Contains("Subject: Aviso geral", geralEnviada);
+            Assert.Contains("boleto_1201.pdf", geralEnviada);
+            Assert.Contains(Convert.ToBase64String(File.ReadAllBytes(anexo)), geralEnviada);
         }
 
         [Fact]

@@ -12,12 +12,14 @@ namespace ACBrLib.Mail
         private string assunto = "";
         private string corpo = "";
         private string corpoAlternativo = "";
+        private readonly List<string> anexos = new List<string>();
 
         public ACBrMail(string eArqConfig, string eChaveCrypt) : base(eArqConfig, eChaveCrypt) { }
 
         public void Clear()
         {
             destinatarios.Clear();
+            anexos.Clear();
             assunto = corpo = corpoAlternativo = "";
         }
 
@@ -33,11 +35,14 @@ namespace ACBrLib.Mail
 
         public void AddAltBody(string texto) => corpoAlternativo = texto;
 
+        /// <summary>The file goes with the message; a missing file fails in Send.</summary>
+        public void AddAttachment(string arquivo) => anexos.Add(arquivo);
+
         /// <summary>Throws when the message can't be sent (no recipient, malformed address...).</summary>
         public void Send()
         {
             SaidaStandIn.EnviarEmail(Config(ACBrSessao.Email, "Conta"), Config(ACBrSessao.Email, "Nome"),
-                destinatarios.ToArray(), assunto, corpo, corpoAlternativo, null);
+                destinatarios.ToArray(), assunto, corpo, corpoAlternativo, anexos.ToArray());
         }
     }
 }
