@@ -79,8 +79,7 @@ namespace ACBrConfig
 
         /// <summary>
         /// Builds the same paths as recuperar_xml except that model 59 is not handled here and
-        /// falls into the NFCe branch, and NFCe cancellations end in "-procEventoNFCe.xml" rather
-        /// than "-procEventoNFe.xml".
+        /// falls into the NFCe branch.
         /// </summary>
         public string RetornaCaminho_xml(string modelo, string chave, bool notaCancelada)
         {
@@ -102,7 +101,7 @@ namespace ACBrConfig
             {
                 if (notaCancelada == true)
                 {
-                    caminho_xml = Application.StartupPath + "\\XML_EVENTOS\\NFe\\" + UteisEmpresa.Cnpj + "\\NFCe\\110111" + chave + "01" + "-procEventoNFCe.xml";
+                    caminho_xml = Application.StartupPath + "\\XML_EVENTOS\\NFe\\" + UteisEmpresa.Cnpj + "\\NFCe\\110111" + chave + "01" + "-procEventoNFe.xml";
                 }
                 else
                 {

@@ -124,6 +124,7 @@ vPag=25
             Assert.Contains("<xJust>" + Justificativa + "</xJust>", r.xml_evento);
             Assert.Equal(r.xml_evento, TransmissaoACBr.XMLAutorizado);
             Assert.Contains("<nProt>" + r.protocolo + "</nProt>", new TransmissaoACBr().recuperar_xml("65", nota.chave, true));
+            Assert.Contains("<nProt>" + r.protocolo + "</nProt>", File.ReadAllText(new TransmissaoACBr().RetornaCaminho_xml("65", nota.chave, true)));
             Assert.Contains("|EVENTO|ID110111" + nota.chave + "01|", impresso);
         }
 
