@@ -617,7 +617,7 @@ namespace ACBrConfig
 
         /// <summary>
         /// Loads the invoice's receivable installments into rmFatura; on failure the error is shown
-        /// and logged, and rmFatura keeps its previous value.
+        /// and logged, and rmFatura is left null.
         /// </summary>
         private static void caregaFatura(int IdNotaFiscal)
         {
@@ -635,6 +635,7 @@ namespace ACBrConfig
                 MsgUI.Show(" Erro :: " + Ex.Message);
 
                 UteisForms.ArquivoLog(ArquivoMensagem, "caregaFatura : " + Ex.Message);
+                rmFatura = null;
             }
 
         }

@@ -42,9 +42,8 @@ namespace ACBrConfig
 			 
 						
 			/// <summary>
-			/// Loads the recipient into the shared rmDestinatario field. Failures are only logged,
-			/// so after an error rmDestinatario keeps its previous value, possibly from another
-			/// invoice, and DadosDoDestinatario will use it.
+			/// Loads the recipient into the shared rmDestinatario field. Failures are only logged
+			/// and leave rmDestinatario null, so a recipient from another invoice is never used.
 			/// </summary>
 			static void DadosDestinatario(Int32 CodPessoa)
 	      {
@@ -59,6 +58,7 @@ namespace ACBrConfig
 	            catch (Exception ex)
 	            {
 	                UteisForms.ArquivoLog(ArquivoMensagem, "TransmitirACBRr / DadosDestinatario : " + ex.Message);
+	                rmDestinatario = null;
 	            }
 			}
 
@@ -403,8 +403,8 @@ namespace ACBrConfig
 	        
 	        /// <summary>
 	        /// Loads the invoice into the shared rmNotaFiscal field. A missing invoice leaves it
-	        /// null and is only logged. An exception is also only logged, so callers must check
-	        /// rmNotaFiscal themselves.
+	        /// null and is only logged. An exception is also only logged and leaves it null, so
+	        /// callers must check rmNotaFiscal themselves.
 	        /// </summary>
 	        static void DadosNotaFiscal(Int32 IdNotaFiscal)
 	        {
@@ -423,6 +423,7 @@ namespace ACBrConfig
 	            catch (Exception ex)
 	            {
 	                UteisForms.ArquivoLog(ArquivoMensagem, "[TransmissaoACBr] - DadosNotaFiscal - IdNotaFiscal : " + IdNotaFiscal.ToString() + " Erro: " + ex.Message);
+	                rmNotaFiscal = null;
 	            }
 	        }
 	    
@@ -496,7 +497,7 @@ namespace ACBrConfig
 	        
 	        /// <summary>
 	        /// Stores the card data for this invoice and payment method in rmDadosCartao. Errors
-	        /// are only logged, leaving the earlier value in place.
+	        /// are only logged and leave it null.
 	        /// </summary>
 	        void buscaDadosCartao(Int32 IdNfSaida, Int32 IdFormaPagamento)
 	        {
@@ -513,6 +514,7 @@ namespace ACBrConfig
 	            catch (Exception ex)
 	            {
 	             	UteisForms.ArquivoLog(ArquivoMensagem, "[TransmissaoACBr] - buscaDadosCartao : " + ex.Message);
+	             	rmDadosCartao = null;
 	            }
 	        }
 	     

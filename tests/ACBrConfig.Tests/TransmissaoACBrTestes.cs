@@ -263,6 +263,30 @@ VALUES ('S', 1, 1, '101/1', GETDATE(), 130, 130);
         }
 
         [Fact]
+        public void Erro_ao_ler_o_destinatario_nao_envia_a_nota_com_o_destinatario_da_anterior()
+        {
+            Preparar("INSERT INTO pessoa (nome_pessoa, razao_social) VALUES ('OUTRO CLIENTE', 'OUTRO CLIENTE SA');" +
+                     "INSERT INTO pessoa_documento (pessoa_id, cpfcnpj, ie) VALUES (2, '06990590000123', 'ISENTO');" +
+                     "INSERT INTO nf_saida (pessoa_id, natureza_operacao_id, modelo, serie, numero_nota, data_emissao, tipo, indpres, " +
+                     " indfinal, finnfe, tipo_frete, valor_produtos, valor_nf, status_xml_envio, status) " +
+                     "SELECT 2, natureza_operacao_id, modelo, serie, 102, data_emissao, tipo, indpres, " +
+                     " indfinal, finnfe, tipo_frete, valor_produtos, valor_nf, status_xml_envio, status FROM nf_saida WHERE nf_saida_id = 1;" +
+                     "INSERT INTO nf_saida_itens (nf_saida_id, numero_item, produto_id, cfop, cst, cst_pis_cofins, cbenef, orig_N11, quantidade, preco_venda, valor_total) " +
+                     "SELECT 2, numero_item, produto_id, cfop, cst, cst_pis_cofins, cbenef, orig_N11, quantidade, preco_venda, valor_total FROM nf_saida_itens;" +
+                     "INSERT INTO nf_saida_pagamento (nf_saida_id, forma_pagamento_id, valor, troco) VALUES (2, 1, 130, 0);");
+            TransmitirSemCaixa(new TransmissaoACBr(), "NFE");
+            // The recipient's query now fails: the table of contacts it joins is gone.
+            Sql("DROP TABLE pessoa_contato");
+            Exception erro = null;
+
+            Dialogos.Responder(() => erro = Record.Exception(() => Transmitir(new TransmissaoACBr(), "NFE", id: 2)));
+
+            Assert.NotNull(erro);
+            Assert.Equal("", Nota(2)["protocolo"]);
+            Assert.Equal(1, NotasNaSefaz());
+        }
+
+        [Fact]
         public void PREVIEW_guarda_o_xml_sem_assinatura_em_contingencia_sem_enviar()
         {
             Preparar("UPDATE nf_saida SET modelo = '65', serie = '8';");
