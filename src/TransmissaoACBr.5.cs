@@ -28,7 +28,8 @@ namespace ACBrConfig
             _vendaIni["Total"]["vFrete"] = rmNotaFiscal.valor_frete.ToString("N2");
             _vendaIni["Total"]["vSeg"] = rmNotaFiscal.valor_seguro.ToString("N2");
             _vendaIni["Total"]["vDesc"] = rmNotaFiscal.valor_desconto.ToString("N2");
-            _vendaIni["Total"]["vII"] = rmNotaFiscal.valor_iss.ToString("N2");
+            // No item carries an import tax (II) group, so its total is zero.
+            _vendaIni["Total"]["vII"] = "0,00";
 
             // finNFe "4" routes IPI by the configura_IPI_ou_IPIDevol setting: "0" keeps it in
             // vIPI, "1" moves it to vIPIDevol. Any other setting writes neither key and leaves

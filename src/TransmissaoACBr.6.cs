@@ -117,9 +117,7 @@ namespace ACBrConfig
                     }
                     _vendaIni[Produto]["Codigo"] = nfItens.produto_id.ToString();
                     _vendaIni[Produto]["cEAN"] = gtin;
-                    // The key is "CEST =" with a trailing " =" exactly as written. Readers of this
-                    // section must use the same key text.
-                    _vendaIni[Produto]["CEST ="] = nfItens.Cest;
+                    _vendaIni[Produto]["CEST"] = nfItens.Cest;
                     _vendaIni[Produto]["Descricao"] = nfItens.NomeProduto;
                     _vendaIni[Produto]["NCM"] = nfItens.Ncm;
                     _vendaIni[Produto]["Unidade"] = nfItens.Unidade;
@@ -340,7 +338,7 @@ namespace ACBrConfig
                                 _vendaIni[gIBSCredPres]["vCredPres"] = nfItens.ibs_credito_valor.ToString("N2");
                                 _vendaIni[gCBSCredPres]["cCredPres"] = "";
                                 _vendaIni[gCBSCredPres]["pCredPres"] = nfItens.cbs_credito_percent.ToString("N2");
-                                _vendaIni[gCBSCredPres]["vCredPres"] = nfItens.ibs_credito_valor.ToString("N2");
+                                _vendaIni[gCBSCredPres]["vCredPres"] = nfItens.cbs_credito_valor.ToString("N2");
 
                             }
 
@@ -350,7 +348,7 @@ namespace ACBrConfig
                             {
                                 _vendaIni[gTribCompraGov]["pAliqIBSUF"] = nfItens.ibs_aliquota.ToString("N2");
                                 _vendaIni[gTribCompraGov]["vTribIBSUF"] = nfItens.ibs_valor.ToString("N2");
-                                _vendaIni[gTribCompraGov]["pAliqIBSMun"] = nfItens.ibs_aliquota.ToString("N2");
+                                _vendaIni[gTribCompraGov]["pAliqIBSMun"] = Convert.ToDecimal(POJOS.ConfiguracaoSistema.ibs_municipio).ToString("N2");
                                 _vendaIni[gTribCompraGov]["vTribIBSMun"] = ibsmun.ToString("N2");
                                 _vendaIni[gTribCompraGov]["pAliqCBS"] = nfItens.cbs_aliquota.ToString("N2");
                                 _vendaIni[gTribCompraGov]["vTribCBS"] = nfItens.cbs_valor.ToString("N2");
@@ -724,8 +722,7 @@ namespace ACBrConfig
                         }
                         else if (nfItens.cst == "051")
                         {
-                            // CST 051 writes the key "CST" with "900" instead of CSOSN.
-                            _vendaIni[ICMS]["CST"] = "900";
+                            _vendaIni[ICMS]["CSOSN"] = "900";
                         }
 
                         else if (nfItens.cst == "060")

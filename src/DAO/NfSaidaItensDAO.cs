@@ -25,7 +25,7 @@ namespace DAO
             " NS.base_cofins, NS.aliquota_cofins, NS.valor_cofins, NS.cbs_ibs_base, NS.ibs_aliquota, " +
             " NS.ibs_valor, NS.ibs_reducao_aliquota, NS.ibs_percentual_diferimento_uf, NS.ibs_valor_diferimento_uf, NS.ibs_percentual_diferimento_mun, " +
             " NS.ibs_valor_diferimento_mun, NS.ibs_credito_percent, NS.ibs_credito_valor, NS.cbs_aliquota, NS.cbs_valor, " +
-            " NS.cbs_reducao_aliquota, NS.cbs_credito_percent, NS.is_valor, " +
+            " NS.cbs_reducao_aliquota, NS.cbs_credito_percent, NS.cbs_credito_valor, NS.is_valor, " +
             " P.ean, P.nome_produto, P.ncm, P.cest, P.unidade " +
             " FROM nf_saida_itens NS WITH (NOLOCK) " +
             " INNER JOIN produto P WITH (NOLOCK) ON P.produto_id = NS.produto_id ";
@@ -150,6 +150,7 @@ namespace DAO
             item.cbs_valor = Valor(dr, "cbs_valor");
             item.cbs_reducao_aliquota = Valor(dr, "cbs_reducao_aliquota");
             item.cbs_credito_percent = Valor(dr, "cbs_credito_percent");
+            item.cbs_credito_valor = Valor(dr, "cbs_credito_valor");
             item.is_valor = Valor(dr, "is_valor");
             return item;
         }

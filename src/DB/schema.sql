@@ -364,6 +364,7 @@ CREATE TABLE nf_saida_itens (
     cbs_valor DECIMAL(18,4),
     cbs_reducao_aliquota DECIMAL(18,4),
     cbs_credito_percent DECIMAL(18,4),
+    cbs_credito_valor DECIMAL(18,4),
     is_valor DECIMAL(18,4)
 );
 

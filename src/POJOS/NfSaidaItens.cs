@@ -70,6 +70,7 @@ namespace POJOS
         public decimal cbs_valor { get; set; }
         public decimal cbs_reducao_aliquota { get; set; }
         public decimal cbs_credito_percent { get; set; }
+        public decimal cbs_credito_valor { get; set; }
         public decimal is_valor { get; set; }
     }
 }

@@ -244,7 +244,8 @@ VALUES ('S', 1, 1, '101/1', GETDATE(), 130, 130);
         public void ToNFCeIni_monta_a_nota_e_NCM_aliquota_zero_e_achado()
         {
             Preparar("INSERT INTO ncm_nao_tributado (ncm, percentual_pis_cofins) VALUES ('96081000', 1.65);" +
-                     "INSERT INTO ncm_nao_tributado (ncm, percentual_pis_cofins) VALUES ('48202000', 0);");
+                     "INSERT INTO ncm_nao_tributado (ncm, percentual_pis_cofins) VALUES ('48202000', 0);" +
+                     "UPDATE produto SET cest = '2803800' WHERE produto_id = 1; UPDATE nf_saida SET valor_iss = 12;");
             var t = new TransmissaoACBr();
 
             var ini = ACBrLib.Core.ACBrIniFile.Parse(t.ToNFCeIni(1, "", "", "", "NFE"));
@@ -254,12 +255,44 @@ VALUES ('S', 1, 1, '101/1', GETDATE(), 130, 130);
             Assert.Equal(Cnpj, ini["Emitente"]["CNPJCPF"]);
             Assert.Equal("11222333000181", ini["Destinatario"]["CNPJCPF"]);
             Assert.Equal("CADERNO 96 FOLHAS", ini["Produto002"]["Descricao"]);
+            Assert.Equal("2803800", ini["Produto001"]["CEST"]);
+            Assert.Equal("0,00", ini["Total"]["vII"]);
             Assert.Equal("80,00", ini["pag002"]["vPag"]);
             Assert.Equal("001", ini["Duplicata001"]["nDup"]);
             Assert.Equal("", t.ToNFCeIni(99, "", "", "", "NFE"));
             Assert.True(t.LocalizarRegistroNCMAliquotaZeroTributado("96081000"));
             Assert.False(t.LocalizarRegistroNCMAliquotaZeroTributado("48202000"));
             Assert.False(t.LocalizarRegistroNCMAliquotaZeroTributado("22021000"));
+        }
+
+        [Fact]
+        public void ToNFCeIni_reforma_grava_o_credito_da_CBS_e_a_aliquota_municipal_da_compra_governamental()
+        {
+            Preparar("UPDATE configuracao_sistema SET reforma_tributaria_habilitar = 'S', ibs_municipio = 0.5;" +
+                     "UPDATE nf_saida SET ind_compra_gov = 1;" +
+                     "UPDATE nf_saida_itens SET cst_ibs_cbs = '000', cclasstrib_codigo = '000001', cbs_ibs_base = valor_total," +
+                     " ibs_aliquota = 0.1, cbs_aliquota = 0.9, ibs_credito_percent = 1, ibs_credito_valor = 1.11," +
+                     " cbs_credito_percent = 2, cbs_credito_valor = 2.22;" +
+                     "INSERT INTO trib_cclasstrib (codigo, cst_codigo, ind_trib_regular, ind_credito_pres) VALUES ('000001', '000', 0, 1);");
+
+            var ini = ACBrLib.Core.ACBrIniFile.Parse(new TransmissaoACBr().ToNFCeIni(1, "", "", "", "NFE"));
+
+            Assert.Equal("1,11", ini["gIBSCredPres001"]["vCredPres"]);
+            Assert.Equal("2,22", ini["gCBSCredPres001"]["vCredPres"]);
+            Assert.Equal("0,50", ini["gIBSMun001"]["pIBSMun"]);
+            Assert.Equal("0,50", ini["gTribCompraGov001"]["pAliqIBSMun"]);
+            Assert.Equal("0,10", ini["gTribCompraGov001"]["pAliqIBSUF"]);
+        }
+
+        [Fact]
+        public void Simples_Nacional_com_CST_051_vai_com_CSOSN_900()
+        {
+            Preparar("UPDATE configuracao_sistema SET tipo_empresa = '2'; UPDATE nf_saida_itens SET cst = '051' WHERE numero_item = 1;");
+            TransmitirSemCaixa(new TransmissaoACBr(), "NFE");
+
+            string xml = UTEIS.UteisForms.DescomprimirXML(Nota(1)["xml"]);
+            Assert.Contains("<ICMSSN900><orig>0</orig><CSOSN>900</CSOSN>", xml);
+            Assert.DoesNotContain("<CST>900</CST>", xml);
         }
 
         [Fact]

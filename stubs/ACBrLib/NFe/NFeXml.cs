@@ -175,7 +175,7 @@ namespace ACBrLib.NFe
             string n = p.Name.Substring("Produto".Length);
             var prod = new XElement(Ns + "prod",
                 E("cProd", p["Codigo"]), E("cEAN", p["cEAN"]), E("xProd", p["Descricao"]), E("NCM", p["NCM"]),
-                E("CEST", p["CEST"].TrimStart('=').Trim()), E("cBenef", p["cBenef"]), E("CFOP", p["CFOP"]), E("uCom", p["Unidade"]),
+                E("CEST", p["CEST"]), E("cBenef", p["cBenef"]), E("CFOP", p["CFOP"]), E("uCom", p["Unidade"]),
                 E("qCom", Numero(p["Quantidade"], 4)), E("vUnCom", Numero(p["ValorUnitario"], 10)), E("vProd", Numero(p["ValorTotal"], 2)),
                 E("cEANTrib", p["cEANTrib"]), E("uTrib", Valor(p, "uTrib", "Unidade")), E("qTrib", Numero(Valor(p, "qTrib", "Quantidade"), 4)),
                 E("vUnTrib", Numero(Valor(p, "vUnTrib", "ValorUnitario"), 10)),
