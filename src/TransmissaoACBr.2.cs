@@ -296,13 +296,13 @@ namespace ACBrConfig
                                 posProcurar = xMotivoSefaz.IndexOf(sProcurar);
 
                                 // For MG, the receipt is read only if the text is long enough
-                                // after "[chNFe:" and "[nRec:". It is taken as the 15 characters
-                                // after the "[nRec:" prefix and reduced to digits.
+                                // after "[chNFe:" and holds "[nRec:" with 15 characters after it.
+                                // It is taken as those 15 characters reduced to digits.
                                 if (xMotivoSefaz.Length > posProcurar + sProcurar.Length + 7)
                                 {
                                     sProcurar = "[nRec:";
                                     posProcurar = xMotivoSefaz.IndexOf(sProcurar);
-                                    if (xMotivoSefaz.Length > posProcurar + sProcurar.Length + 6)
+                                    if (posProcurar >= 0 && xMotivoSefaz.Length >= posProcurar + sProcurar.Length + 15)
                                     {
                                         recibo = xMotivoSefaz.Substring(posProcurar + 6, 15);
                                         recibo = UteisForms.SoNumeros(recibo);
@@ -316,8 +316,8 @@ namespace ACBrConfig
                             {
                                 // Other states: the key is taken as the 44 characters that follow
                                 // "e:", skipping the colon and one space, and is read only when
-                                // the text is long enough to start there.
-                                if (xMotivoSefaz.Length > posProcurar + sProcurar.Length + 2) //+2 apos o caracter : espaco e mais 2 for chave com 44
+                                // "e:" is there and the text holds all 44 characters.
+                                if (posProcurar >= 0 && xMotivoSefaz.Length >= posProcurar + 2 + 44)
                                 {
                                     chaveNFe = xMotivoSefaz.Substring(posProcurar + 2, 44);
                                     chaveNFe = UteisForms.SoNumeros(chaveNFe);
@@ -468,7 +468,7 @@ namespace ACBrConfig
                 {
                     int nTentativaSalvar = 0;
                     // Database writes are tried up to 3 times, 2 seconds apart. After the third
-                    // failure the loop ends, and the call still reports Sucesso = true.
+                    // failure the loop ends, and the call reports Sucesso = false.
                     while (nTentativaSalvar < 3)
                     {
                         try
@@ -538,7 +538,7 @@ namespace ACBrConfig
                         UteisForms.ArquivoLog(ArquivoNotasEnviadas, "[TransmissaoACBr] - VendaNFCe_ACBr - Tipo ==  C -  NFSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " " + chaveNFe);
                     }
 
-                    e.Sucesso = true;
+                    e.Sucesso = nTentativaSalvar < 3;
                 }
                 else
                 {
@@ -659,7 +659,7 @@ namespace ACBrConfig
             return e;
         }
 
-        private static void AtualizarNfeErro2(int IdNotaFiscal, int StatusSefaz, string observacao)
+        private static void AtualizarNfeErro2(int IdNotaFiscal, int StatusSefaz, string observacao, bool repetir = true)
         {
             try
             {
@@ -676,11 +676,11 @@ namespace ACBrConfig
             catch (Exception ex)
             {
                 UteisForms.ArquivoLog(ArquivoMensagem, "[TransmissaoACBr] - AtualizarNfeErro2: " + IdNotaFiscal.ToString() + " ERRO: Exception : " + ex.Message);
-                // For "C" a failed write is retried once recursively with the exception message.
-                // Any exception is rethrown after logging.
-                if (TipoTransmissao == "C")
+                // For "C" a failed write is retried once recursively with the exception message;
+                // the retry itself is not retried. Any exception is rethrown after logging.
+                if (TipoTransmissao == "C" && repetir)
                 {
-                    AtualizarNfeErro2(IdNotaFiscal, 2, ex.Message);
+                    AtualizarNfeErro2(IdNotaFiscal, 2, ex.Message, false);
                 }
                 throw ex;
             }

@@ -90,8 +90,8 @@ namespace ACBrConfig
                                                        " StatusXmlEnvio= " + StatusXmlEnvio +
                                                        " Modelo = " + Modelo);
 
-                // SetarModeloDFnaLibIni already assigned NFe, so this replaces that instance
-                // without disposing it. Only this later instance is disposed in the finally block.
+                // Any instance made by SetarModeloDFnaLibIni is already disposed; this one is
+                // disposed in the finally block.
                 NFe = new ACBrLib.NFe.ACBrNFe("", "");
 
 
@@ -421,12 +421,14 @@ namespace ACBrConfig
                 ModeloDF = 1;
             }
 
-            // The instance created here is left in NFe. Callers that assign NFe again afterwards
-            // drop it without disposing it.
+            // The instance created here only writes the setting and is released before the
+            // callers create the one they use.
             NFe = new ACBrLib.NFe.ACBrNFe("", "");
             NFe.ConfigLer("");
             NFe.ConfigGravarValor(ACBrLib.Core.ACBrSessao.NFe, "ModeloDF", ModeloDF);
             NFe.ConfigGravar("");
+            NFe.Dispose();
+            NFe = null;
         }
 
 
