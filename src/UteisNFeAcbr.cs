@@ -937,19 +937,19 @@ namespace ACBrConfig
                                     UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  DEPOIS - LeRetornoManifestacaoPorChave()");
                                 }
                             }
+                        }
 
-                            // ultNSU is compared with the maxNSU from the first response only. The
-                            // loop below updates ultNSU but never updates maxNSU.
-                            if (ultNSU == maxNSU)
-                            {
-                                Bole = false;
-                                break;
-                            }
+                        // ultNSU is compared with the maxNSU from the first response only, whatever
+                        // the page's status (a last page may answer 137, no documents). The loop
+                        // below updates ultNSU but never updates maxNSU.
+                        if (ultNSU == maxNSU)
+                        {
+                            Bole = false;
+                            break;
                         }
 
                         // Requests the next page starting from the ultNSU just returned. The loop
-                        // only exits when it reaches maxNSU or receives 656. Other statuses keep
-                        // it requesting.
+                        // only exits when it reaches maxNSU or receives 656.
                         retIni = ACBrIniFile.Parse(ACBrNFe.DistribuicaoDFePorUltNSU(UteisEmpresa.CodigoUf, UteisEmpresa.Cnpj, ultNSU.ToString().PadLeft(15, '0')).Resposta);
 
                         CStat = retIni[0]["CStat"];

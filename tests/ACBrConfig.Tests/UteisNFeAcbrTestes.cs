@@ -236,6 +236,25 @@ INSERT INTO manifestacao_nota (empresa_id, chave_nfe, ultimo_nsu) VALUES (1, '',
         }
 
         [Fact]
+        public void DistribuicaoDFe_termina_quando_a_ultima_pagina_nao_traz_documento()
+        {
+            string nota = NotaParaEmpresa(403);
+            string cancelamento;
+            using (var nfe = new ACBrNFe("", ""))
+                cancelamento = ACBrIniFile.Parse(nfe.Cancelar(Chave(nota), "Valor da nota emitido errado", Fornecedor, 1))[0]["nProt"];
+            DadoNFeRetorno retorno = null;
+
+            // The cancellation's NSU is maxNSU; the page after the note answers 137 with ultNSU at it.
+            var consulta = new System.Threading.Thread(() => retorno = new UteisNFeAcbr().DistribuicaoDFe("000000000000000", "")) { IsBackground = true };
+            consulta.Start();
+
+            Assert.True(consulta.Join(TimeSpan.FromSeconds(20)), "DistribuicaoDFe nao terminou");
+            Assert.Equal("137", retorno.cStat);
+            Assert.Equal(Chave(nota), UteisNFeAcbr.ArrayNotas.Cast<ManifestacaoNota>().Single().chave_nfe);
+            Assert.Equal(cancelamento.Substring(cancelamento.Length - 10).PadLeft(15, '0'), UltimoNsuGravado());
+        }
+
+        [Fact]
         public void DistribuicaoDFe_sem_documento_novo_devolve_137_e_nao_traz_notas()
         {
             DadoNFeRetorno retorno = null;

@@ -299,7 +299,9 @@ namespace ACBrLib.NFe
 
         /// <summary>
         /// Distribution: after ultNSU (porNSU false) or exactly at that NSU (porNSU true), up to 50 summaries
-        /// (resNFe). 138 when there are documents, 137 when there is nothing new.
+        /// (resNFe). 138 when there are documents, 137 when there is nothing new. The emitter's cancellation of
+        /// a note takes an NSU of the recipient too (its protocol's store number), which counts in maxNSU, but
+        /// no document is served for it.
         /// </summary>
         public static ACBrIniFile Distribuir(string cnpj, string nsu, bool porNSU)
         {
@@ -307,7 +309,9 @@ namespace ACBrLib.NFe
             long pedido;
             long.TryParse(NFeXml.Digitos(nsu), out pedido);
             var notas = NotasPara(cnpj);
-            long maximo = notas.Count > 0 ? notas.Last().Key : 0;
+            long maximo = notas.Select(p => NFeXml.Texto(p.Value, "chNFe")).Where(Cancelada)
+                .Select(c => NumeroDe(XDocument.Load(ArquivoEvento("110111", c, "1")).Descendants(Ns + "nProt").Last().Value))
+                .Concat(notas.Select(p => p.Key)).DefaultIfEmpty(0).Max();
             var pagina = notas.Where(p => porNSU ? p.Key == pedido : p.Key > pedido).Take(DocumentosPorConsulta).ToList();
             long ultimo = pagina.Count > 0 ? pagina.Last().Key : Math.Max(pedido, maximo);
             var ini = Cabecalho(pagina.Count, ultimo, Math.Max(ultimo, maximo));
