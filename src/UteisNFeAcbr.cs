@@ -746,7 +746,7 @@ namespace ACBrConfig
             finally
             {
                 //Finaliza
-                ACBrNFe.Dispose();
+                ACBrNFe?.Dispose();
                 ACBrNFe = null;
             }
         }
@@ -1089,9 +1089,8 @@ namespace ACBrConfig
             finally
             {
                 // If an exception is thrown before the instance is created (for example in
-                // SetarModeloDFnaLibIni), ACBrNFe is null here and Dispose throws from the finally
-                // block.
-                ACBrNFe.Dispose();
+                // SetarModeloDFnaLibIni), ACBrNFe is null here and there is nothing to dispose.
+                ACBrNFe?.Dispose();
                 ACBrNFe = null;
             }
 
@@ -1186,7 +1185,7 @@ namespace ACBrConfig
             }
             finally
             {
-                ACBrNFe.Dispose();
+                ACBrNFe?.Dispose();
                 ACBrNFe = null;
             }
 
@@ -1316,7 +1315,7 @@ namespace ACBrConfig
 
             finally
             {
-                ACBrNFe.Dispose();
+                ACBrNFe?.Dispose();
                 ACBrNFe = null;
             }
 
@@ -1400,7 +1399,7 @@ namespace ACBrConfig
             }
             finally
             {
-                ACBrNFe.Dispose();
+                ACBrNFe?.Dispose();
                 ACBrNFe = null;
             }
         }
