@@ -625,9 +625,8 @@ namespace ACBrConfig
                             ACBrBoleto.ConfigGravar();
                         }
                         var _codigoBanco = Convert.ToInt32(rmContaBancaria.codbanco);
-                        // The returned index is discarded, so this call has no effect on the
-                        // configuration.
-                        GetIndiceAcbr(_codigoBanco);
+                        // The bank's index is the library's bank type: for example 756 gives 9.
+                        ACBrBoleto.ConfigGravarValor(ACBrSessao.BoletoBancoConfig, "TipoCobranca", GetIndiceAcbr(_codigoBanco));
 
                         if (_codigoBanco == 756) //Sicoob
                         {

@@ -124,6 +124,22 @@ INSERT INTO manifestacao_nota (empresa_id, chave_nfe, ultimo_nsu) VALUES (1, '',
         }
 
         [Fact]
+        public void CarregaConfig_grava_o_tipo_de_cobranca_do_banco_da_conta()
+        {
+            // The library INI outlives the runs: start from a value that no bank has.
+            using (var boleto = new ACBrBoleto("", ""))
+            {
+                boleto.ConfigGravarValor(ACBrSessao.BoletoBancoConfig, "TipoCobranca", "");
+                boleto.ConfigGravar();
+            }
+
+            Assert.Empty(Dialogos.Responder(() => new UteisNFeAcbr().CarregaConfig()));
+
+            using (var boleto = new ACBrBoleto("", ""))
+                Assert.Equal("9", boleto.ConfigLerValor<string>(ACBrSessao.BoletoBancoConfig, "TipoCobranca"));
+        }
+
+        [Fact]
         public void InutilizarNfe_inutiliza_a_faixa_e_imprime_o_evento()
         {
             string cStat = null;

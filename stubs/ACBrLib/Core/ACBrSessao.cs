@@ -4,6 +4,6 @@ namespace ACBrLib.Core
     public enum ACBrSessao
     {
         Principal, NFe, DFe, DANFE, DANFENFe, DANFENFCe, Email, EmitenteNFe, CTe, MDFe,
-        BoletoCedenteConfig, BoletoConfig, Arquivos
+        BoletoCedenteConfig, BoletoBancoConfig, BoletoConfig, Arquivos
     }
 }
