@@ -1579,11 +1579,11 @@ namespace ACBrConfig
                 string CPF = "";
                 try
                 {
-                    if (CNPJ == UteisEmpresa.Cnpj)
+                    if (CNPJ == UteisEmpresa.Cnpj && xml_.GetElementsByTagName("CNPJ").Item(0).ParentNode.LocalName != "emit")
                     {
-                        // When the first CNPJ in the XML is the company itself, the CPF tag is
-                        // taken as the counterpart instead. If there is no CPF tag, the exception
-                        // is swallowed and CNPJ keeps the company value.
+                        // When the first CNPJ in the XML is the company as recipient, not as
+                        // emitter, the CPF tag is taken as the emitter instead. If there is no CPF
+                        // tag, the exception is swallowed and CNPJ keeps the company value.
                         CPF = xml_.GetElementsByTagName("CPF").Item(0).InnerText;
                         CNPJ = CPF;
                         UteisForms.ArquivoLog(ArquivoLogManifest, "LeRetornoManifestacaoPorChave : ArrayNotas.Add array : chave :" + Chave + " CPF :" + CPF);

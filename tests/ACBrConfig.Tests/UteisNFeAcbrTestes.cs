@@ -50,15 +50,18 @@ INSERT INTO manifestacao_nota (empresa_id, chave_nfe, ultimo_nsu) VALUES (1, '',
             Directory.Exists(Pasta("email")) ? Directory.GetFiles(Pasta("email")).Where(f => File.ReadAllText(f).Contains(Dominio)).ToList() : new List<string>();
 
         /// <summary>A note of the supplier to the company, authorized by the SEFAZ stand-in; returns its authorized XML.</summary>
-        private static string NotaParaEmpresa(int numero)
+        private static string NotaParaEmpresa(int numero) => Nota(numero, Fornecedor, Empresa);
+
+        /// <summary>A note from emitente to destinatario (a CNPJ, or an 11-digit CPF), authorized by the SEFAZ stand-in.</summary>
+        private static string Nota(int numero, string emitente, string destinatario)
         {
             var ini = new ACBrIniFile();
             var ide = ini["Identificacao"];
             ide["natOp"] = "VENDA"; ide["mod"] = "55"; ide["serie"] = "1"; ide["nNF"] = numero.ToString();
             ide["dhEmi"] = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss"); ide["tpNF"] = "1";
             var emi = ini["Emitente"];
-            emi["CNPJCPF"] = Fornecedor; emi["xNome"] = "FORNECEDOR UTEIS SA"; emi["IE"] = "206013950110"; emi["UF"] = "SP";
-            ini["Destinatario"]["CNPJCPF"] = Empresa;
+            emi["CNPJCPF"] = emitente; emi["xNome"] = "FORNECEDOR UTEIS SA"; emi["IE"] = "206013950110"; emi["UF"] = "SP";
+            ini["Destinatario"]["CNPJCPF"] = destinatario;
             ini["Destinatario"]["xNome"] = "COMERCIAL UTEIS LTDA";
             var p = ini["Produto001"];
             p["Descricao"] = "CANETA AZUL"; p["NCM"] = "96081000"; p["CFOP"] = "5102"; p["Unidade"] = "CX";
@@ -268,6 +271,18 @@ INSERT INTO manifestacao_nota (empresa_id, chave_nfe, ultimo_nsu) VALUES (1, '',
             Assert.Equal("137", retorno.cStat);
             Assert.Equal(Chave(nota), UteisNFeAcbr.ArrayNotas.Cast<ManifestacaoNota>().Single().chave_nfe);
             Assert.Equal(cancelamento.Substring(cancelamento.Length - 10).PadLeft(15, '0'), UltimoNsuGravado());
+        }
+
+        [Fact]
+        public void DistribuicaoDFePorChaveNFe_traz_a_nota_propria_para_consumidor_com_CPF()
+        {
+            string chave = Chave(Nota(404, Empresa, "12345678909"));
+
+            var caixas = Dialogos.Responder(() => Assert.Equal("138", new UteisNFeAcbr().DistribuicaoDFePorChaveNFe(chave, 1).cStat));
+
+            Assert.Empty(caixas);
+            var nota = UteisNFeAcbr.ArrayNotas.Cast<ManifestacaoNota>().Single();
+            Assert.Equal(new[] { chave, Empresa }, new[] { nota.chave_nfe, nota.cpfcnpj_emitente });
         }
 
         [Fact]
