@@ -293,8 +293,8 @@ namespace ACBrConfig
 
         /// <summary>
         /// Uses the field ACBrNFe without creating it. A caller must have set it first, or the call
-        /// throws, and the catch then turns that into false. In the code shown, every path sets
-        /// retorno to false.
+        /// throws, and the catch then shows the error and returns false. Returns true only when
+        /// the cancellation is homologated (135).
         /// </summary>
         private bool CancelaNFe(int idNota, string xml, string chaveNFe, string Motivo)
         {
@@ -309,7 +309,7 @@ namespace ACBrConfig
                 SplashScreenManager.Close();
                 if (cStat == "135")
                 {
-                    retorno = false;
+                    retorno = true;
                     string XML = retornoini[0]["XML"];
                     string nProt = retornoini[0]["nProt"];
                     MsgUI.Show(cStat + " - " + xMotivo, "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -326,6 +326,8 @@ namespace ACBrConfig
             catch (Exception Ex)
             {
                 retorno = false;
+                SplashScreenManager.Close();
+                MsgUI.Show(Ex.Message, "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
             {
