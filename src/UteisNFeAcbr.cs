@@ -293,8 +293,8 @@ namespace ACBrConfig
 
         /// <summary>
         /// Uses the field ACBrNFe without creating it. A caller must have set it first, or the call
-        /// throws, and the catch then turns that into false. In the code shown, every path sets
-        /// retorno to false.
+        /// throws, and the catch then shows the error and returns false. Returns true only when
+        /// the cancellation is homologated (135).
         /// </summary>
         private bool CancelaNFe(int idNota, string xml, string chaveNFe, string Motivo)
         {
@@ -309,7 +309,7 @@ namespace ACBrConfig
                 SplashScreenManager.Close();
                 if (cStat == "135")
                 {
-                    retorno = false;
+                    retorno = true;
                     string XML = retornoini[0]["XML"];
                     string nProt = retornoini[0]["nProt"];
                     MsgUI.Show(cStat + " - " + xMotivo, "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -326,6 +326,8 @@ namespace ACBrConfig
             catch (Exception Ex)
             {
                 retorno = false;
+                SplashScreenManager.Close();
+                MsgUI.Show(Ex.Message, "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
             {
@@ -625,9 +627,8 @@ namespace ACBrConfig
                             ACBrBoleto.ConfigGravar();
                         }
                         var _codigoBanco = Convert.ToInt32(rmContaBancaria.codbanco);
-                        // The returned index is discarded, so this call has no effect on the
-                        // configuration.
-                        GetIndiceAcbr(_codigoBanco);
+                        // The bank's index is the library's bank type: for example 756 gives 9.
+                        ACBrBoleto.ConfigGravarValor(ACBrSessao.BoletoBancoConfig, "TipoCobranca", GetIndiceAcbr(_codigoBanco));
 
                         if (_codigoBanco == 756) //Sicoob
                         {
@@ -746,7 +747,7 @@ namespace ACBrConfig
             finally
             {
                 //Finaliza
-                ACBrNFe.Dispose();
+                ACBrNFe?.Dispose();
                 ACBrNFe = null;
             }
         }
@@ -937,19 +938,19 @@ namespace ACBrConfig
                                     UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  DEPOIS - LeRetornoManifestacaoPorChave()");
                                 }
                             }
+                        }
 
-                            // ultNSU is compared with the maxNSU from the first response only. The
-                            // loop below updates ultNSU but never updates maxNSU.
-                            if (ultNSU == maxNSU)
-                            {
-                                Bole = false;
-                                break;
-                            }
+                        // ultNSU is compared with the maxNSU from the first response only, whatever
+                        // the page's status (a last page may answer 137, no documents). The loop
+                        // below updates ultNSU but never updates maxNSU.
+                        if (ultNSU == maxNSU)
+                        {
+                            Bole = false;
+                            break;
                         }
 
                         // Requests the next page starting from the ultNSU just returned. The loop
-                        // only exits when it reaches maxNSU or receives 656. Other statuses keep
-                        // it requesting.
+                        // only exits when it reaches maxNSU or receives 656.
                         retIni = ACBrIniFile.Parse(ACBrNFe.DistribuicaoDFePorUltNSU(UteisEmpresa.CodigoUf, UteisEmpresa.Cnpj, ultNSU.ToString().PadLeft(15, '0')).Resposta);
 
                         CStat = retIni[0]["CStat"];
@@ -1089,9 +1090,8 @@ namespace ACBrConfig
             finally
             {
                 // If an exception is thrown before the instance is created (for example in
-                // SetarModeloDFnaLibIni), ACBrNFe is null here and Dispose throws from the finally
-                // block.
-                ACBrNFe.Dispose();
+                // SetarModeloDFnaLibIni), ACBrNFe is null here and there is nothing to dispose.
+                ACBrNFe?.Dispose();
                 ACBrNFe = null;
             }
 
@@ -1186,7 +1186,7 @@ namespace ACBrConfig
             }
             finally
             {
-                ACBrNFe.Dispose();
+                ACBrNFe?.Dispose();
                 ACBrNFe = null;
             }
 
@@ -1316,7 +1316,7 @@ namespace ACBrConfig
 
             finally
             {
-                ACBrNFe.Dispose();
+                ACBrNFe?.Dispose();
                 ACBrNFe = null;
             }
 
@@ -1400,7 +1400,7 @@ namespace ACBrConfig
             }
             finally
             {
-                ACBrNFe.Dispose();
+                ACBrNFe?.Dispose();
                 ACBrNFe = null;
             }
         }
@@ -1581,11 +1581,11 @@ namespace ACBrConfig
                 string CPF = "";
                 try
                 {
-                    if (CNPJ == UteisEmpresa.Cnpj)
+                    if (CNPJ == UteisEmpresa.Cnpj && xml_.GetElementsByTagName("CNPJ").Item(0).ParentNode.LocalName != "emit")
                     {
-                        // When the first CNPJ in the XML is the company itself, the CPF tag is
-                        // taken as the counterpart instead. If there is no CPF tag, the exception
-                        // is swallowed and CNPJ keeps the company value.
+                        // When the first CNPJ in the XML is the company as recipient, not as
+                        // emitter, the CPF tag is taken as the emitter instead. If there is no CPF
+                        // tag, the exception is swallowed and CNPJ keeps the company value.
                         CPF = xml_.GetElementsByTagName("CPF").Item(0).InnerText;
                         CNPJ = CPF;
                         UteisForms.ArquivoLog(ArquivoLogManifest, "LeRetornoManifestacaoPorChave : ArrayNotas.Add array : chave :" + Chave + " CPF :" + CPF);
