@@ -74,7 +74,8 @@ namespace ACBrConfig
         /// <summary>
         /// Prints the slips for the ids in CondicaoInTitulos and offers to email them. Condicao "I"
         /// marks the titles as printed. Condicao "R" marks them as sent and also advances and
-        /// records the remittance number. The method returns true even when a SqlException was
+        /// records the remittance number. It returns false, printing and marking nothing, when the
+        /// slips could not be written. The method returns true even when a SqlException was
         /// shown.
         /// </summary>
         public bool ImprimeBoleto(int IdContaBancaria, string CondicaoInTitulos, string Condicao)
@@ -110,7 +111,8 @@ namespace ACBrConfig
                 // The library reads cedente.ini, so the configuration call must come after
                 // GeraCedente has written it.
                 CarregaLibsImpressao.boleto_imp.ConfigurarDados(ArquivoCedente);
-                GeraBoleto(CondicaoInTitulos);
+                if (!GeraBoleto(CondicaoInTitulos))
+                    return false;
                 // Titles are included only after GeraBoleto has written every section to
                 // titulos.ini.
                 CarregaLibsImpressao.boleto_imp.IncluirTitulos(ArquivoTitulo, null);
@@ -163,8 +165,8 @@ namespace ACBrConfig
 
         /// <summary>
         /// Writes a remittance file for the titles in CondicaoInTitulos. It returns false, without
-        /// touching the database, when the account has no remittance folder or the user rejects the
-        /// first remittance number.
+        /// touching the database, when the account has no remittance folder, the user rejects the
+        /// first remittance number or the slips could not be written.
         /// </summary>
         public bool GerarRemesa(int IdContaBancaria, string CondicaoInTitulos, string Condicao)
         {
@@ -205,7 +207,12 @@ namespace ACBrConfig
             UTEIS.UteisForms.ArquivoLog(ArquivoMensagem, "[UtilBoleto] -  GeraRemessa ");
 
 
-            GeraBoleto(CondicaoInTitulos);
+            if (!GeraBoleto(CondicaoInTitulos))
+            {
+                boleto.Dispose();
+                boleto = null;
+                return false;
+            }
             boleto.IncluirTitulos(ArquivoTitulo, null);
 
             string nome_arquivo_remessa = "";
@@ -384,10 +391,10 @@ namespace ACBrConfig
 
         /// <summary>
         /// Appends one [TituloN] section per title to titulos.ini, numbered from 1. Errors are
-        /// shown in a message box and not rethrown, so the caller goes on with whatever was
-        /// written.
+        /// shown in a message box and not rethrown; the method then returns false, and the caller
+        /// must neither use the file nor mark the titles.
         /// </summary>
-        private static void GeraBoleto(string CondicaoInTitulos)
+        private static bool GeraBoleto(string CondicaoInTitulos)
         {
             // This query uses the same INNER joins as AtualizaSituacaoImpressao. Titles missing
             // related data therefore produce no slip and get no status update.
@@ -1006,7 +1013,10 @@ namespace ACBrConfig
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message, "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
             }
+
+            return true;
         }
 
         /// <summary>

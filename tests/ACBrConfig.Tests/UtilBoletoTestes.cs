@@ -15,15 +15,16 @@ namespace ACBrConfig.Tests
         private static readonly string PastaRetorno = Path.Combine(Pasta, "retorno_boleto_teste");
         private static readonly string PastaEmail = Path.Combine(Pasta, "email");
 
-        /// <summary>Company, boleto account (bank 341, last remittance numeroRemessa), two payers and
-        /// titles 1-3 of invoice 7 (3 already printed), 4 of another type, 5 of invoice 8.</summary>
-        private static void Banco(int numeroRemessa)
+        /// <summary>Company, boleto account (bank codBanco, last remittance numeroRemessa, monthly interest
+        /// jurosMora %), two payers and titles 1-3 of invoice 7 (3 already printed), 4 of another type, 5 of
+        /// invoice 8.</summary>
+        private static void Banco(int numeroRemessa, string codBanco = "341", int jurosMora = 0)
         {
             BancoTeste.Criar(
                 "INSERT INTO empresa (cnpj, razao_social, logradouro, numero, bairro, cidade, estado, cep) VALUES ('31415926000153', 'BOLETOS TESTE LTDA', 'RUA A', '10', 'CENTRO', 'CURITIBA', 'PR', '80000000');" +
                 "INSERT INTO configuracao_sistema (empresa_id, conta_bancaria_id_boleto, local_pagamento_id_boleto) VALUES (1, 1, 3);" +
                 "INSERT INTO conta_bancaria (codbanco, agencia, digito_agencia, numero_conta, digito_conta, codigo_cedente, carteira, codigo_transmissao, cnab, layout_boleto, numero_remessa, caminho_remessa, digito_inicial_nosso_numero, percentual_juros_mora, percentual_desconto, valor_multa, dias_protestar, baixar_boleto_dias, instrucao_1) " +
-                "VALUES ('341', '1234', '5', '67890', '1', '445566', '', '', 400, 2, " + numeroRemessa + ", '" + PastaRemessa + "', 9, 0, 0, 0, 0, 0, '');" +
+                "VALUES ('" + codBanco + "', '1234', '5', '67890', '1', '445566', '', '', 400, 2, " + numeroRemessa + ", '" + PastaRemessa + "', 9, " + jurosMora + ", 0, 0, 0, 0, '');" +
                 "INSERT INTO pessoa (nome_pessoa, razao_social) VALUES ('ANA', 'ANA SILVA ME'), ('BRUNO', 'BRUNO COSTA ME');" +
                 "INSERT INTO pessoa_documento (pessoa_id, cpfcnpj) VALUES (1, '12345678909'), (2, '11222333000181');" +
                 "INSERT INTO pessoa_contato (pessoa_id, email) VALUES (1, 'ana@boletoteste.com.br'), (2, 'bruno@boletoteste.com.br');" +
@@ -127,6 +128,25 @@ namespace ACBrConfig.Tests
             Assert.False(Directory.Exists(PastaRemessa));
             Assert.Equal(new[] { "N||", "N||" }, Titulos12());
             Assert.Equal(new[] { "0|0" }, Linhas("SELECT numero_remessa, (SELECT COUNT(*) FROM remessa_enviada) FROM conta_bancaria"));
+        }
+
+        [Fact]
+        public void ImprimeBoleto_e_GerarRemesa_sem_boletos_gravados_nao_imprimem_nem_marcam()
+        {
+            // Bank 748 has no nosso número size in GeraBoleto, so writing the first title fails.
+            Banco(5, "748");
+            bool impresso = true, remessa = true;
+            List<string> caixas = Dialogos.Responder(() => impresso = new UtilBoleto().ImprimeBoleto(1, "1, 2", "I"));
+            caixas.AddRange(Dialogos.Responder(() => remessa = new UtilBoleto().GerarRemesa(1, "1, 2", "R")));
+
+            Assert.False(impresso);
+            Assert.False(remessa);
+            Assert.Equal(2, caixas.Count);
+            Assert.DoesNotContain(caixas, c => c.Contains("E-mail"));
+            Assert.False(File.Exists(Path.Combine(Pasta, "impressao.log")));
+            Assert.False(Directory.Exists(PastaRemessa));
+            Assert.Equal(new[] { "N||", "N||" }, Titulos12());
+            Assert.Equal(new[] { "5|0" }, Linhas("SELECT numero_remessa, (SELECT COUNT(*) FROM remessa_enviada) FROM conta_bancaria"));
         }
 
         /// <summary>A title line of the bank stand-in's return layout (see stubs/ACBrLib/Boleto/ACBrBoleto.cs).</summary>
