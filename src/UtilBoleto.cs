@@ -538,9 +538,7 @@ namespace ACBrConfig
                         Titulo = "[Titulo" + cont.ToString() + "]";
 
                         // Only the first title creates the file. Every later title goes through
-                        // the append branch below, which writes a shorter set of keys: no bank 104
-                        // nosso número or wallet handling, and the same payment-place
-                        // text for every bank.
+                        // the append branch below, which writes the same keys.
                         if (!System.IO.File.Exists(ArquivoTitulo))
                         {
                             // Create a file to write to. 
@@ -809,9 +807,14 @@ namespace ACBrConfig
                                 writer.WriteLine(Titulo);
                                 writer.WriteLine("NumeroDocumento=" + NumeroDocumento);
 
-                                writer.WriteLine("NossoNumero=" + NossoNumero);
+                                if (_codigoBanco == 104)
+                                    writer.WriteLine("NossoNumero=" + (Convert.ToDouble(NossoNumero)).ToString());
+                                else
+                                    writer.WriteLine("NossoNumero=" + NossoNumero);
 
                                 writer.WriteLine("Carteira=" + CarteiraRemessa);
+                                if (_codigoBanco == 104)
+                                    writer.WriteLine("CarteiraEnvio=0");
                                 writer.WriteLine("Aceite=" + HasAccept);
                                 writer.WriteLine("ValorDocumento=" + Math.Round(Valor, 2).ToString().Replace('.', ','));
                                 writer.WriteLine("Vencimento=" + UTEIS.UteisForms.formataData(DataVencimento.ToString()));
@@ -825,6 +828,9 @@ namespace ACBrConfig
                                     LinhaMensagem = "%" + rmContaBancaria.percentual_juros_mora.ToString("##,##0.00") + " juros de mora ao mês.";
 
                                     writer.WriteLine("ValorMoraJuros=" + Math.Round(ValorJuroMora, 2).ToString().Replace('.', ','));
+
+                                    if (_codigoBanco == 104)
+                                        LinhaMensagem = "";
                                 }
 
                                 if (rmContaBancaria.percentual_desconto > 0)
@@ -844,6 +850,9 @@ namespace ACBrConfig
                                     {
                                         LinhaMensagem = "O valor do desconto R$" + ValorDesconto.ToString("##,##0.00") + " para pagamento antecipado até o dia " + DataDesconto + ".";
                                     }
+
+                                    if (_codigoBanco == 104)
+                                        LinhaMensagem = "";
                                 }
                                 if (rmContaBancaria.valor_multa > 0)
                                 {
@@ -862,6 +871,9 @@ namespace ACBrConfig
                                     {
                                         LinhaMensagem = "O Percentual  da multa % " + ValorMultaAtual.ToString("##,##0.00") + " a partir de   " + DataMulta + ".";
                                     }
+
+                                    if (_codigoBanco == 104)
+                                        LinhaMensagem = "";
                                 }
 
                                 if (rmContaBancaria.dias_protestar > 0)
@@ -896,7 +908,10 @@ namespace ACBrConfig
                                     }
                                 }
 
-                                writer.WriteLine("LocalPagamento= Pagável em qualquer agência bancária mesmo após o vencimento");
+                                if (_codigoBanco == 1)
+                                    writer.WriteLine("LocalPagamento=PAGÁVEL EM QUALQUER BANCO");
+                                else
+                                    writer.WriteLine("LocalPagamento= Pagável em qualquer agência bancária mesmo após o vencimento");
 
                                 if (rmContaBancaria.instrucao_1 != "")
                                 {

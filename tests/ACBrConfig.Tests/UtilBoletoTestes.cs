@@ -84,6 +84,22 @@ namespace ACBrConfig.Tests
             Assert.Equal(new[] { "5|0" }, Linhas("SELECT numero_remessa, (SELECT COUNT(*) FROM remessa_enviada) FROM conta_bancaria"));
         }
 
+        [Theory]
+        [InlineData("104")]
+        [InlineData("1")]
+        public void ImprimeBoleto_grava_o_segundo_titulo_com_as_chaves_do_primeiro(string codBanco)
+        {
+            Banco(5, codBanco, 2);
+            Dialogos.Responder(() => new UtilBoleto().ImprimeBoleto(1, "1, 2", "I"), DialogResult.No);
+
+            // Key names, and the whole LocalPagamento line, of [Titulo1] and [Titulo2].
+            List<List<string>> chaves = File.ReadAllText(Path.Combine(Pasta, "titulos.ini")).Split(new[] { "[Titulo" }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(secao => secao.Split('\n').Skip(1).Select(l => l.Trim()).Where(l => l != "")
+                    .Select(l => l.StartsWith("LocalPagamento=") ? l : l.Split('=')[0]).ToList()).ToList();
+            Assert.Equal(2, chaves.Count);
+            Assert.Equal(chaves[0], chaves[1]);
+        }
+
         [Fact]
         public void ImprimeBoleto_R_marca_enviados_na_proxima_remessa_e_nao_impressos()
         {
