@@ -196,6 +196,24 @@ namespace ACBrConfig.Tests
         }
 
         [Fact]
+        public void LeRetorno_configura_o_banco_da_conta_e_nao_o_da_chamada_anterior()
+        {
+            Banco(5);
+            Dialogos.Responder(() => new UtilBoleto().GerarRemesa(1, "1, 2", "R"));
+            Banco(5, "237");
+            Directory.CreateDirectory(PastaRetorno);
+            File.WriteAllLines(Path.Combine(PastaRetorno, "RET237.ret"), new[] { "0RETORNO237", LinhaRetorno("9000002", "7002", "02", "", 0, 0, ""), "9000001" });
+            bool ok = false;
+            List<string> caixas = Dialogos.Responder(() => ok = new UtilBoleto().LeRetorno(PastaRetorno, "RET237.ret", true));
+
+            Assert.True(ok);
+            Assert.Empty(caixas);
+            string cedente = File.ReadAllText(Path.Combine(Pasta, "cedente.ini"));
+            Assert.Contains("Numero=237", cedente);
+            Assert.Contains("IndiceACBr=5", cedente);
+        }
+
+        [Fact]
         public void RetornaCondicaoInBoletos_da_os_titulos_de_boleto_nao_impressos_da_nota()
         {
             Banco(5);
