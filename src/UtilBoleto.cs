@@ -75,8 +75,7 @@ namespace ACBrConfig
         /// Prints the slips for the ids in CondicaoInTitulos and offers to email them. Condicao "I"
         /// marks the titles as printed. Condicao "R" marks them as sent and also advances and
         /// records the remittance number. It returns false, printing and marking nothing, when the
-        /// slips could not be written. The method returns true even when a SqlException was
-        /// shown.
+        /// slips could not be written, and false after a SqlException was shown.
         /// </summary>
         public bool ImprimeBoleto(int IdContaBancaria, string CondicaoInTitulos, string Condicao)
         {
@@ -104,7 +103,8 @@ namespace ACBrConfig
                 _numero_remessa = Convert.ToInt32(rmContaBancaria.numero_remessa) + 1;
 
                 CarregaLibsImpressao.boleto_imp.LimparLista();
-                GeraCedente();
+                if (!GeraCedente())
+                    return false;
 
                 UTEIS.UteisForms.ArquivoLog(LogBoleto, "ImprimeBoleto:  Depois GeraCedente()");
 
@@ -157,6 +157,7 @@ namespace ACBrConfig
             catch (SqlException sqlError)
             {
                 MessageBox.Show(sqlError.Message, "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
             }
 
             return true;
@@ -166,7 +167,8 @@ namespace ACBrConfig
         /// <summary>
         /// Writes a remittance file for the titles in CondicaoInTitulos. It returns false, without
         /// touching the database, when the account has no remittance folder, the user rejects the
-        /// first remittance number or the slips could not be written.
+        /// first remittance number or the slips could not be written, and false after a
+        /// SqlException was shown.
         /// </summary>
         public bool GerarRemesa(int IdContaBancaria, string CondicaoInTitulos, string Condicao)
         {
@@ -180,6 +182,8 @@ namespace ACBrConfig
             if (rmContaBancaria.caminho_remessa == "")
             {
                 MessageBox.Show("Necessário configurar o caminho de remessa no cadastro de conta bancária!", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                boleto.Dispose();
+                boleto = null;
                 return false;
             }
 
@@ -195,13 +199,20 @@ namespace ACBrConfig
                 if (MessageBox.Show(" O NÚMERO DE REMESSA foi denifido em 0 tem certeza que essa é a sequência da remessa ? ", "A T E N Ç Ã O !", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
                 {
                     MessageBox.Show("favor definir o NUMERO DE REMESSA no cadastro de contas bancárias !", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    boleto.Dispose();
+                    boleto = null;
                     return false;
                 }
             }
 
 
             boleto.LimparLista();
-            GeraCedente();
+            if (!GeraCedente())
+            {
+                boleto.Dispose();
+                boleto = null;
+                return false;
+            }
             boleto.ConfigurarDados(ArquivoCedente);
 
             UTEIS.UteisForms.ArquivoLog(ArquivoMensagem, "[UtilBoleto] -  GeraRemessa ");
@@ -257,6 +268,7 @@ namespace ACBrConfig
             catch (SqlException sqlError)
             {
                 MessageBox.Show(sqlError.Message, "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
             }
             finally
             {
@@ -1112,9 +1124,10 @@ namespace ACBrConfig
 
         /// <summary>
         /// Writes cedente.ini with the [Cedente], [Conta] and [Banco] sections for the account in
-        /// rmContaBancaria. DadosContaBancaria must have run first.
+        /// rmContaBancaria. DadosContaBancaria must have run first. Errors are shown in a message
+        /// box, and the method then returns false.
         /// </summary>
-        private static void GeraCedente()
+        private static bool GeraCedente()
         {
             try
             {
@@ -1239,7 +1252,10 @@ namespace ACBrConfig
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message, "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
             }
+
+            return true;
         }
 
         /// <summary>
@@ -1285,7 +1301,8 @@ namespace ACBrConfig
 
                 DadosContaBancaria(POJOS.ConfiguracaoSistema.ContaBancariaIdBoleto);
 
-                GeraCedente();
+                if (!GeraCedente())
+                    return false;
 
                 boleto.ConfigurarDados(ArquivoCedente);
 
