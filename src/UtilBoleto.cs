@@ -74,8 +74,8 @@ namespace ACBrConfig
         /// <summary>
         /// Prints the slips for the ids in CondicaoInTitulos and offers to email them. Condicao "I"
         /// marks the titles as printed. Condicao "R" marks them as sent and also advances and
-        /// records the remittance number. The method returns true even when a SqlException was
-        /// shown.
+        /// records the remittance number. It returns false, printing and marking nothing, when the
+        /// slips could not be written, and false after a SqlException was shown.
         /// </summary>
         public bool ImprimeBoleto(int IdContaBancaria, string CondicaoInTitulos, string Condicao)
         {
@@ -103,14 +103,16 @@ namespace ACBrConfig
                 _numero_remessa = Convert.ToInt32(rmContaBancaria.numero_remessa) + 1;
 
                 CarregaLibsImpressao.boleto_imp.LimparLista();
-                GeraCedente();
+                if (!GeraCedente())
+                    return false;
 
                 UTEIS.UteisForms.ArquivoLog(LogBoleto, "ImprimeBoleto:  Depois GeraCedente()");
 
                 // The library reads cedente.ini, so the configuration call must come after
                 // GeraCedente has written it.
                 CarregaLibsImpressao.boleto_imp.ConfigurarDados(ArquivoCedente);
-                GeraBoleto(CondicaoInTitulos);
+                if (!GeraBoleto(CondicaoInTitulos))
+                    return false;
                 // Titles are included only after GeraBoleto has written every section to
                 // titulos.ini.
                 CarregaLibsImpressao.boleto_imp.IncluirTitulos(ArquivoTitulo, null);
@@ -155,6 +157,7 @@ namespace ACBrConfig
             catch (SqlException sqlError)
             {
                 MessageBox.Show(sqlError.Message, "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
             }
 
             return true;
@@ -163,8 +166,9 @@ namespace ACBrConfig
 
         /// <summary>
         /// Writes a remittance file for the titles in CondicaoInTitulos. It returns false, without
-        /// touching the database, when the account has no remittance folder or the user rejects the
-        /// first remittance number.
+        /// touching the database, when the account has no remittance folder, the user rejects the
+        /// first remittance number or the slips could not be written, and false after a
+        /// SqlException was shown.
         /// </summary>
         public bool GerarRemesa(int IdContaBancaria, string CondicaoInTitulos, string Condicao)
         {
@@ -178,6 +182,8 @@ namespace ACBrConfig
             if (rmContaBancaria.caminho_remessa == "")
             {
                 MessageBox.Show("Necessário configurar o caminho de remessa no cadastro de conta bancária!", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                boleto.Dispose();
+                boleto = null;
                 return false;
             }
 
@@ -193,19 +199,31 @@ namespace ACBrConfig
                 if (MessageBox.Show(" O NÚMERO DE REMESSA foi denifido em 0 tem certeza que essa é a sequência da remessa ? ", "A T E N Ç Ã O !", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
                 {
                     MessageBox.Show("favor definir o NUMERO DE REMESSA no cadastro de contas bancárias !", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    boleto.Dispose();
+                    boleto = null;
                     return false;
                 }
             }
 
 
             boleto.LimparLista();
-            GeraCedente();
+            if (!GeraCedente())
+            {
+                boleto.Dispose();
+                boleto = null;
+                return false;
+            }
             boleto.ConfigurarDados(ArquivoCedente);
 
             UTEIS.UteisForms.ArquivoLog(ArquivoMensagem, "[UtilBoleto] -  GeraRemessa ");
 
 
-            GeraBoleto(CondicaoInTitulos);
+            if (!GeraBoleto(CondicaoInTitulos))
+            {
+                boleto.Dispose();
+                boleto = null;
+                return false;
+            }
             boleto.IncluirTitulos(ArquivoTitulo, null);
 
             string nome_arquivo_remessa = "";
@@ -250,6 +268,7 @@ namespace ACBrConfig
             catch (SqlException sqlError)
             {
                 MessageBox.Show(sqlError.Message, "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
             }
             finally
             {
@@ -384,10 +403,10 @@ namespace ACBrConfig
 
         /// <summary>
         /// Appends one [TituloN] section per title to titulos.ini, numbered from 1. Errors are
-        /// shown in a message box and not rethrown, so the caller goes on with whatever was
-        /// written.
+        /// shown in a message box and not rethrown; the method then returns false, and the caller
+        /// must neither use the file nor mark the titles.
         /// </summary>
-        private static void GeraBoleto(string CondicaoInTitulos)
+        private static bool GeraBoleto(string CondicaoInTitulos)
         {
             // This query uses the same INNER joins as AtualizaSituacaoImpressao. Titles missing
             // related data therefore produce no slip and get no status update.
@@ -531,9 +550,7 @@ namespace ACBrConfig
                         Titulo = "[Titulo" + cont.ToString() + "]";
 
                         // Only the first title creates the file. Every later title goes through
-                        // the append branch below, which writes a shorter set of keys: no bank 104
-                        // nosso número or wallet handling, and the same payment-place
-                        // text for every bank.
+                        // the append branch below, which writes the same keys.
                         if (!System.IO.File.Exists(ArquivoTitulo))
                         {
                             // Create a file to write to. 
@@ -802,9 +819,14 @@ namespace ACBrConfig
                                 writer.WriteLine(Titulo);
                                 writer.WriteLine("NumeroDocumento=" + NumeroDocumento);
 
-                                writer.WriteLine("NossoNumero=" + NossoNumero);
+                                if (_codigoBanco == 104)
+                                    writer.WriteLine("NossoNumero=" + (Convert.ToDouble(NossoNumero)).ToString());
+                                else
+                                    writer.WriteLine("NossoNumero=" + NossoNumero);
 
                                 writer.WriteLine("Carteira=" + CarteiraRemessa);
+                                if (_codigoBanco == 104)
+                                    writer.WriteLine("CarteiraEnvio=0");
                                 writer.WriteLine("Aceite=" + HasAccept);
                                 writer.WriteLine("ValorDocumento=" + Math.Round(Valor, 2).ToString().Replace('.', ','));
                                 writer.WriteLine("Vencimento=" + UTEIS.UteisForms.formataData(DataVencimento.ToString()));
@@ -818,6 +840,9 @@ namespace ACBrConfig
                                     LinhaMensagem = "%" + rmContaBancaria.percentual_juros_mora.ToString("##,##0.00") + " juros de mora ao mês.";
 
                                     writer.WriteLine("ValorMoraJuros=" + Math.Round(ValorJuroMora, 2).ToString().Replace('.', ','));
+
+                                    if (_codigoBanco == 104)
+                                        LinhaMensagem = "";
                                 }
 
                                 if (rmContaBancaria.percentual_desconto > 0)
@@ -837,6 +862,9 @@ namespace ACBrConfig
                                     {
                                         LinhaMensagem = "O valor do desconto R$" + ValorDesconto.ToString("##,##0.00") + " para pagamento antecipado até o dia " + DataDesconto + ".";
                                     }
+
+                                    if (_codigoBanco == 104)
+                                        LinhaMensagem = "";
                                 }
                                 if (rmContaBancaria.valor_multa > 0)
                                 {
@@ -855,6 +883,9 @@ namespace ACBrConfig
                                     {
                                         LinhaMensagem = "O Percentual  da multa % " + ValorMultaAtual.ToString("##,##0.00") + " a partir de   " + DataMulta + ".";
                                     }
+
+                                    if (_codigoBanco == 104)
+                                        LinhaMensagem = "";
                                 }
 
                                 if (rmContaBancaria.dias_protestar > 0)
@@ -889,7 +920,10 @@ namespace ACBrConfig
                                     }
                                 }
 
-                                writer.WriteLine("LocalPagamento= Pagável em qualquer agência bancária mesmo após o vencimento");
+                                if (_codigoBanco == 1)
+                                    writer.WriteLine("LocalPagamento=PAGÁVEL EM QUALQUER BANCO");
+                                else
+                                    writer.WriteLine("LocalPagamento= Pagável em qualquer agência bancária mesmo após o vencimento");
 
                                 if (rmContaBancaria.instrucao_1 != "")
                                 {
@@ -1006,7 +1040,10 @@ namespace ACBrConfig
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message, "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
             }
+
+            return true;
         }
 
         /// <summary>
@@ -1087,9 +1124,10 @@ namespace ACBrConfig
 
         /// <summary>
         /// Writes cedente.ini with the [Cedente], [Conta] and [Banco] sections for the account in
-        /// rmContaBancaria. DadosContaBancaria must have run first.
+        /// rmContaBancaria. DadosContaBancaria must have run first. Errors are shown in a message
+        /// box, and the method then returns false.
         /// </summary>
-        private static void GeraCedente()
+        private static bool GeraCedente()
         {
             try
             {
@@ -1214,7 +1252,10 @@ namespace ACBrConfig
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message, "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
             }
+
+            return true;
         }
 
         /// <summary>
@@ -1260,7 +1301,8 @@ namespace ACBrConfig
 
                 DadosContaBancaria(POJOS.ConfiguracaoSistema.ContaBancariaIdBoleto);
 
-                GeraCedente();
+                if (!GeraCedente())
+                    return false;
 
                 boleto.ConfigurarDados(ArquivoCedente);
 
