@@ -1214,7 +1214,7 @@ namespace ACBrConfig
                         }
                         _vendaIni[ProcItem]["Codigo"] = linha.produto_id.ToString();
                         _vendaIni[ProcItem]["cEAN"] = gtin;
-                        _vendaIni[ProcItem]["CEST ="] = linha.Cest;
+                        _vendaIni[ProcItem]["CEST"] = linha.Cest;
                         _vendaIni[ProcItem]["Descricao"] = linha.NomeProduto;
                         _vendaIni[ProcItem]["NCM"] = linha.Ncm;
                         _vendaIni[ProcItem]["Unidade"] = linha.Unidade;
@@ -1540,7 +1540,7 @@ namespace ACBrConfig
                             }
                             else if (linha.cst == "051")
                             {
-                                _vendaIni[CstIcmsItem]["CST"] = "900";
+                                _vendaIni[CstIcmsItem]["CSOSN"] = "900";
                             }
                             else if (linha.cst == "060")
                             {

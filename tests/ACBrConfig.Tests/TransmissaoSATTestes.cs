@@ -23,7 +23,7 @@ INSERT INTO pessoa (nome_pessoa, razao_social) VALUES ('JOAO DA SILVA', 'JOAO DA
 INSERT INTO pessoa_documento (pessoa_id, cpfcnpj, ie) VALUES (1, '52998224725', '');
 INSERT INTO pessoa_endereco (pessoa_id, logradouro, numero, complemento, bairro, cep, codibge, codigo_pais, nome_pais) VALUES (1, 'RUA AUGUSTA', '10', '', 'CONSOLACAO', '01305000', 3550308, 1058, 'BRASIL');
 INSERT INTO cidade (cod_cidade, nome_cidade, estado) VALUES (3550308, 'SAO PAULO', 'SP');
-INSERT INTO produto (empresa_id, nome_produto, ean, ncm, unidade, codigo_anp, peso) VALUES (1, 'CAFE TORRADO 500G', '7891000315507', '09012100', 'UN', '', 0.5);
+INSERT INTO produto (empresa_id, nome_produto, ean, ncm, cest, unidade, codigo_anp, peso) VALUES (1, 'CAFE TORRADO 500G', '7891000315507', '09012100', '1709600', 'UN', '', 0.5);
 INSERT INTO forma_pagamento (forma_pagamento_nfe_id, cartao, codigo_adm_mfe_sat) VALUES ('01', 'N', '');
 " + Nota(1, "59", 30) + Nota(2, "59", 0) + Nota(3, "55", 25);
 
@@ -91,6 +91,29 @@ INSERT INTO nf_saida_itens (nf_saida_id, numero_item, produto_id, cfop, cst, cst
                     return linha;
                 }
             }
+        }
+
+        private static void Executar(string sql)
+        {
+            using (var c = new DB.ConexaoSql().Open())
+            using (var cmd = c.CreateCommand())
+            {
+                cmd.CommandText = sql;
+                cmd.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>ToNFCeIni of an invoice as the ERP calls it; an exception it throws comes back in erro.</summary>
+        private static (string texto, Exception erro, List<string> caixas) Ini(int idNota)
+        {
+            string texto = null;
+            Exception erro = null;
+            var caixas = Dialogos.Responder(() => erro = Record.Exception(() =>
+            {
+                using (var c = new DB.ConexaoSql().Open())
+                    texto = new TransmissaoSAT_ACBr().ToNFCeIni(null, new DAO.NfSaidaDAO(c), idNota, "", "", "", "NFE");
+            }));
+            return (texto, erro, caixas);
         }
 
         private static string ImpressaoDe(string chave) =>
@@ -212,9 +235,25 @@ INSERT INTO nf_saida_itens (nf_saida_id, numero_item, produto_id, cfop, cst, cst
             Assert.Equal(Cnpj, ini["Emitente"]["CNPJ"]);
             Assert.Equal("52998224725", ini["Destinatario"]["CNPJCPF"]);
             Assert.Equal("CAFE TORRADO 500G", ini["Produto001"]["Descricao"]);
+            Assert.Equal("1709600", ini["Produto001"]["CEST"]);
             Assert.Equal("25,00", ini["Total"]["vNF"]);
             Assert.Equal("01", ini["pag001"]["tPag"]);
             Assert.Equal("25,00", ini["pag001"]["vPag"]);
+        }
+
+        [Fact]
+        public void ToNFCeIni_do_Simples_manda_o_item_CST_051_como_CSOSN_900()
+        {
+            Executar("UPDATE configuracao_sistema SET tipo_empresa = '2'; UPDATE nf_saida_itens SET cst = '051' WHERE nf_saida_id = 3;");
+            UTEIS.CarregaConfiguracoes.Carregar(1, 1);
+
+            var r = Ini(3);
+
+            Assert.Null(r.erro);
+            var ini = ACBrIniFile.Parse(r.texto);
+            Assert.Equal("1", ini["Emitente"]["CRT"]);
+            Assert.Equal("900", ini["ICMS001"]["CSOSN"]);
+            Assert.Equal("", ini["ICMS001"]["CST"]);
         }
     }
 }
