@@ -436,7 +436,7 @@ namespace ACBrConfig
 
         /// <summary>
         /// Loads the invoice header into the static rmFatura; on error it shows a message and
-        /// leaves rmFatura as it was before.
+        /// leaves rmFatura null, so no earlier note's invoice is written.
         /// </summary>
         private static void caregaFatura(int IdNotaFiscal)
         {
@@ -453,6 +453,7 @@ namespace ACBrConfig
             {
                 MessageBox.Show(" Erro :: " + ex.Message);
                 UteisForms.ArquivoLog(ArquivoMensagem, "caregaFatura : " + ex.Message);
+                rmFatura = null;
                 return;
             }
         }
@@ -930,8 +931,8 @@ namespace ACBrConfig
                     // Verifica se é Cartão
                     if (linha.Cartao == "S")
                     {
-                        // rmDadosCartao is static and buscaDadosCartao swallows errors, so after a
-                        // failed lookup the card data of an earlier payment can remain.
+                        // buscaDadosCartao swallows errors and leaves rmDadosCartao null after a
+                        // failed lookup, so no earlier payment's card data is sent.
                         buscaDadosCartao(IdNotaFiscal, linha.forma_pagamento_id);
                         var vTbandeira = "";
                         if (rmDadosCartao != null)
@@ -969,8 +970,8 @@ namespace ACBrConfig
             }
         }
         /// <summary>
-        /// Loads the static rmTransportador; on error it shows a message and keeps the earlier
-        /// value.
+        /// Loads the static rmTransportador; on error it shows a message and leaves it null, so no
+        /// earlier note's carrier is written.
         /// </summary>
         private void CarregaTransportador(int IdNotaFiscal)
         {
@@ -988,6 +989,7 @@ namespace ACBrConfig
             {
                 MessageBox.Show(" Erro :: " + ex.Message);
                 UteisForms.ArquivoLog(ArquivoMensagem, "CarregaTransportador : " + ex.Message);
+                rmTransportador = null;
                 return;
             }
         }
@@ -2036,6 +2038,7 @@ namespace ACBrConfig
             {
                 MessageBox.Show(" Erro :: " + ex.Message);
                 UteisForms.ArquivoLog(ArquivoMensagem, "DadosDestinatario : " + ex.Message);
+                rmDestinatario = null;
                 return;
             }
         }
@@ -2268,8 +2271,8 @@ namespace ACBrConfig
             }
         }
         /// <summary>
-        /// Loads the static rmNotaFiscal; errors are only logged, so a failed load keeps the
-        /// previous note and callers go on with it.
+        /// Loads the static rmNotaFiscal; errors are logged and thrown again, so no caller goes on
+        /// with the previous note.
         /// </summary>
         private static void DadosNotaFiscal(int IdNotaFiscal, DAO.NfSaidaDAO rmNfSaidaDAO, System.Data.SqlClient.SqlTransaction Tran)
         {
@@ -2286,7 +2289,7 @@ namespace ACBrConfig
             catch (Exception ex)
             {
                 UteisForms.ArquivoLog(ArquivoMensagem, "gerNFSaida : DadosNotaFiscal " + ex.Message);
-                return;
+                throw;
             }
         }
         /// <summary>
@@ -2357,7 +2360,8 @@ namespace ACBrConfig
             return peso;
         }
         /// <summary>
-        /// Any error is swallowed and rmDadosCartao keeps its previous value.
+        /// Any error is swallowed and rmDadosCartao becomes null, as when the payment has no card
+        /// data.
         /// </summary>
         private void buscaDadosCartao(int IdNfSaida, int IdFormaPagamento)
         {
@@ -2372,6 +2376,7 @@ namespace ACBrConfig
             }
             catch (Exception)
             {
+                rmDadosCartao = null;
             }
         }
         private static string GetDescricaoAnp(string CodAnp)

@@ -255,5 +255,34 @@ INSERT INTO nf_saida_itens (nf_saida_id, numero_item, produto_id, cfop, cst, cst
             Assert.Equal("900", ini["ICMS001"]["CSOSN"]);
             Assert.Equal("", ini["ICMS001"]["CST"]);
         }
+
+        [Fact]
+        public void ToNFCeIni_de_nota_que_nao_carrega_lanca_o_erro_em_vez_de_usar_a_nota_anterior()
+        {
+            Assert.Null(Ini(3).erro);
+            Executar("UPDATE nf_saida SET data_emissao = 'ontem' WHERE nf_saida_id = 2");
+
+            var r = Ini(2);
+
+            Assert.IsType<FormatException>(r.erro);
+            Assert.Null(r.texto);
+        }
+
+        [Fact]
+        public void ToNFCeIni_de_NFe_cujo_destinatario_nao_carrega_nao_usa_o_destinatario_anterior()
+        {
+            Assert.Null(Ini(3).erro);
+            Executar(@"INSERT INTO pessoa (nome_pessoa, razao_social) VALUES ('MARIA SOUZA', 'MARIA SOUZA');
+INSERT INTO pessoa_documento (pessoa_id, cpfcnpj, ie) VALUES (2, '11144477735', '');
+INSERT INTO pessoa_endereco (pessoa_id, logradouro, numero, complemento, bairro, cep, codibge, codigo_pais, nome_pais) VALUES (2, 'RUA B', '2', '', 'CENTRO', '01305000', 3550308, 10580000000, 'BRASIL');
+UPDATE nf_saida SET modelo = '55', pessoa_id = 2 WHERE nf_saida_id = 2;");
+
+            var r = Ini(2);
+
+            Assert.Equal(2, r.caixas.Count);
+            Assert.All(r.caixas, c => Assert.StartsWith(" Erro :: ", c));
+            Assert.NotNull(r.erro);
+            Assert.Null(r.texto);
+        }
     }
 }
