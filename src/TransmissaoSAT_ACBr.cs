@@ -130,9 +130,9 @@ namespace ACBrConfig
         public void ConsultaStatusServicoSAT()
         {
             SAT = new ACBrLib.Sat.ACBrSat("", "");
-            SAT.Inicializar();
             try
             {
+                SAT.Inicializar();
                 // Now Check for Status Of service Running or not
                 var respStatus = SAT.ConsultarSAT();
 
@@ -140,12 +140,12 @@ namespace ACBrConfig
                 // value is never read.
                 var iniResposta = ACBrLib.Core.ACBrIniFile.Parse(new RetornoEventArgs { Sucesso = false, Retorno = respStatus.Resposta }.Retorno, null);
 
-                // 8000 means the SAT is in operation; the first INI section is checked here, while
-                // the message lookup reads the ENVIO section.
+                // 8000 means the SAT is in operation; the first INI section is checked here, and
+                // the message lookup reads the same section.
                 if (iniResposta[0]["CodigoDeRetorno"] != "8000")
                 {
                     MessageBox.Show("Erro na comunicação com o SAT ! \n" +
-                        RetornaMensagemSATPorCodigo(Convert.ToInt32(iniResposta["ENVIO"]["CodigoDeRetorno"])),
+                        RetornaMensagemSATPorCodigo(Convert.ToInt32(iniResposta[0]["CodigoDeRetorno"])),
                         "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
                 else
@@ -279,9 +279,9 @@ namespace ACBrConfig
         public void ImprimeDanfeSAT(string XML, int tipo)
         {
             SAT = new ACBrLib.Sat.ACBrSat("", "");
-            SAT.Inicializar();
             try
             {
+                SAT.Inicializar();
                 // The early return still passes through finally, so the SAT instance is released
                 // even when there is no XML.
                 if (XML == "")
@@ -1145,6 +1145,8 @@ namespace ACBrConfig
             // vBaseICMSSimples is static and rebuilt per note; DadosAdicionais uses it for the
             // credit text.
             vBaseICMSSimples = 0;
+            // PartilhaICMS turns "S" when any item has an ICMS share; DadosAdicionais reads it.
+            PartilhaICMS = "N";
 
             using (System.Data.SqlClient.SqlConnection connection = new ConexaoSql().Open())
             {
@@ -1503,7 +1505,6 @@ namespace ACBrConfig
                             }
                             /////////////// FIM IPI ///////////////
                             /////////////// ICMSPart ///////////////
-                            PartilhaICMS = "N";
                             if (linha.aliquota_FCP > 0 && linha.valor_icms_dest > 0)
                             {
                                 MostrarFCP2 = true;
