@@ -130,9 +130,9 @@ namespace ACBrConfig
         public void ConsultaStatusServicoSAT()
         {
             SAT = new ACBrLib.Sat.ACBrSat("", "");
-            SAT.Inicializar();
             try
             {
+                SAT.Inicializar();
                 // Now Check for Status Of service Running or not
                 var respStatus = SAT.ConsultarSAT();
 
@@ -140,12 +140,12 @@ namespace ACBrConfig
                 // value is never read.
                 var iniResposta = ACBrLib.Core.ACBrIniFile.Parse(new RetornoEventArgs { Sucesso = false, Retorno = respStatus.Resposta }.Retorno, null);
 
-                // 8000 means the SAT is in operation; the first INI section is checked here, while
-                // the message lookup reads the ENVIO section.
+                // 8000 means the SAT is in operation; the first INI section is checked here, and
+                // the message lookup reads the same section.
                 if (iniResposta[0]["CodigoDeRetorno"] != "8000")
                 {
                     MessageBox.Show("Erro na comunicação com o SAT ! \n" +
-                        RetornaMensagemSATPorCodigo(Convert.ToInt32(iniResposta["ENVIO"]["CodigoDeRetorno"])),
+                        RetornaMensagemSATPorCodigo(Convert.ToInt32(iniResposta[0]["CodigoDeRetorno"])),
                         "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
                 else
@@ -279,9 +279,9 @@ namespace ACBrConfig
         public void ImprimeDanfeSAT(string XML, int tipo)
         {
             SAT = new ACBrLib.Sat.ACBrSat("", "");
-            SAT.Inicializar();
             try
             {
+                SAT.Inicializar();
                 // The early return still passes through finally, so the SAT instance is released
                 // even when there is no XML.
                 if (XML == "")
@@ -436,7 +436,7 @@ namespace ACBrConfig
 
         /// <summary>
         /// Loads the invoice header into the static rmFatura; on error it shows a message and
-        /// leaves rmFatura as it was before.
+        /// leaves rmFatura null, so no earlier note's invoice is written.
         /// </summary>
         private static void caregaFatura(int IdNotaFiscal)
         {
@@ -453,6 +453,7 @@ namespace ACBrConfig
             {
                 MessageBox.Show(" Erro :: " + ex.Message);
                 UteisForms.ArquivoLog(ArquivoMensagem, "caregaFatura : " + ex.Message);
+                rmFatura = null;
                 return;
             }
         }
@@ -930,8 +931,8 @@ namespace ACBrConfig
                     // Verifica se é Cartão
                     if (linha.Cartao == "S")
                     {
-                        // rmDadosCartao is static and buscaDadosCartao swallows errors, so after a
-                        // failed lookup the card data of an earlier payment can remain.
+                        // buscaDadosCartao swallows errors and leaves rmDadosCartao null after a
+                        // failed lookup, so no earlier payment's card data is sent.
                         buscaDadosCartao(IdNotaFiscal, linha.forma_pagamento_id);
                         var vTbandeira = "";
                         if (rmDadosCartao != null)
@@ -969,8 +970,8 @@ namespace ACBrConfig
             }
         }
         /// <summary>
-        /// Loads the static rmTransportador; on error it shows a message and keeps the earlier
-        /// value.
+        /// Loads the static rmTransportador; on error it shows a message and leaves it null, so no
+        /// earlier note's carrier is written.
         /// </summary>
         private void CarregaTransportador(int IdNotaFiscal)
         {
@@ -988,6 +989,7 @@ namespace ACBrConfig
             {
                 MessageBox.Show(" Erro :: " + ex.Message);
                 UteisForms.ArquivoLog(ArquivoMensagem, "CarregaTransportador : " + ex.Message);
+                rmTransportador = null;
                 return;
             }
         }
@@ -1143,6 +1145,8 @@ namespace ACBrConfig
             // vBaseICMSSimples is static and rebuilt per note; DadosAdicionais uses it for the
             // credit text.
             vBaseICMSSimples = 0;
+            // PartilhaICMS turns "S" when any item has an ICMS share; DadosAdicionais reads it.
+            PartilhaICMS = "N";
 
             using (System.Data.SqlClient.SqlConnection connection = new ConexaoSql().Open())
             {
@@ -1214,7 +1218,7 @@ namespace ACBrConfig
                         }
                         _vendaIni[ProcItem]["Codigo"] = linha.produto_id.ToString();
                         _vendaIni[ProcItem]["cEAN"] = gtin;
-                        _vendaIni[ProcItem]["CEST ="] = linha.Cest;
+                        _vendaIni[ProcItem]["CEST"] = linha.Cest;
                         _vendaIni[ProcItem]["Descricao"] = linha.NomeProduto;
                         _vendaIni[ProcItem]["NCM"] = linha.Ncm;
                         _vendaIni[ProcItem]["Unidade"] = linha.Unidade;
@@ -1501,7 +1505,6 @@ namespace ACBrConfig
                             }
                             /////////////// FIM IPI ///////////////
                             /////////////// ICMSPart ///////////////
-                            PartilhaICMS = "N";
                             if (linha.aliquota_FCP > 0 && linha.valor_icms_dest > 0)
                             {
                                 MostrarFCP2 = true;
@@ -1540,7 +1543,7 @@ namespace ACBrConfig
                             }
                             else if (linha.cst == "051")
                             {
-                                _vendaIni[CstIcmsItem]["CST"] = "900";
+                                _vendaIni[CstIcmsItem]["CSOSN"] = "900";
                             }
                             else if (linha.cst == "060")
                             {
@@ -2036,6 +2039,7 @@ namespace ACBrConfig
             {
                 MessageBox.Show(" Erro :: " + ex.Message);
                 UteisForms.ArquivoLog(ArquivoMensagem, "DadosDestinatario : " + ex.Message);
+                rmDestinatario = null;
                 return;
             }
         }
@@ -2268,8 +2272,8 @@ namespace ACBrConfig
             }
         }
         /// <summary>
-        /// Loads the static rmNotaFiscal; errors are only logged, so a failed load keeps the
-        /// previous note and callers go on with it.
+        /// Loads the static rmNotaFiscal; errors are logged and thrown again, so no caller goes on
+        /// with the previous note.
         /// </summary>
         private static void DadosNotaFiscal(int IdNotaFiscal, DAO.NfSaidaDAO rmNfSaidaDAO, System.Data.SqlClient.SqlTransaction Tran)
         {
@@ -2286,7 +2290,7 @@ namespace ACBrConfig
             catch (Exception ex)
             {
                 UteisForms.ArquivoLog(ArquivoMensagem, "gerNFSaida : DadosNotaFiscal " + ex.Message);
-                return;
+                throw;
             }
         }
         /// <summary>
@@ -2357,7 +2361,8 @@ namespace ACBrConfig
             return peso;
         }
         /// <summary>
-        /// Any error is swallowed and rmDadosCartao keeps its previous value.
+        /// Any error is swallowed and rmDadosCartao becomes null, as when the payment has no card
+        /// data.
         /// </summary>
         private void buscaDadosCartao(int IdNfSaida, int IdFormaPagamento)
         {
@@ -2372,6 +2377,7 @@ namespace ACBrConfig
             }
             catch (Exception)
             {
+                rmDadosCartao = null;
             }
         }
         private static string GetDescricaoAnp(string CodAnp)

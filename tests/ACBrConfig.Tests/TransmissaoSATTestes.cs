@@ -23,7 +23,7 @@ INSERT INTO pessoa (nome_pessoa, razao_social) VALUES ('JOAO DA SILVA', 'JOAO DA
 INSERT INTO pessoa_documento (pessoa_id, cpfcnpj, ie) VALUES (1, '52998224725', '');
 INSERT INTO pessoa_endereco (pessoa_id, logradouro, numero, complemento, bairro, cep, codibge, codigo_pais, nome_pais) VALUES (1, 'RUA AUGUSTA', '10', '', 'CONSOLACAO', '01305000', 3550308, 1058, 'BRASIL');
 INSERT INTO cidade (cod_cidade, nome_cidade, estado) VALUES (3550308, 'SAO PAULO', 'SP');
-INSERT INTO produto (empresa_id, nome_produto, ean, ncm, unidade, codigo_anp, peso) VALUES (1, 'CAFE TORRADO 500G', '7891000315507', '09012100', 'UN', '', 0.5);
+INSERT INTO produto (empresa_id, nome_produto, ean, ncm, cest, unidade, codigo_anp, peso) VALUES (1, 'CAFE TORRADO 500G', '7891000315507', '09012100', '1709600', 'UN', '', 0.5);
 INSERT INTO forma_pagamento (forma_pagamento_nfe_id, cartao, codigo_adm_mfe_sat) VALUES ('01', 'N', '');
 " + Nota(1, "59", 30) + Nota(2, "59", 0) + Nota(3, "55", 25);
 
@@ -91,6 +91,29 @@ INSERT INTO nf_saida_itens (nf_saida_id, numero_item, produto_id, cfop, cst, cst
                     return linha;
                 }
             }
+        }
+
+        private static void Executar(string sql)
+        {
+            using (var c = new DB.ConexaoSql().Open())
+            using (var cmd = c.CreateCommand())
+            {
+                cmd.CommandText = sql;
+                cmd.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>ToNFCeIni of an invoice as the ERP calls it; an exception it throws comes back in erro.</summary>
+        private static (string texto, Exception erro, List<string> caixas) Ini(int idNota)
+        {
+            string texto = null;
+            Exception erro = null;
+            var caixas = Dialogos.Responder(() => erro = Record.Exception(() =>
+            {
+                using (var c = new DB.ConexaoSql().Open())
+                    texto = new TransmissaoSAT_ACBr().ToNFCeIni(null, new DAO.NfSaidaDAO(c), idNota, "", "", "", "NFE");
+            }));
+            return (texto, erro, caixas);
         }
 
         private static string ImpressaoDe(string chave) =>
@@ -212,9 +235,54 @@ INSERT INTO nf_saida_itens (nf_saida_id, numero_item, produto_id, cfop, cst, cst
             Assert.Equal(Cnpj, ini["Emitente"]["CNPJ"]);
             Assert.Equal("52998224725", ini["Destinatario"]["CNPJCPF"]);
             Assert.Equal("CAFE TORRADO 500G", ini["Produto001"]["Descricao"]);
+            Assert.Equal("1709600", ini["Produto001"]["CEST"]);
             Assert.Equal("25,00", ini["Total"]["vNF"]);
             Assert.Equal("01", ini["pag001"]["tPag"]);
             Assert.Equal("25,00", ini["pag001"]["vPag"]);
+        }
+
+        [Fact]
+        public void ToNFCeIni_do_Simples_manda_o_item_CST_051_como_CSOSN_900()
+        {
+            Executar("UPDATE configuracao_sistema SET tipo_empresa = '2'; UPDATE nf_saida_itens SET cst = '051' WHERE nf_saida_id = 3;");
+            UTEIS.CarregaConfiguracoes.Carregar(1, 1);
+
+            var r = Ini(3);
+
+            Assert.Null(r.erro);
+            var ini = ACBrIniFile.Parse(r.texto);
+            Assert.Equal("1", ini["Emitente"]["CRT"]);
+            Assert.Equal("900", ini["ICMS001"]["CSOSN"]);
+            Assert.Equal("", ini["ICMS001"]["CST"]);
+        }
+
+        [Fact]
+        public void ToNFCeIni_de_nota_que_nao_carrega_lanca_o_erro_em_vez_de_usar_a_nota_anterior()
+        {
+            Assert.Null(Ini(3).erro);
+            Executar("UPDATE nf_saida SET data_emissao = 'ontem' WHERE nf_saida_id = 2");
+
+            var r = Ini(2);
+
+            Assert.IsType<FormatException>(r.erro);
+            Assert.Null(r.texto);
+        }
+
+        [Fact]
+        public void ToNFCeIni_de_NFe_cujo_destinatario_nao_carrega_nao_usa_o_destinatario_anterior()
+        {
+            Assert.Null(Ini(3).erro);
+            Executar(@"INSERT INTO pessoa (nome_pessoa, razao_social) VALUES ('MARIA SOUZA', 'MARIA SOUZA');
+INSERT INTO pessoa_documento (pessoa_id, cpfcnpj, ie) VALUES (2, '11144477735', '');
+INSERT INTO pessoa_endereco (pessoa_id, logradouro, numero, complemento, bairro, cep, codibge, codigo_pais, nome_pais) VALUES (2, 'RUA B', '2', '', 'CENTRO', '01305000', 3550308, 10580000000, 'BRASIL');
+UPDATE nf_saida SET modelo = '55', pessoa_id = 2 WHERE nf_saida_id = 2;");
+
+            var r = Ini(2);
+
+            Assert.Equal(2, r.caixas.Count);
+            Assert.All(r.caixas, c => Assert.StartsWith(" Erro :: ", c));
+            Assert.NotNull(r.erro);
+            Assert.Null(r.texto);
         }
     }
 }
