@@ -1073,7 +1073,8 @@ namespace ACBrConfig
             _vendaIni["Total"]["vFrete"] = rmNotaFiscal.valor_frete.ToString("N2");
             _vendaIni["Total"]["vSeg"] = rmNotaFiscal.valor_seguro.ToString("N2");
             _vendaIni["Total"]["vDesc"] = rmNotaFiscal.valor_desconto.ToString("N2");
-            _vendaIni["Total"]["vII"] = rmNotaFiscal.valor_iss.ToString("N2");
+            // No item carries an import tax (II) group, so its total is zero.
+            _vendaIni["Total"]["vII"] = "0,00";
 
             // On a return note the IPI goes either to vIPI (setting "0") or to vIPIDevol (setting
             // "1"); TotalIpiDevol keeps the devolved amount for DadosAdicionais.
