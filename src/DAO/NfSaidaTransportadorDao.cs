@@ -25,17 +25,17 @@ namespace DAO
                 {
                     if (dr.Read())
                     {
-                        POJOS.NfSaidaTransportador t = new POJOS.NfSaidaTransportador();
-                        t.transportador_id = Inteiro(dr, "transportador_id");
-                        t.placa = Texto(dr, "placa");
-                        t.uf_placa = Texto(dr, "uf_placa");
-                        t.esp = Texto(dr, "esp");
-                        t.qvol = Inteiro(dr, "qvol");
-                        t.marca = Texto(dr, "marca");
-                        t.vol = Texto(dr, "vol");
-                        t.peso_liquido = Valor(dr, "peso_liquido");
-                        t.peso_bruto = Valor(dr, "peso_bruto");
-                        return t;
+                        POJOS.NfSaidaTransportador transportador = new POJOS.NfSaidaTransportador();
+                        transportador.transportador_id = Inteiro(dr, "transportador_id");
+                        transportador.placa = Texto(dr, "placa");
+                        transportador.uf_placa = Texto(dr, "uf_placa");
+                        transportador.esp = Texto(dr, "esp");
+                        transportador.qvol = Inteiro(dr, "qvol");
+                        transportador.marca = Texto(dr, "marca");
+                        transportador.vol = Texto(dr, "vol");
+                        transportador.peso_liquido = Valor(dr, "peso_liquido");
+                        transportador.peso_bruto = Valor(dr, "peso_bruto");
+                        return transportador;
                     }
                 }
             }

@@ -40,10 +40,10 @@ namespace DAO
                 {
                     if (dr.Read())
                     {
-                        POJOS.Produto p = new POJOS.Produto();
-                        p.codigo_anp = Texto(dr, "codigo_anp");
-                        p.peso = Valor(dr, "peso");
-                        return p;
+                        POJOS.Produto produto = new POJOS.Produto();
+                        produto.codigo_anp = Texto(dr, "codigo_anp");
+                        produto.peso = Valor(dr, "peso");
+                        return produto;
                     }
                 }
             }
