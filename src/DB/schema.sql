@@ -1,4 +1,4 @@
--- base
+-- empresa e configurações
 CREATE TABLE empresa (
     empresa_id INT IDENTITY(1,1) PRIMARY KEY,
     cnpj VARCHAR(14),
@@ -72,7 +72,7 @@ CREATE TABLE config_retaguarda (
     caminho_logo_empresa VARCHAR(255)
 );
 
--- uteis
+-- contabilidade e IBPT
 CREATE TABLE empresa_contabilidade (
     empresa_contabilidade_id INT IDENTITY(1,1) PRIMARY KEY,
     empresa_id INT,

@@ -141,8 +141,7 @@ namespace UTEIS
 
         public static bool ValidaConvertStringTOInt(string texto)
         {
-            int numero;
-            return int.TryParse(texto, out numero);
+            return IsInteiro(texto);
         }
 
         /// <summary>First run of 44 digits (an access key) in a SEFAZ message; "" when there is none.</summary>
