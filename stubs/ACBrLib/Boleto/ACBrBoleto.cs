@@ -44,6 +44,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using ACBrLib.Core;
+using ACBrLib.NFe;
 
 namespace ACBrLib.Boleto
 {
@@ -173,7 +174,7 @@ namespace ACBrLib.Boleto
 
         private static string N(string valor, int tamanho)
         {
-            string digitos = new string((valor ?? "").Where(char.IsDigit).ToArray()).PadLeft(tamanho, '0');
+            string digitos = NFeXml.Digitos(valor).PadLeft(tamanho, '0');
             return digitos.Substring(digitos.Length - tamanho);
         }
 
