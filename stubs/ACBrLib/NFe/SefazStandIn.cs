@@ -69,6 +69,9 @@ namespace ACBrLib.NFe
 
         private static bool Cancelada(string chave) => File.Exists(ArquivoEvento("110111", chave, "1"));
 
+        private static string CnpjDestinatario(XDocument nota) =>
+            NFeXml.Texto(nota.Root.Element(Ns + "NFe")?.Descendants(Ns + "dest").FirstOrDefault(), "CNPJ");
+
         private static string Linha(XDocument documento) => documento.Root.ToString(SaveOptions.DisableFormatting);
 
         private static ACBrIniFile Resposta(string secao, string cStat, string xMotivo)
@@ -196,7 +199,7 @@ namespace ACBrLib.NFe
                 var nota = Nota(chave);
                 if (!descricoes.ContainsKey(tpEvento)) { cStat = "490"; xMotivo = "Rejeicao: Tipo do evento invalido"; }
                 else if (nota == null) { cStat = "494"; xMotivo = "Rejeicao: Chave de Acesso inexistente"; }
-                else if (autor != (manifestacao ? NFeXml.Texto(nota.Root.Element(Ns + "NFe")?.Descendants(Ns + "dest").FirstOrDefault(), "CNPJ") : chave.Substring(6, 14)))
+                else if (autor != (manifestacao ? CnpjDestinatario(nota) : chave.Substring(6, 14)))
                 {
                     cStat = "574";
                     xMotivo = manifestacao ? "Rejeicao: O autor do evento diverge do destinatario da NF-e" : "Rejeicao: O autor do evento diverge do emissor da NF-e";
@@ -293,7 +296,7 @@ namespace ACBrLib.NFe
         /// <summary>The authorized notes addressed to the CNPJ, by NSU (the store number in the protocol).</summary>
         private static List<KeyValuePair<long, XDocument>> NotasPara(string cnpj) =>
             Chaves().Select(Nota)
-                .Where(n => NFeXml.Texto(n.Root.Element(Ns + "NFe")?.Descendants(Ns + "dest").FirstOrDefault(), "CNPJ") == cnpj)
+                .Where(n => CnpjDestinatario(n) == cnpj)
                 .Select(n => new KeyValuePair<long, XDocument>(NumeroDe(NFeXml.Texto(n, "nProt")), n))
                 .OrderBy(p => p.Key).ToList();
 
@@ -326,7 +329,7 @@ namespace ACBrLib.NFe
             cnpj = NFeXml.Digitos(cnpj);
             var nota = Nota(chave);
             bool permitido = nota != null && (chave.Substring(6, 14) == cnpj
-                || NFeXml.Texto(nota.Root.Element(Ns + "NFe")?.Descendants(Ns + "dest").FirstOrDefault(), "CNPJ") == cnpj);
+                || CnpjDestinatario(nota) == cnpj);
             long nsu = permitido ? NumeroDe(NFeXml.Texto(nota, "nProt")) : 0;
             var ini = Cabecalho(permitido ? 1 : 0, nsu, nsu);
             if (permitido) Documento(ini["ProcNFe001"], nsu, nota, true);
