@@ -549,7 +549,7 @@ namespace ACBrConfig
         {
             string tpNF = "";
             string idDest = "";
-            string modelo65 = "";
+            string indFinal = "";
             string versao = "4.00";
             string indPag = "";
 
@@ -592,7 +592,7 @@ namespace ACBrConfig
                 idDest = "1";
             }
 
-            modelo65 = rmNotaFiscal.indFinal;
+            indFinal = rmNotaFiscal.indFinal;
 
             // The date comes from the note and the time from the server clock, so date and time
             // can come from different moments.
@@ -659,7 +659,7 @@ namespace ACBrConfig
                 _vendaIni["Identificacao"]["tpEmis"] = ConfigFrenteCaixa.TpEmis;
             }
             _vendaIni["Identificacao"]["finNFe"] = rmNotaFiscal.finNFe;
-            _vendaIni["Identificacao"]["indFinal"] = modelo65;
+            _vendaIni["Identificacao"]["indFinal"] = indFinal;
             _vendaIni["Identificacao"]["procEmi"] = "0";
             _vendaIni["Identificacao"]["verProc"] = "ACBrNFe";
             if (rmNotaFiscal.modelo == "55")
@@ -781,20 +781,20 @@ namespace ACBrConfig
         /// </summary>
         private decimal ConsultaValorTroco(int IdNotaFiscal)
         {
-            decimal diferenca = 0;
+            decimal valorTroco = 0;
 
             try
             {
                 using (System.Data.SqlClient.SqlConnection connection = new ConexaoSql().Open())
                 {
-                    diferenca = new NfSaidaPagamentoDAO(connection).RetornaValorTroco(IdNotaFiscal);
+                    valorTroco = new NfSaidaPagamentoDAO(connection).RetornaValorTroco(IdNotaFiscal);
                 }
             }
             catch (Exception)
             {
                 throw;
             }
-            return diferenca;
+            return valorTroco;
         }
 
         /// <summary>
@@ -1413,8 +1413,8 @@ namespace ACBrConfig
                             {
                                 // For deferral, the operation ICMS is base times rate: base 100 at
                                 // 18 gives 18.0000.
-                                var vBaseOp = linha.base_calc_icms * linha.aliquota_icms_debito / 100;
-                                _vendaIni[CstIcmsItem]["vICMSOp"] = vBaseOp.ToString("N4");
+                                var vICMSOp = linha.base_calc_icms * linha.aliquota_icms_debito / 100;
+                                _vendaIni[CstIcmsItem]["vICMSOp"] = vICMSOp.ToString("N4");
                                 _vendaIni[CstIcmsItem]["pDif"] = linha.percentual_diferimento_icms.ToString("N4");
                                 _vendaIni[CstIcmsItem]["vICMSDif"] = linha.valor_diferimento_icms.ToString("N4");
                             }
@@ -2069,14 +2069,14 @@ namespace ACBrConfig
         private void DadosDoDestinatario()
         {
             string digitosIE = "";
-            string vIE = "";
+            string vCNPJCPF = "";
             string vxNome = "";
             string indIEDest = "";
-            vIE = rmDestinatario.DocumentoPessoa.cpfCnpj;
+            vCNPJCPF = rmDestinatario.DocumentoPessoa.cpfCnpj;
             // An all-zero CPF is sent as an empty document.
-            if (vIE == "00000000000")
+            if (vCNPJCPF == "00000000000")
             {
-                vIE = "";
+                vCNPJCPF = "";
             }
             if (rmDestinatario.DocumentoPessoa.ie != "ISENTO")
             {
@@ -2126,7 +2126,7 @@ namespace ACBrConfig
             else
             {
                 _vendaIni["Destinatario"]["idEstrangeiro"] = vexp;
-                _vendaIni["Destinatario"]["CNPJCPF"] = vIE;
+                _vendaIni["Destinatario"]["CNPJCPF"] = vCNPJCPF;
             }
             _vendaIni["Destinatario"]["indIEDest"] = indIEDest;
             _vendaIni["Destinatario"]["xNome"] = vxNome;
