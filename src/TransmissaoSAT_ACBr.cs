@@ -712,9 +712,9 @@ namespace ACBrConfig
                             _vendaIni["Fatura"]["vDesc"] = "0.000";
                             _vendaIni["Fatura"]["vLiq"] =  UteisNfe.trocaCaracter(rmFatura.valor_nota.ToString(), ",", ".");
                         }
-                        ContaPagarReceberDAO rm = new ContaPagarReceberDAO(Con);
+                        ContaPagarReceberDAO rmContaPagarReceberDAO = new ContaPagarReceberDAO(Con);
                         var cont = 0;
-                        foreach (ContaPagarReceber linha in rm.FaturaNfe(IdNotaFiscal, "S"))
+                        foreach (ContaPagarReceber linha in rmContaPagarReceberDAO.FaturaNfe(IdNotaFiscal, "S"))
                         {
                             cont++;
                             scont = "Duplicata" + cont.ToString().PadLeft(3, '0');
@@ -1006,12 +1006,12 @@ namespace ACBrConfig
                 ConexaoSql ConSql = new ConexaoSql();
                 using (System.Data.SqlClient.SqlConnection Con = ConSql.Open())
                 {
-                    var pRm = new PessoaDAO(Con);
+                    var rmPessoaDAO = new PessoaDAO(Con);
                     Pessoa rmTRansp = null;
 
                     if (rmTransportador != null)
                     {
-                        rmTRansp = pRm.LocalizarRegistro(rmTransportador.transportador_id);
+                        rmTRansp = rmPessoaDAO.LocalizarRegistro(rmTransportador.transportador_id);
                         if (rmTRansp != null)
                         {
                             // A carrier id of 0 skips the carrier fields but still writes the
@@ -1793,7 +1793,7 @@ namespace ACBrConfig
                         var CstCofinsItem = string.Format("COFINS{0:000}", (i + 1));
                         // The observation section name is "ObsFiscoDet001" followed by the padded
                         // item index, e.g. ObsFiscoDet001001.
-                        var ObsFiscoDets5 = string.Format("ObsFiscoDet001{0:000}", (i + 1));
+                        var ObsFiscoDetItem = string.Format("ObsFiscoDet001{0:000}", (i + 1));
 
                         _vendaIni[ProcItem]["cProd"] = linha.produto_id.ToString();
                         _vendaIni[ProcItem]["xProd"] = linha.NomeProduto;
@@ -1815,8 +1815,8 @@ namespace ACBrConfig
                         if (codigoAnp != "")
                         {
                             var descricaoAnp = GetDescricaoAnp(codigoAnp);
-                            _vendaIni[ObsFiscoDets5]["xCampoDet"] = "Cod. Produto ANP";
-                            _vendaIni[ObsFiscoDets5]["xTextoDet"] = codigoAnp;
+                            _vendaIni[ObsFiscoDetItem]["xCampoDet"] = "Cod. Produto ANP";
+                            _vendaIni[ObsFiscoDetItem]["xTextoDet"] = codigoAnp;
                         }
 
                         _vendaIni[CstIcmsItem]["Origem"] = "0";
