@@ -136,9 +136,7 @@ namespace ACBrConfig
                 // Now Check for Status Of service Running or not
                 var respStatus = SAT.ConsultarSAT();
 
-                // The RetornoEventArgs is only a wrapper to reach the response text; its Sucesso
-                // value is never read.
-                var iniResposta = ACBrLib.Core.ACBrIniFile.Parse(new RetornoEventArgs { Sucesso = false, Retorno = respStatus.Resposta }.Retorno, null);
+                var iniResposta = ACBrLib.Core.ACBrIniFile.Parse(respStatus.Resposta, null);
 
                 // 8000 means the SAT is in operation; the first INI section is checked here, and
                 // the message lookup reads the same section.
@@ -2307,8 +2305,7 @@ namespace ACBrConfig
                 DB.ConexaoSql ConSql = new DB.ConexaoSql();
                 using (System.Data.SqlClient.SqlConnection Con = ConSql.Open())
                 {
-                    POJOS.Produto rmPT = new POJOS.Produto();
-                    rmPT = new ProdutoDAO(Con).LocalizarRegistro(IdProduto.ToString(), "produto_id", null, UteisEmpresa.IdEmpresa, false);
+                    POJOS.Produto rmPT = new ProdutoDAO(Con).LocalizarRegistro(IdProduto.ToString(), "produto_id", null, UteisEmpresa.IdEmpresa, false);
                     if (rmPT != null)
                     {
                         sCodAnp = rmPT.codigo_anp;
@@ -2341,8 +2338,7 @@ namespace ACBrConfig
                 DB.ConexaoSql ConSql = new DB.ConexaoSql();
                 using (System.Data.SqlClient.SqlConnection Con = ConSql.Open())
                 {
-                    POJOS.Produto rmPT = new POJOS.Produto();
-                    rmPT = new ProdutoDAO(Con).LocalizarRegistro(IdProduto.ToString(), "produto_id", null, UteisEmpresa.IdEmpresa, false);
+                    POJOS.Produto rmPT = new ProdutoDAO(Con).LocalizarRegistro(IdProduto.ToString(), "produto_id", null, UteisEmpresa.IdEmpresa, false);
                     if (rmPT != null)
                     {
                         peso = rmPT.peso;
@@ -2391,7 +2387,6 @@ namespace ACBrConfig
                 DB.ConexaoSql ConSql = new DB.ConexaoSql();
                 using (System.Data.SqlClient.SqlConnection Con = ConSql.Open())
                 {
-                    POJOS.Produto rmPT = new POJOS.Produto();
                     sDescricaoAnp = new ProdutoDAO(Con).DescricaoAnp(CodAnp);
                 }
                 ConSql.Close();
@@ -3026,8 +3021,7 @@ namespace ACBrConfig
                     DB.ConexaoSql ConSql = new DB.ConexaoSql();
                     using (System.Data.SqlClient.SqlConnection Con = ConSql.Open())
                     {
-                        POJOS.Empresa lrRow = new EmpresaDAO(Con).LocalizarRegistro(int.Parse(Id));
-                        rmEmpresa = lrRow;
+                        rmEmpresa = new EmpresaDAO(Con).LocalizarRegistro(int.Parse(Id));
                     }
                     ConSql.Close();
                 }
