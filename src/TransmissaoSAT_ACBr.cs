@@ -175,7 +175,7 @@ namespace ACBrConfig
             {
                 UteisForms.ArquivoLog(ArquivoMensagem, "[TransmissaoSAT_ACBr] VendaSAT_ACBr - IdNota:" + IdNotaFiscal.ToString() + " - antes vendaIni");
 
-                var cFe = ToCFeIni(IdNotaFiscal, CPFCNPJ, NomeCliente, info_complementar, rmNfSaidaDAO).ToString();
+                var cFe = ToCFeIni(IdNotaFiscal, CPFCNPJ, NomeCliente, info_complementar, rmNfSaidaDAO);
 
                 UteisForms.ArquivoLog(ArquivoMensagem, "[TransmissaoSAT_ACBr] VendaSAT_ACBr - IdNota:" + IdNotaFiscal.ToString() + " - apos vendaIni");
 
@@ -206,7 +206,7 @@ namespace ACBrConfig
                 // access is only attempted when it exists.
                 if (mensagens.Length > 3)
                 {
-                    if (mensagens[2].ToString() != "0000") { alerta = mensagens[3].ToString(); }
+                    if (mensagens[2] != "0000") { alerta = mensagens[3]; }
                 }
                 if (alerta != "")
                 {
@@ -1678,7 +1678,7 @@ namespace ACBrConfig
             SAT.Inicializar();
             try
             {
-                var respCancelamento = SAT.CancelarCFe(nomeArquivoXML.ToString());
+                var respCancelamento = SAT.CancelarCFe(nomeArquivoXML);
                 var ret = new RetornoEventArgs { Sucesso = false, Retorno = respCancelamento.Resposta };
                 var iniResposta = ACBrLib.Core.ACBrIniFile.Parse(ret.Retorno, null);
 
