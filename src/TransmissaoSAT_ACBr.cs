@@ -136,9 +136,7 @@ namespace ACBrConfig
                 // Now Check for Status Of service Running or not
                 var respStatus = SAT.ConsultarSAT();
 
-                // The RetornoEventArgs is only a wrapper to reach the response text; its Sucesso
-                // value is never read.
-                var iniResposta = ACBrLib.Core.ACBrIniFile.Parse(new RetornoEventArgs { Sucesso = false, Retorno = respStatus.Resposta }.Retorno, null);
+                var iniResposta = ACBrLib.Core.ACBrIniFile.Parse(respStatus.Resposta, null);
 
                 // 8000 means the SAT is in operation; the first INI section is checked here, and
                 // the message lookup reads the same section.
@@ -177,7 +175,7 @@ namespace ACBrConfig
             {
                 UteisForms.ArquivoLog(ArquivoMensagem, "[TransmissaoSAT_ACBr] VendaSAT_ACBr - IdNota:" + IdNotaFiscal.ToString() + " - antes vendaIni");
 
-                var cFe = ToCFeIni(IdNotaFiscal, CPFCNPJ, NomeCliente, info_complementar, rmNfSaidaDAO).ToString();
+                var cFe = ToCFeIni(IdNotaFiscal, CPFCNPJ, NomeCliente, info_complementar, rmNfSaidaDAO);
 
                 UteisForms.ArquivoLog(ArquivoMensagem, "[TransmissaoSAT_ACBr] VendaSAT_ACBr - IdNota:" + IdNotaFiscal.ToString() + " - apos vendaIni");
 
@@ -208,7 +206,7 @@ namespace ACBrConfig
                 // access is only attempted when it exists.
                 if (mensagens.Length > 3)
                 {
-                    if (mensagens[2].ToString() != "0000") { alerta = mensagens[3].ToString(); }
+                    if (mensagens[2] != "0000") { alerta = mensagens[3]; }
                 }
                 if (alerta != "")
                 {
@@ -549,7 +547,7 @@ namespace ACBrConfig
         {
             string tpNF = "";
             string idDest = "";
-            string modelo65 = "";
+            string indFinal = "";
             string versao = "4.00";
             string indPag = "";
 
@@ -592,7 +590,7 @@ namespace ACBrConfig
                 idDest = "1";
             }
 
-            modelo65 = rmNotaFiscal.indFinal;
+            indFinal = rmNotaFiscal.indFinal;
 
             // The date comes from the note and the time from the server clock, so date and time
             // can come from different moments.
@@ -659,7 +657,7 @@ namespace ACBrConfig
                 _vendaIni["Identificacao"]["tpEmis"] = ConfigFrenteCaixa.TpEmis;
             }
             _vendaIni["Identificacao"]["finNFe"] = rmNotaFiscal.finNFe;
-            _vendaIni["Identificacao"]["indFinal"] = modelo65;
+            _vendaIni["Identificacao"]["indFinal"] = indFinal;
             _vendaIni["Identificacao"]["procEmi"] = "0";
             _vendaIni["Identificacao"]["verProc"] = "ACBrNFe";
             if (rmNotaFiscal.modelo == "55")
@@ -712,9 +710,9 @@ namespace ACBrConfig
                             _vendaIni["Fatura"]["vDesc"] = "0.000";
                             _vendaIni["Fatura"]["vLiq"] =  UteisNfe.trocaCaracter(rmFatura.valor_nota.ToString(), ",", ".");
                         }
-                        ContaPagarReceberDAO rm = new ContaPagarReceberDAO(Con);
+                        ContaPagarReceberDAO rmContaPagarReceberDAO = new ContaPagarReceberDAO(Con);
                         var cont = 0;
-                        foreach (ContaPagarReceber linha in rm.FaturaNfe(IdNotaFiscal, "S"))
+                        foreach (ContaPagarReceber linha in rmContaPagarReceberDAO.FaturaNfe(IdNotaFiscal, "S"))
                         {
                             cont++;
                             scont = "Duplicata" + cont.ToString().PadLeft(3, '0');
@@ -781,20 +779,20 @@ namespace ACBrConfig
         /// </summary>
         private decimal ConsultaValorTroco(int IdNotaFiscal)
         {
-            decimal diferenca = 0;
+            decimal valorTroco = 0;
 
             try
             {
                 using (System.Data.SqlClient.SqlConnection connection = new ConexaoSql().Open())
                 {
-                    diferenca = new NfSaidaPagamentoDAO(connection).RetornaValorTroco(IdNotaFiscal);
+                    valorTroco = new NfSaidaPagamentoDAO(connection).RetornaValorTroco(IdNotaFiscal);
                 }
             }
             catch (Exception)
             {
                 throw;
             }
-            return diferenca;
+            return valorTroco;
         }
 
         /// <summary>
@@ -1006,12 +1004,12 @@ namespace ACBrConfig
                 ConexaoSql ConSql = new ConexaoSql();
                 using (System.Data.SqlClient.SqlConnection Con = ConSql.Open())
                 {
-                    var pRm = new PessoaDAO(Con);
+                    var rmPessoaDAO = new PessoaDAO(Con);
                     Pessoa rmTRansp = null;
 
                     if (rmTransportador != null)
                     {
-                        rmTRansp = pRm.LocalizarRegistro(rmTransportador.transportador_id);
+                        rmTRansp = rmPessoaDAO.LocalizarRegistro(rmTransportador.transportador_id);
                         if (rmTRansp != null)
                         {
                             // A carrier id of 0 skips the carrier fields but still writes the
@@ -1413,8 +1411,8 @@ namespace ACBrConfig
                             {
                                 // For deferral, the operation ICMS is base times rate: base 100 at
                                 // 18 gives 18.0000.
-                                var vBaseOp = linha.base_calc_icms * linha.aliquota_icms_debito / 100;
-                                _vendaIni[CstIcmsItem]["vICMSOp"] = vBaseOp.ToString("N4");
+                                var vICMSOp = linha.base_calc_icms * linha.aliquota_icms_debito / 100;
+                                _vendaIni[CstIcmsItem]["vICMSOp"] = vICMSOp.ToString("N4");
                                 _vendaIni[CstIcmsItem]["pDif"] = linha.percentual_diferimento_icms.ToString("N4");
                                 _vendaIni[CstIcmsItem]["vICMSDif"] = linha.valor_diferimento_icms.ToString("N4");
                             }
@@ -1680,7 +1678,7 @@ namespace ACBrConfig
             SAT.Inicializar();
             try
             {
-                var respCancelamento = SAT.CancelarCFe(nomeArquivoXML.ToString());
+                var respCancelamento = SAT.CancelarCFe(nomeArquivoXML);
                 var ret = new RetornoEventArgs { Sucesso = false, Retorno = respCancelamento.Resposta };
                 var iniResposta = ACBrLib.Core.ACBrIniFile.Parse(ret.Retorno, null);
 
@@ -1793,7 +1791,7 @@ namespace ACBrConfig
                         var CstCofinsItem = string.Format("COFINS{0:000}", (i + 1));
                         // The observation section name is "ObsFiscoDet001" followed by the padded
                         // item index, e.g. ObsFiscoDet001001.
-                        var ObsFiscoDets5 = string.Format("ObsFiscoDet001{0:000}", (i + 1));
+                        var ObsFiscoDetItem = string.Format("ObsFiscoDet001{0:000}", (i + 1));
 
                         _vendaIni[ProcItem]["cProd"] = linha.produto_id.ToString();
                         _vendaIni[ProcItem]["xProd"] = linha.NomeProduto;
@@ -1815,8 +1813,8 @@ namespace ACBrConfig
                         if (codigoAnp != "")
                         {
                             var descricaoAnp = GetDescricaoAnp(codigoAnp);
-                            _vendaIni[ObsFiscoDets5]["xCampoDet"] = "Cod. Produto ANP";
-                            _vendaIni[ObsFiscoDets5]["xTextoDet"] = codigoAnp;
+                            _vendaIni[ObsFiscoDetItem]["xCampoDet"] = "Cod. Produto ANP";
+                            _vendaIni[ObsFiscoDetItem]["xTextoDet"] = codigoAnp;
                         }
 
                         _vendaIni[CstIcmsItem]["Origem"] = "0";
@@ -2069,14 +2067,14 @@ namespace ACBrConfig
         private void DadosDoDestinatario()
         {
             string digitosIE = "";
-            string vIE = "";
+            string vCNPJCPF = "";
             string vxNome = "";
             string indIEDest = "";
-            vIE = rmDestinatario.DocumentoPessoa.cpfCnpj;
+            vCNPJCPF = rmDestinatario.DocumentoPessoa.cpfCnpj;
             // An all-zero CPF is sent as an empty document.
-            if (vIE == "00000000000")
+            if (vCNPJCPF == "00000000000")
             {
-                vIE = "";
+                vCNPJCPF = "";
             }
             if (rmDestinatario.DocumentoPessoa.ie != "ISENTO")
             {
@@ -2126,7 +2124,7 @@ namespace ACBrConfig
             else
             {
                 _vendaIni["Destinatario"]["idEstrangeiro"] = vexp;
-                _vendaIni["Destinatario"]["CNPJCPF"] = vIE;
+                _vendaIni["Destinatario"]["CNPJCPF"] = vCNPJCPF;
             }
             _vendaIni["Destinatario"]["indIEDest"] = indIEDest;
             _vendaIni["Destinatario"]["xNome"] = vxNome;
@@ -2307,8 +2305,7 @@ namespace ACBrConfig
                 DB.ConexaoSql ConSql = new DB.ConexaoSql();
                 using (System.Data.SqlClient.SqlConnection Con = ConSql.Open())
                 {
-                    POJOS.Produto rmPT = new POJOS.Produto();
-                    rmPT = new ProdutoDAO(Con).LocalizarRegistro(IdProduto.ToString(), "produto_id", null, UteisEmpresa.IdEmpresa, false);
+                    POJOS.Produto rmPT = new ProdutoDAO(Con).LocalizarRegistro(IdProduto.ToString(), "produto_id", null, UteisEmpresa.IdEmpresa, false);
                     if (rmPT != null)
                     {
                         sCodAnp = rmPT.codigo_anp;
@@ -2341,8 +2338,7 @@ namespace ACBrConfig
                 DB.ConexaoSql ConSql = new DB.ConexaoSql();
                 using (System.Data.SqlClient.SqlConnection Con = ConSql.Open())
                 {
-                    POJOS.Produto rmPT = new POJOS.Produto();
-                    rmPT = new ProdutoDAO(Con).LocalizarRegistro(IdProduto.ToString(), "produto_id", null, UteisEmpresa.IdEmpresa, false);
+                    POJOS.Produto rmPT = new ProdutoDAO(Con).LocalizarRegistro(IdProduto.ToString(), "produto_id", null, UteisEmpresa.IdEmpresa, false);
                     if (rmPT != null)
                     {
                         peso = rmPT.peso;
@@ -2391,7 +2387,6 @@ namespace ACBrConfig
                 DB.ConexaoSql ConSql = new DB.ConexaoSql();
                 using (System.Data.SqlClient.SqlConnection Con = ConSql.Open())
                 {
-                    POJOS.Produto rmPT = new POJOS.Produto();
                     sDescricaoAnp = new ProdutoDAO(Con).DescricaoAnp(CodAnp);
                 }
                 ConSql.Close();
@@ -3026,8 +3021,7 @@ namespace ACBrConfig
                     DB.ConexaoSql ConSql = new DB.ConexaoSql();
                     using (System.Data.SqlClient.SqlConnection Con = ConSql.Open())
                     {
-                        POJOS.Empresa lrRow = new EmpresaDAO(Con).LocalizarRegistro(int.Parse(Id));
-                        rmEmpresa = lrRow;
+                        rmEmpresa = new EmpresaDAO(Con).LocalizarRegistro(int.Parse(Id));
                     }
                     ConSql.Close();
                 }
