@@ -1619,29 +1619,29 @@ namespace ACBrConfig
                     {
                         if (CNPJ != UteisEmpresa.Cnpj)
                         {
-                            ManifestacaoNota obj = new ManifestacaoNota();
-                            obj.chave_nfe = Chave;
-                            obj.cpfcnpj_emitente = CNPJ;
-                            obj.razao_social = RSocial;
-                            obj.ie = IE;
-                            obj.tipo_operacao = "Entrada";
-                            obj.natureza_operacao = nat;
+                            ManifestacaoNota rmManifestacaoNota = new ManifestacaoNota();
+                            rmManifestacaoNota.chave_nfe = Chave;
+                            rmManifestacaoNota.cpfcnpj_emitente = CNPJ;
+                            rmManifestacaoNota.razao_social = RSocial;
+                            rmManifestacaoNota.ie = IE;
+                            rmManifestacaoNota.tipo_operacao = "Entrada";
+                            rmManifestacaoNota.natureza_operacao = nat;
                             // Like the conversions below it, this throws on a malformed value, and
                             // the outer catch shows the message and returns false.
-                            obj.valor_nf = Convert.ToDecimal(valor);
-                            obj.data_emissao = Convert.ToDateTime(Data_Emissao);
-                            obj.numero_nota = Convert.ToInt32(nota);
-                            obj.serie = serie;
-                            obj.usuario_cadastro_id = POJOS.ConfigRetaguarda.IdUsuario;
-                            obj.nsu = Nsu;
-                            obj.natureza_operacao = nat;
-                            obj.empresa_id = UteisEmpresa.IdEmpresa;
-                            obj.XML = xml;
+                            rmManifestacaoNota.valor_nf = Convert.ToDecimal(valor);
+                            rmManifestacaoNota.data_emissao = Convert.ToDateTime(Data_Emissao);
+                            rmManifestacaoNota.numero_nota = Convert.ToInt32(nota);
+                            rmManifestacaoNota.serie = serie;
+                            rmManifestacaoNota.usuario_cadastro_id = POJOS.ConfigRetaguarda.IdUsuario;
+                            rmManifestacaoNota.nsu = Nsu;
+                            rmManifestacaoNota.natureza_operacao = nat;
+                            rmManifestacaoNota.empresa_id = UteisEmpresa.IdEmpresa;
+                            rmManifestacaoNota.XML = xml;
 
                             // ArrayNotas is static and is never cleared here. It accumulates
                             // across calls until some caller empties it, so repeated downloads can
                             // add the same key twice.
-                            ArrayNotas.Add(obj);
+                            ArrayNotas.Add(rmManifestacaoNota);
                             UteisForms.ArquivoLog(ArquivoLogManifest, "LeRetornoManifestacaoPorChave : ArrayNotas.Add - array : chave :" + Chave + " NSU:" + Nsu);
                         }
                     }
@@ -1650,24 +1650,24 @@ namespace ACBrConfig
                     {
                         if (CNPJ == UteisEmpresa.Cnpj)
                         {
-                            ManifestacaoNota obj = new ManifestacaoNota();
-                            obj.chave_nfe = Chave;
-                            obj.cpfcnpj_emitente = CNPJ;
-                            obj.razao_social = RSocial;
-                            obj.ie = IE;
-                            obj.tipo_operacao = "Entrada";
-                            obj.natureza_operacao = nat;
-                            obj.valor_nf = Convert.ToDecimal(valor);
-                            obj.data_emissao = Convert.ToDateTime(Data_Emissao);
-                            obj.numero_nota = Convert.ToInt32(nota);
-                            obj.serie = serie;
-                            obj.usuario_cadastro_id = POJOS.ConfigRetaguarda.IdUsuario;
-                            obj.nsu = Nsu;
-                            obj.natureza_operacao = nat;
-                            obj.empresa_id = UteisEmpresa.IdEmpresa;
-                            obj.XML = xml;
+                            ManifestacaoNota rmManifestacaoNota = new ManifestacaoNota();
+                            rmManifestacaoNota.chave_nfe = Chave;
+                            rmManifestacaoNota.cpfcnpj_emitente = CNPJ;
+                            rmManifestacaoNota.razao_social = RSocial;
+                            rmManifestacaoNota.ie = IE;
+                            rmManifestacaoNota.tipo_operacao = "Entrada";
+                            rmManifestacaoNota.natureza_operacao = nat;
+                            rmManifestacaoNota.valor_nf = Convert.ToDecimal(valor);
+                            rmManifestacaoNota.data_emissao = Convert.ToDateTime(Data_Emissao);
+                            rmManifestacaoNota.numero_nota = Convert.ToInt32(nota);
+                            rmManifestacaoNota.serie = serie;
+                            rmManifestacaoNota.usuario_cadastro_id = POJOS.ConfigRetaguarda.IdUsuario;
+                            rmManifestacaoNota.nsu = Nsu;
+                            rmManifestacaoNota.natureza_operacao = nat;
+                            rmManifestacaoNota.empresa_id = UteisEmpresa.IdEmpresa;
+                            rmManifestacaoNota.XML = xml;
 
-                            ArrayNotas.Add(obj);
+                            ArrayNotas.Add(rmManifestacaoNota);
 
                             UteisForms.ArquivoLog(ArquivoLogManifest, "LeRetornoManifestacaoPorChave : ArrayNotas.Add array : chave :" + Chave + " NSU:" + Nsu);
                         }
