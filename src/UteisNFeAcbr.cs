@@ -891,8 +891,8 @@ namespace ACBrConfig
                                 {
                                     UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  antes ITEM[]");
 
-                                    var xmlPrott = n_nota["XML"].ToString();
-                                    var protocolo_String = "";
+                                    var xmlNota = n_nota["XML"].ToString();
+                                    var chaveNFe = "";
 
                                     // A 55-character file name is read as a bare 44-digit key plus
                                     // "-resNFe.xml" (44 + 11 = 55). Any other length is treated as
@@ -901,39 +901,39 @@ namespace ACBrConfig
                                     {
                                         if (n_nota["arquivo"].Substring(44, 11) == "-resNFe.xml")
                                         {
-                                            protocolo_String = n_nota["arquivo"].Replace("-resNFe.xml", "");
+                                            chaveNFe = n_nota["arquivo"].Replace("-resNFe.xml", "");
                                         }
                                     }
 
                                     else
                                     {
-                                        protocolo_String = n_nota["arquivo"].Replace("-nfe.xml", "");
+                                        chaveNFe = n_nota["arquivo"].Replace("-nfe.xml", "");
 
-                                        int _index = protocolo_String.LastIndexOf('\\');
+                                        int _index = chaveNFe.LastIndexOf('\\');
 
                                         UteisForms.ArquivoLog(ArquivoLogManifest, string.Format("DistribuicaoDFe:  INDEX - {0}", _index));
 
                                         if (_index > 0)
                                         {
-                                            protocolo_String = protocolo_String.Substring(_index + 1);
-                                            UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  chaveNFe sem Barras - " + protocolo_String);
+                                            chaveNFe = chaveNFe.Substring(_index + 1);
+                                            UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  chaveNFe sem Barras - " + chaveNFe);
                                         }
 
-                                        int index = protocolo_String.IndexOf("-resNFe.xml");
+                                        int index = chaveNFe.IndexOf("-resNFe.xml");
 
                                         if (index != -1)
                                         {
-                                            protocolo_String = protocolo_String.Substring(0, index);
+                                            chaveNFe = chaveNFe.Substring(0, index);
                                         }
                                     }
 
-                                    UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  DEPOIS - chaveNFe: " + protocolo_String);
+                                    UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  DEPOIS - chaveNFe: " + chaveNFe);
 
                                     // Only a 44-character key with a non-empty XML is passed on.
                                     // Anything else is only logged.
-                                    if (protocolo_String.Length == 44 && xmlPrott != "")
+                                    if (chaveNFe.Length == 44 && xmlNota != "")
                                     {
-                                        LeRetornoManifestacaoPorChave(xmlPrott, protocolo_String, n, 0, 0);
+                                        LeRetornoManifestacaoPorChave(xmlNota, chaveNFe, n, 0, 0);
                                     }
                                     UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  DEPOIS - LeRetornoManifestacaoPorChave()");
                                 }
@@ -1258,51 +1258,51 @@ namespace ACBrConfig
                 {
                     UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  CStat == 138");
 
-                    var xmlPrott = retIni[1]["XML"].ToString();
-                    var protocolo_String = "";
+                    var xmlNota = retIni[1]["XML"].ToString();
+                    var chaveNFe = "";
 
                     if (retIni[1]["arquivo"].Length == 55)
                     {
                         if (retIni[1]["arquivo"].Substring(44, 11) == "-resNFe.xml")
                         {
-                            protocolo_String = retIni[1]["arquivo"].Replace("-resNFe.xml", "");
+                            chaveNFe = retIni[1]["arquivo"].Replace("-resNFe.xml", "");
                         }
                     }
                     else
                     {
-                        protocolo_String = retIni[1]["arquivo"].Replace("-nfe.xml", "");
+                        chaveNFe = retIni[1]["arquivo"].Replace("-nfe.xml", "");
 
-                        int _index = protocolo_String.LastIndexOf('\\');
+                        int _index = chaveNFe.LastIndexOf('\\');
 
                         UteisForms.ArquivoLog(ArquivoLogManifest, string.Format("DistribuicaoDFeCHAVE:  INDEX - {0}", _index));
 
                         if (_index > 0)
                         {
-                            protocolo_String = protocolo_String.Substring(_index + 1);
-                            UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFeCHAVE:  chaveNFe sem Barras - " + protocolo_String);
+                            chaveNFe = chaveNFe.Substring(_index + 1);
+                            UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFeCHAVE:  chaveNFe sem Barras - " + chaveNFe);
                         }
 
-                        int index = protocolo_String.IndexOf("-resNFe.xml");
+                        int index = chaveNFe.IndexOf("-resNFe.xml");
 
                         if (index != -1)
                         {
-                            protocolo_String = protocolo_String.Substring(0, index);
+                            chaveNFe = chaveNFe.Substring(0, index);
                         }
                     }
 
-                    _dadoRetorno.xml_evento = xmlPrott.ToString();
+                    _dadoRetorno.xml_evento = xmlNota.ToString();
 
                     // The NSU is read here, but LeRetornoManifestacaoPorChave overrides it with
                     // "0" because origin 2 is passed.
                     var n = retIni[1]["NSU"];
 
-                    UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFePorChaveNFe:  chaveNFe:" + protocolo_String);
+                    UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFePorChaveNFe:  chaveNFe:" + chaveNFe);
 
                     UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe: retIni: :" + retIni);
 
-                    if (protocolo_String.Length == 44 && xmlPrott != "")
+                    if (chaveNFe.Length == 44 && xmlNota != "")
                     {
-                        LeRetornoManifestacaoPorChave(xmlPrott, protocolo_String, n, XmlProprio, 2);
+                        LeRetornoManifestacaoPorChave(xmlNota, chaveNFe, n, XmlProprio, 2);
                     }
                 }
             }
