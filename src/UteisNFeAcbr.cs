@@ -860,9 +860,9 @@ namespace ACBrConfig
 
                 if (maxNSU != ultNSU)
                 {
-                    bool Bole = true;
+                    bool continuar = true;
 
-                    while (Bole)
+                    while (continuar)
                     {
                         if (CStat == "138") //Retorno com Documentos Localizados
                         {
@@ -945,7 +945,7 @@ namespace ACBrConfig
                         // below updates ultNSU but never updates maxNSU.
                         if (ultNSU == maxNSU)
                         {
-                            Bole = false;
+                            continuar = false;
                             break;
                         }
 
@@ -1057,10 +1057,10 @@ namespace ACBrConfig
                                         chaveNFe = chaveNFe.Substring(index + 1);
                                         UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  chaveNFe sem Barras - " + chaveNFe);
                                     }
-                                    int indexxx = chaveNFe.IndexOf("-resNFe.xml");
-                                    if (indexxx != -1)
+                                    int indexResNFe = chaveNFe.IndexOf("-resNFe.xml");
+                                    if (indexResNFe != -1)
                                     {
-                                        chaveNFe = chaveNFe.Substring(0, indexxx);
+                                        chaveNFe = chaveNFe.Substring(0, indexResNFe);
                                     }
                                 }
 
@@ -1157,10 +1157,10 @@ namespace ACBrConfig
                                 chaveNFe = chaveNFe.Substring(index + 1);
                                 UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFeNSU:  chaveNFe sem Barras - " + chaveNFe);
                             }
-                            int indexxx = chaveNFe.IndexOf("-resNFe.xml");
-                            if (indexxx != -1)
+                            int indexResNFe = chaveNFe.IndexOf("-resNFe.xml");
+                            if (indexResNFe != -1)
                             {
-                                chaveNFe = chaveNFe.Substring(0, indexxx);
+                                chaveNFe = chaveNFe.Substring(0, indexResNFe);
                             }
 
                             UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFeNSU:  DEPOIS - chaveNFe: " + chaveNFe);
