@@ -984,8 +984,7 @@ namespace ACBrConfig
                         }
                     }
                     // Reached only through the break at maxNSU. It persists the final NSU.
-                    string Nsuu = ultNSU.ToString().PadLeft(15, '0');
-                    AtualizarUltimoNSU(Nsuu);
+                    AtualizarUltimoNSU(ultNSU.ToString().PadLeft(15, '0'));
                 }
                 else
                 {
@@ -1290,7 +1289,7 @@ namespace ACBrConfig
                         }
                     }
 
-                    _dadoRetorno.xml_evento = xmlNota.ToString();
+                    _dadoRetorno.xml_evento = xmlNota;
 
                     // The NSU is read here, but LeRetornoManifestacaoPorChave overrides it with
                     // "0" because origin 2 is passed.
