@@ -540,7 +540,7 @@ namespace ACBrConfig
                         string TocBaxa = "1";
                         decimal ValorJuroMora = 0;
                         string LinhaMensagem = "";
-                        string LinhaMensagem1 = "";
+                        string DataProtesto = "";
                         decimal ValorDesconto = 0;
                         string DataDesconto = "";
                         decimal ValorMultaAtual = 0;
@@ -661,17 +661,17 @@ namespace ACBrConfig
                                     {
                                         writer.WriteLine("DiasDeProtesto=" + rmContaBancaria.dias_protestar.ToString());
 
-                                        LinhaMensagem1 = UTEIS.UteisForms.formataData(DataVencimento.AddDays(rmContaBancaria.dias_protestar).ToString());
+                                        DataProtesto = UTEIS.UteisForms.formataData(DataVencimento.AddDays(rmContaBancaria.dias_protestar).ToString());
 
-                                        writer.WriteLine("DataProtesto=" + LinhaMensagem1);
+                                        writer.WriteLine("DataProtesto=" + DataProtesto);
                                         writer.WriteLine("Instrucao1=" + TocProtest);
                                     }
 
                                     if (rmContaBancaria.baixar_boleto_dias > 0)
                                     {
-                                        string DataBaixa1 = UTEIS.UteisForms.formataData(DataVencimento.AddDays(rmContaBancaria.baixar_boleto_dias).ToString());
+                                        string DataBaixa = UTEIS.UteisForms.formataData(DataVencimento.AddDays(rmContaBancaria.baixar_boleto_dias).ToString());
 
-                                        writer.WriteLine("DataBaixa=" + DataBaixa1);
+                                        writer.WriteLine("DataBaixa=" + DataBaixa);
 
                                         writer.WriteLine("Instrucao2=" + TocBaxa);
                                     }
@@ -892,9 +892,9 @@ namespace ACBrConfig
                                 {
                                     writer.WriteLine("DiasDeProtesto=" + rmContaBancaria.dias_protestar.ToString());
 
-                                    LinhaMensagem1 = UTEIS.UteisForms.formataData(DataVencimento.AddDays(rmContaBancaria.dias_protestar).ToString());
+                                    DataProtesto = UTEIS.UteisForms.formataData(DataVencimento.AddDays(rmContaBancaria.dias_protestar).ToString());
 
-                                    writer.WriteLine("DataProtesto=" + LinhaMensagem1);
+                                    writer.WriteLine("DataProtesto=" + DataProtesto);
 
                                     writer.WriteLine("Instrucao1=" + TocProtest);
                                 }
@@ -902,9 +902,9 @@ namespace ACBrConfig
 
                                 if (rmContaBancaria.baixar_boleto_dias > 0)
                                 {
-                                    string DataBaixa2 = UTEIS.UteisForms.formataData(DataVencimento.AddDays(rmContaBancaria.baixar_boleto_dias).ToString());
+                                    string DataBaixa = UTEIS.UteisForms.formataData(DataVencimento.AddDays(rmContaBancaria.baixar_boleto_dias).ToString());
 
-                                    writer.WriteLine("DataBaixa=" + DataBaixa2);
+                                    writer.WriteLine("DataBaixa=" + DataBaixa);
                                     writer.WriteLine("Instrucao2=" + TocBaxa);
                                 }
 
