@@ -2076,12 +2076,12 @@ namespace ACBrConfig
                 using (SqlConnection conexao = new ConexaoSql().Open())
                 {
                     ContaPagarReceberDAO contaPagarReceberDAO = new ContaPagarReceberDAO(conexao);
-                    using (SqlCommand conexaoSelect = conexao.CreateCommand())
+                    using (SqlCommand comandoSelect = conexao.CreateCommand())
                     {
-                        conexaoSelect.CommandType = System.Data.CommandType.Text;
-                        conexaoSelect.CommandText = varSql;
-                        conexaoSelect.Parameters.Add("@nf_saida_id", System.Data.SqlDbType.Int).Value = IdNfSaida;
-                        using (SqlDataReader dataReader = conexaoSelect.ExecuteReader())
+                        comandoSelect.CommandType = System.Data.CommandType.Text;
+                        comandoSelect.CommandText = varSql;
+                        comandoSelect.Parameters.Add("@nf_saida_id", System.Data.SqlDbType.Int).Value = IdNfSaida;
+                        using (SqlDataReader dataReader = comandoSelect.ExecuteReader())
                         {
                             if (dataReader.HasRows)
                             {
