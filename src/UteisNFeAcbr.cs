@@ -1488,8 +1488,8 @@ namespace ACBrConfig
                 ConexaoSql conexaoSql = new ConexaoSql();
                 using (SqlConnection cn = conexaoSql.Open())
                 {
-                    ContaBancariaDAO outrasCBDAO = new ContaBancariaDAO(cn);
-                    rmContaBancaria = outrasCBDAO.DadosContaBancaria(IdContaBancaria);
+                    ContaBancariaDAO contaBancariaDAO = new ContaBancariaDAO(cn);
+                    rmContaBancaria = contaBancariaDAO.DadosContaBancaria(IdContaBancaria);
                     conexaoSql.Close();
                 }
             }
