@@ -1493,7 +1493,7 @@ namespace ACBrConfig
                                             // The library writes 30/12/1899 when there is no
                                             // credit date. In that case the server date is used as
                                             // the payment date, and the date is shown as empty.
-                                            if (dataCredito.ToString() == "30/12/1899")
+                                            if (dataCredito == "30/12/1899")
                                             {
                                                 DataPago = UTEIS.UteisForms.DataServidor();
 
@@ -1530,7 +1530,7 @@ namespace ACBrConfig
                                             {
                                                 if (TipoRetorno)
                                                 {
-                                                    BaixaTitulo(Convert.ToDecimal(ValorRecebido), Convert.ToDecimal(ValorDesconto), Convert.ToDecimal(ValorJuros), NsNumero, Convert.ToDateTime(DataPago), Nome, NumeroDocumento);
+                                                    BaixaTitulo(Convert.ToDecimal(ValorRecebido), Convert.ToDecimal(ValorDesconto), Convert.ToDecimal(ValorJuros), NsNumero, DataPago, Nome, NumeroDocumento);
                                                 }
                                             }
 
@@ -1559,7 +1559,7 @@ namespace ACBrConfig
                                                 vencimento = rmDadosTitulo.data_vencimento.ToString();
                                             }
 
-                                            if (dataCredito.ToString() == "30/12/1899")
+                                            if (dataCredito == "30/12/1899")
                                             {
                                                 dataCredito = "";
                                             }
@@ -1616,7 +1616,7 @@ namespace ACBrConfig
                                             vencimento = rmDadosTitulo.data_vencimento.ToString();
                                         }
 
-                                        if (dataCredito.ToString() == "30/12/1899")
+                                        if (dataCredito == "30/12/1899")
                                         {
                                             dataCredito = "";
                                         }
