@@ -1390,9 +1390,9 @@ namespace ACBrConfig
                                 // ignored.
                                 if (Cabesacalho == "[Titulo" + Linha.ToString() + "]")
                                 {
-                                    int C;
-                                    C = line.ToString().Length;
-                                    if (C >= 12)
+                                    int TamanhoLinha;
+                                    TamanhoLinha = line.ToString().Length;
+                                    if (TamanhoLinha >= 12)
                                     {
                                         if (line.ToString().Substring(0, 12) == "Sacado.Nome=")
                                         {
@@ -1400,7 +1400,7 @@ namespace ACBrConfig
                                         }
                                     }
 
-                                    if (C >= 15)
+                                    if (TamanhoLinha >= 15)
                                     {
                                         if (line.ToString().Substring(0, 15) == "Sacado.CNPJCPF=")
                                         {
@@ -1408,7 +1408,7 @@ namespace ACBrConfig
                                         }
                                     }
 
-                                    if (C >= 12)
+                                    if (TamanhoLinha >= 12)
                                     {
                                         if (line.ToString().Substring(0, 12) == "NossoNumero=")
                                         {
@@ -1416,7 +1416,7 @@ namespace ACBrConfig
                                         }
                                     }
 
-                                    if (C >= 15)
+                                    if (TamanhoLinha >= 15)
                                     {
                                         if (line.ToString().Substring(0, 15) == "ValorDocumento=")
                                         {
@@ -1424,7 +1424,7 @@ namespace ACBrConfig
                                         }
                                     }
 
-                                    if (C >= 12)
+                                    if (TamanhoLinha >= 12)
                                     {
                                         if (line.ToString().Substring(0, 12) == "DataCredito=")
                                         {
@@ -1432,7 +1432,7 @@ namespace ACBrConfig
                                         }
                                     }
 
-                                    if (C >= 14)
+                                    if (TamanhoLinha >= 14)
                                     {
                                         if (line.ToString().Substring(0, 14) == "ValorRecebido=")
                                         {
@@ -1440,7 +1440,7 @@ namespace ACBrConfig
                                         }
                                     }
 
-                                    if (C >= 14)
+                                    if (TamanhoLinha >= 14)
                                     {
                                         if (line.ToString().Substring(0, 14) == "ValorDesconto=")
                                         {
@@ -1448,7 +1448,7 @@ namespace ACBrConfig
                                         }
                                     }
 
-                                    if (C >= 15)
+                                    if (TamanhoLinha >= 15)
                                     {
                                         if (line.ToString().Substring(0, 15) == "ValorMoraJuros=")
                                         {
@@ -1456,7 +1456,7 @@ namespace ACBrConfig
                                         }
                                     }
 
-                                    if (C >= 16)
+                                    if (TamanhoLinha >= 16)
                                     {
                                         if (line.ToString().Substring(0, 16) == "NumeroDocumento=")
                                         {
@@ -1464,7 +1464,7 @@ namespace ACBrConfig
                                         }
                                     }
 
-                                    if (C >= 24)
+                                    if (TamanhoLinha >= 24)
                                     {
                                         if (line.ToString().Substring(0, 24) == "DescricaoTipoOcorrencia=")
                                         {
@@ -1570,7 +1570,7 @@ namespace ACBrConfig
                                         }
                                     }
 
-                                    if (C >= 14)
+                                    if (TamanhoLinha >= 14)
                                     {
                                         // The prefix is checked over 14 characters, but the value
                                         // is taken from position 17 onward. A line of 14 to 16
