@@ -868,23 +868,23 @@ namespace ACBrConfig
                         {
                             // The NSU is padded to the 15-digit form the service expects. For
                             // example, 1234 becomes "000000000001234".
-                            string n = ultNSU.ToString().PadLeft(15, '0');
+                            string nsu = ultNSU.ToString().PadLeft(15, '0');
 
                             UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  CStat == 138");
 
-                            UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe: NSU: " + n + " retIni: :" + retIni);
+                            UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe: NSU: " + nsu + " retIni: :" + retIni);
 
                             foreach (var n_nota in retIni)
                             {
                                 // Sections with fewer than 14 keys are taken to be headers or
-                                // summaries rather than documents. In this loop n is never empty,
+                                // summaries rather than documents. In this loop nsu is never empty,
                                 // so that branch only skips them.
                                 if (n_nota.Count < 14)
                                 {
-                                    if (n == "")
+                                    if (nsu == "")
                                     {
                                         UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  ANTES ultNSU ");
-                                        UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  ultNSU == " + n);
+                                        UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  ultNSU == " + nsu);
                                     }
                                 }
                                 else
@@ -933,7 +933,7 @@ namespace ACBrConfig
                                     // Anything else is only logged.
                                     if (chaveNFe.Length == 44 && xmlNota != "")
                                     {
-                                        LeRetornoManifestacaoPorChave(xmlNota, chaveNFe, n, 0, 0);
+                                        LeRetornoManifestacaoPorChave(xmlNota, chaveNFe, nsu, 0, 0);
                                     }
                                     UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  DEPOIS - LeRetornoManifestacaoPorChave()");
                                 }
@@ -1012,22 +1012,22 @@ namespace ACBrConfig
                     }
                     if (CStat == "138")
                     {
-                        string n = "";
+                        string nsu = "";
                         UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  CStat == 138");
                         foreach (var n_nota in retIni)
                         {
                             if (n_nota.Count < 14)
                             {
-                                if (n == "")
+                                if (nsu == "")
                                 {
                                     UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  ANTES ultNSU ");
                                     // The first short section supplies the ultNSU. That value is
                                     // saved immediately and is also used as the NSU for the
                                     // documents that follow.
-                                    n = n_nota["ultNSU"];
-                                    UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  ultNSU == " + n);
-                                    AtualizarUltimoNSU(n);
-                                    UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe: AtualizarUltimoNSU : " + UltimoNsu + " - " + n);
+                                    nsu = n_nota["ultNSU"];
+                                    UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  ultNSU == " + nsu);
+                                    AtualizarUltimoNSU(nsu);
+                                    UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe: AtualizarUltimoNSU : " + UltimoNsu + " - " + nsu);
                                 }
                             }
                             else
@@ -1067,7 +1067,7 @@ namespace ACBrConfig
 
                                 if (chaveNFe.Length == 44 && xmlNota != "")
                                 {
-                                    LeRetornoManifestacaoPorChave(xmlNota, chaveNFe, n, 0, 0);
+                                    LeRetornoManifestacaoPorChave(xmlNota, chaveNFe, nsu, 0, 0);
                                     UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  DEPOIS - LeRetornoManifestacaoPorChave()");
                                 }
                             }
@@ -1127,17 +1127,17 @@ namespace ACBrConfig
 
                 if (CStat == "138")
                 {
-                    string n = "";
+                    string nsu = "";
                     UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  CStat == 138");
                     foreach (var n_nota in retIni)
                     {
                         if (n_nota.Count < 14)
                         {
-                            if (n == "")
+                            if (nsu == "")
                             {
                                 UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  ANTES ultNSU ");
-                                n = n_nota["ultNSU"];
-                                UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  ultNSU == " + n);
+                                nsu = n_nota["ultNSU"];
+                                UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  ultNSU == " + nsu);
                             }
                         }
                         else
@@ -1166,7 +1166,7 @@ namespace ACBrConfig
 
                             if (chaveNFe.Length == 44 && xmlNota != "")
                             {
-                                LeRetornoManifestacaoPorChave(xmlNota, chaveNFe, n, 0, 1);
+                                LeRetornoManifestacaoPorChave(xmlNota, chaveNFe, nsu, 0, 1);
                             }
                             UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFeNSU:  DEPOIS - LeRetornoManifestacaoPorChave()");
                         }
@@ -1293,7 +1293,7 @@ namespace ACBrConfig
 
                     // The NSU is read here, but LeRetornoManifestacaoPorChave overrides it with
                     // "0" because origin 2 is passed.
-                    var n = retIni[1]["NSU"];
+                    var nsu = retIni[1]["NSU"];
 
                     UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFePorChaveNFe:  chaveNFe:" + chaveNFe);
 
@@ -1301,7 +1301,7 @@ namespace ACBrConfig
 
                     if (chaveNFe.Length == 44 && xmlNota != "")
                     {
-                        LeRetornoManifestacaoPorChave(xmlNota, chaveNFe, n, XmlProprio, 2);
+                        LeRetornoManifestacaoPorChave(xmlNota, chaveNFe, nsu, XmlProprio, 2);
                     }
                 }
             }
