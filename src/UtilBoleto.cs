@@ -2034,7 +2034,7 @@ namespace ACBrConfig
         /// </summary>
         public static string RetornaCondicaoInBoletos(int IdNfSaida)
         {
-            string Str = "";
+            string CondicaoInTitulos = "";
 
             string varSql = " WHERE nf_saida_id = " + IdNfSaida.ToString() + " AND tipo_documento_id = 1 AND boleto_impresso = 'N' ";
 
@@ -2050,17 +2050,17 @@ namespace ACBrConfig
                 {
                     if (Cont < totitulos)
                     {
-                        Str += reg.conta_pagar_receber_id.ToString() + " , ";
+                        CondicaoInTitulos += reg.conta_pagar_receber_id.ToString() + " , ";
                     }
                     else
                     {
-                        Str += reg.conta_pagar_receber_id.ToString();
+                        CondicaoInTitulos += reg.conta_pagar_receber_id.ToString();
                     }
                     Cont++;
                 }
             }
 
-            return Str;
+            return CondicaoInTitulos;
         }
 
         /// <summary>
