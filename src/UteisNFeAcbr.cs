@@ -860,39 +860,39 @@ namespace ACBrConfig
 
                 if (maxNSU != ultNSU)
                 {
-                    bool Bole = true;
+                    bool continuar = true;
 
-                    while (Bole)
+                    while (continuar)
                     {
                         if (CStat == "138") //Retorno com Documentos Localizados
                         {
                             // The NSU is padded to the 15-digit form the service expects. For
                             // example, 1234 becomes "000000000001234".
-                            string n = ultNSU.ToString().PadLeft(15, '0');
+                            string nsu = ultNSU.ToString().PadLeft(15, '0');
 
                             UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  CStat == 138");
 
-                            UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe: NSU: " + n + " retIni: :" + retIni);
+                            UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe: NSU: " + nsu + " retIni: :" + retIni);
 
                             foreach (var n_nota in retIni)
                             {
                                 // Sections with fewer than 14 keys are taken to be headers or
-                                // summaries rather than documents. In this loop n is never empty,
+                                // summaries rather than documents. In this loop nsu is never empty,
                                 // so that branch only skips them.
                                 if (n_nota.Count < 14)
                                 {
-                                    if (n == "")
+                                    if (nsu == "")
                                     {
                                         UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  ANTES ultNSU ");
-                                        UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  ultNSU == " + n);
+                                        UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  ultNSU == " + nsu);
                                     }
                                 }
                                 else
                                 {
                                     UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  antes ITEM[]");
 
-                                    var xmlPrott = n_nota["XML"].ToString();
-                                    var protocolo_String = "";
+                                    var xmlNota = n_nota["XML"].ToString();
+                                    var chaveNFe = "";
 
                                     // A 55-character file name is read as a bare 44-digit key plus
                                     // "-resNFe.xml" (44 + 11 = 55). Any other length is treated as
@@ -901,39 +901,39 @@ namespace ACBrConfig
                                     {
                                         if (n_nota["arquivo"].Substring(44, 11) == "-resNFe.xml")
                                         {
-                                            protocolo_String = n_nota["arquivo"].Replace("-resNFe.xml", "");
+                                            chaveNFe = n_nota["arquivo"].Replace("-resNFe.xml", "");
                                         }
                                     }
 
                                     else
                                     {
-                                        protocolo_String = n_nota["arquivo"].Replace("-nfe.xml", "");
+                                        chaveNFe = n_nota["arquivo"].Replace("-nfe.xml", "");
 
-                                        int _index = protocolo_String.LastIndexOf('\\');
+                                        int _index = chaveNFe.LastIndexOf('\\');
 
                                         UteisForms.ArquivoLog(ArquivoLogManifest, string.Format("DistribuicaoDFe:  INDEX - {0}", _index));
 
                                         if (_index > 0)
                                         {
-                                            protocolo_String = protocolo_String.Substring(_index + 1);
-                                            UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  chaveNFe sem Barras - " + protocolo_String);
+                                            chaveNFe = chaveNFe.Substring(_index + 1);
+                                            UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  chaveNFe sem Barras - " + chaveNFe);
                                         }
 
-                                        int index = protocolo_String.IndexOf("-resNFe.xml");
+                                        int index = chaveNFe.IndexOf("-resNFe.xml");
 
                                         if (index != -1)
                                         {
-                                            protocolo_String = protocolo_String.Substring(0, index);
+                                            chaveNFe = chaveNFe.Substring(0, index);
                                         }
                                     }
 
-                                    UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  DEPOIS - chaveNFe: " + protocolo_String);
+                                    UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  DEPOIS - chaveNFe: " + chaveNFe);
 
                                     // Only a 44-character key with a non-empty XML is passed on.
                                     // Anything else is only logged.
-                                    if (protocolo_String.Length == 44 && xmlPrott != "")
+                                    if (chaveNFe.Length == 44 && xmlNota != "")
                                     {
-                                        LeRetornoManifestacaoPorChave(xmlPrott, protocolo_String, n, 0, 0);
+                                        LeRetornoManifestacaoPorChave(xmlNota, chaveNFe, nsu, 0, 0);
                                     }
                                     UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  DEPOIS - LeRetornoManifestacaoPorChave()");
                                 }
@@ -945,7 +945,7 @@ namespace ACBrConfig
                         // below updates ultNSU but never updates maxNSU.
                         if (ultNSU == maxNSU)
                         {
-                            Bole = false;
+                            continuar = false;
                             break;
                         }
 
@@ -984,8 +984,7 @@ namespace ACBrConfig
                         }
                     }
                     // Reached only through the break at maxNSU. It persists the final NSU.
-                    string Nsuu = ultNSU.ToString().PadLeft(15, '0');
-                    AtualizarUltimoNSU(Nsuu);
+                    AtualizarUltimoNSU(ultNSU.ToString().PadLeft(15, '0'));
                 }
                 else
                 {
@@ -1013,22 +1012,22 @@ namespace ACBrConfig
                     }
                     if (CStat == "138")
                     {
-                        string n = "";
+                        string nsu = "";
                         UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  CStat == 138");
                         foreach (var n_nota in retIni)
                         {
                             if (n_nota.Count < 14)
                             {
-                                if (n == "")
+                                if (nsu == "")
                                 {
                                     UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  ANTES ultNSU ");
                                     // The first short section supplies the ultNSU. That value is
                                     // saved immediately and is also used as the NSU for the
                                     // documents that follow.
-                                    n = n_nota["ultNSU"];
-                                    UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  ultNSU == " + n);
-                                    AtualizarUltimoNSU(n);
-                                    UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe: AtualizarUltimoNSU : " + UltimoNsu + " - " + n);
+                                    nsu = n_nota["ultNSU"];
+                                    UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  ultNSU == " + nsu);
+                                    AtualizarUltimoNSU(nsu);
+                                    UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe: AtualizarUltimoNSU : " + UltimoNsu + " - " + nsu);
                                 }
                             }
                             else
@@ -1057,10 +1056,10 @@ namespace ACBrConfig
                                         chaveNFe = chaveNFe.Substring(index + 1);
                                         UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  chaveNFe sem Barras - " + chaveNFe);
                                     }
-                                    int indexxx = chaveNFe.IndexOf("-resNFe.xml");
-                                    if (indexxx != -1)
+                                    int indexResNFe = chaveNFe.IndexOf("-resNFe.xml");
+                                    if (indexResNFe != -1)
                                     {
-                                        chaveNFe = chaveNFe.Substring(0, indexxx);
+                                        chaveNFe = chaveNFe.Substring(0, indexResNFe);
                                     }
                                 }
 
@@ -1068,7 +1067,7 @@ namespace ACBrConfig
 
                                 if (chaveNFe.Length == 44 && xmlNota != "")
                                 {
-                                    LeRetornoManifestacaoPorChave(xmlNota, chaveNFe, n, 0, 0);
+                                    LeRetornoManifestacaoPorChave(xmlNota, chaveNFe, nsu, 0, 0);
                                     UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  DEPOIS - LeRetornoManifestacaoPorChave()");
                                 }
                             }
@@ -1128,17 +1127,17 @@ namespace ACBrConfig
 
                 if (CStat == "138")
                 {
-                    string n = "";
+                    string nsu = "";
                     UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  CStat == 138");
                     foreach (var n_nota in retIni)
                     {
                         if (n_nota.Count < 14)
                         {
-                            if (n == "")
+                            if (nsu == "")
                             {
                                 UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  ANTES ultNSU ");
-                                n = n_nota["ultNSU"];
-                                UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  ultNSU == " + n);
+                                nsu = n_nota["ultNSU"];
+                                UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  ultNSU == " + nsu);
                             }
                         }
                         else
@@ -1157,17 +1156,17 @@ namespace ACBrConfig
                                 chaveNFe = chaveNFe.Substring(index + 1);
                                 UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFeNSU:  chaveNFe sem Barras - " + chaveNFe);
                             }
-                            int indexxx = chaveNFe.IndexOf("-resNFe.xml");
-                            if (indexxx != -1)
+                            int indexResNFe = chaveNFe.IndexOf("-resNFe.xml");
+                            if (indexResNFe != -1)
                             {
-                                chaveNFe = chaveNFe.Substring(0, indexxx);
+                                chaveNFe = chaveNFe.Substring(0, indexResNFe);
                             }
 
                             UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFeNSU:  DEPOIS - chaveNFe: " + chaveNFe);
 
                             if (chaveNFe.Length == 44 && xmlNota != "")
                             {
-                                LeRetornoManifestacaoPorChave(xmlNota, chaveNFe, n, 0, 1);
+                                LeRetornoManifestacaoPorChave(xmlNota, chaveNFe, nsu, 0, 1);
                             }
                             UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFeNSU:  DEPOIS - LeRetornoManifestacaoPorChave()");
                         }
@@ -1258,51 +1257,51 @@ namespace ACBrConfig
                 {
                     UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe:  CStat == 138");
 
-                    var xmlPrott = retIni[1]["XML"].ToString();
-                    var protocolo_String = "";
+                    var xmlNota = retIni[1]["XML"].ToString();
+                    var chaveNFe = "";
 
                     if (retIni[1]["arquivo"].Length == 55)
                     {
                         if (retIni[1]["arquivo"].Substring(44, 11) == "-resNFe.xml")
                         {
-                            protocolo_String = retIni[1]["arquivo"].Replace("-resNFe.xml", "");
+                            chaveNFe = retIni[1]["arquivo"].Replace("-resNFe.xml", "");
                         }
                     }
                     else
                     {
-                        protocolo_String = retIni[1]["arquivo"].Replace("-nfe.xml", "");
+                        chaveNFe = retIni[1]["arquivo"].Replace("-nfe.xml", "");
 
-                        int _index = protocolo_String.LastIndexOf('\\');
+                        int _index = chaveNFe.LastIndexOf('\\');
 
                         UteisForms.ArquivoLog(ArquivoLogManifest, string.Format("DistribuicaoDFeCHAVE:  INDEX - {0}", _index));
 
                         if (_index > 0)
                         {
-                            protocolo_String = protocolo_String.Substring(_index + 1);
-                            UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFeCHAVE:  chaveNFe sem Barras - " + protocolo_String);
+                            chaveNFe = chaveNFe.Substring(_index + 1);
+                            UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFeCHAVE:  chaveNFe sem Barras - " + chaveNFe);
                         }
 
-                        int index = protocolo_String.IndexOf("-resNFe.xml");
+                        int index = chaveNFe.IndexOf("-resNFe.xml");
 
                         if (index != -1)
                         {
-                            protocolo_String = protocolo_String.Substring(0, index);
+                            chaveNFe = chaveNFe.Substring(0, index);
                         }
                     }
 
-                    _dadoRetorno.xml_evento = xmlPrott.ToString();
+                    _dadoRetorno.xml_evento = xmlNota;
 
                     // The NSU is read here, but LeRetornoManifestacaoPorChave overrides it with
                     // "0" because origin 2 is passed.
-                    var n = retIni[1]["NSU"];
+                    var nsu = retIni[1]["NSU"];
 
-                    UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFePorChaveNFe:  chaveNFe:" + protocolo_String);
+                    UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFePorChaveNFe:  chaveNFe:" + chaveNFe);
 
                     UteisForms.ArquivoLog(ArquivoLogManifest, "DistribuicaoDFe: retIni: :" + retIni);
 
-                    if (protocolo_String.Length == 44 && xmlPrott != "")
+                    if (chaveNFe.Length == 44 && xmlNota != "")
                     {
-                        LeRetornoManifestacaoPorChave(xmlPrott, protocolo_String, n, XmlProprio, 2);
+                        LeRetornoManifestacaoPorChave(xmlNota, chaveNFe, nsu, XmlProprio, 2);
                     }
                 }
             }
@@ -1489,8 +1488,8 @@ namespace ACBrConfig
                 ConexaoSql conexaoSql = new ConexaoSql();
                 using (SqlConnection cn = conexaoSql.Open())
                 {
-                    ContaBancariaDAO outrasCBDAO = new ContaBancariaDAO(cn);
-                    rmContaBancaria = outrasCBDAO.DadosContaBancaria(IdContaBancaria);
+                    ContaBancariaDAO contaBancariaDAO = new ContaBancariaDAO(cn);
+                    rmContaBancaria = contaBancariaDAO.DadosContaBancaria(IdContaBancaria);
                     conexaoSql.Close();
                 }
             }
@@ -1619,29 +1618,29 @@ namespace ACBrConfig
                     {
                         if (CNPJ != UteisEmpresa.Cnpj)
                         {
-                            ManifestacaoNota obj = new ManifestacaoNota();
-                            obj.chave_nfe = Chave;
-                            obj.cpfcnpj_emitente = CNPJ;
-                            obj.razao_social = RSocial;
-                            obj.ie = IE;
-                            obj.tipo_operacao = "Entrada";
-                            obj.natureza_operacao = nat;
+                            ManifestacaoNota rmManifestacaoNota = new ManifestacaoNota();
+                            rmManifestacaoNota.chave_nfe = Chave;
+                            rmManifestacaoNota.cpfcnpj_emitente = CNPJ;
+                            rmManifestacaoNota.razao_social = RSocial;
+                            rmManifestacaoNota.ie = IE;
+                            rmManifestacaoNota.tipo_operacao = "Entrada";
+                            rmManifestacaoNota.natureza_operacao = nat;
                             // Like the conversions below it, this throws on a malformed value, and
                             // the outer catch shows the message and returns false.
-                            obj.valor_nf = Convert.ToDecimal(valor);
-                            obj.data_emissao = Convert.ToDateTime(Data_Emissao);
-                            obj.numero_nota = Convert.ToInt32(nota);
-                            obj.serie = serie;
-                            obj.usuario_cadastro_id = POJOS.ConfigRetaguarda.IdUsuario;
-                            obj.nsu = Nsu;
-                            obj.natureza_operacao = nat;
-                            obj.empresa_id = UteisEmpresa.IdEmpresa;
-                            obj.XML = xml;
+                            rmManifestacaoNota.valor_nf = Convert.ToDecimal(valor);
+                            rmManifestacaoNota.data_emissao = Convert.ToDateTime(Data_Emissao);
+                            rmManifestacaoNota.numero_nota = Convert.ToInt32(nota);
+                            rmManifestacaoNota.serie = serie;
+                            rmManifestacaoNota.usuario_cadastro_id = POJOS.ConfigRetaguarda.IdUsuario;
+                            rmManifestacaoNota.nsu = Nsu;
+                            rmManifestacaoNota.natureza_operacao = nat;
+                            rmManifestacaoNota.empresa_id = UteisEmpresa.IdEmpresa;
+                            rmManifestacaoNota.XML = xml;
 
                             // ArrayNotas is static and is never cleared here. It accumulates
                             // across calls until some caller empties it, so repeated downloads can
                             // add the same key twice.
-                            ArrayNotas.Add(obj);
+                            ArrayNotas.Add(rmManifestacaoNota);
                             UteisForms.ArquivoLog(ArquivoLogManifest, "LeRetornoManifestacaoPorChave : ArrayNotas.Add - array : chave :" + Chave + " NSU:" + Nsu);
                         }
                     }
@@ -1650,24 +1649,24 @@ namespace ACBrConfig
                     {
                         if (CNPJ == UteisEmpresa.Cnpj)
                         {
-                            ManifestacaoNota obj = new ManifestacaoNota();
-                            obj.chave_nfe = Chave;
-                            obj.cpfcnpj_emitente = CNPJ;
-                            obj.razao_social = RSocial;
-                            obj.ie = IE;
-                            obj.tipo_operacao = "Entrada";
-                            obj.natureza_operacao = nat;
-                            obj.valor_nf = Convert.ToDecimal(valor);
-                            obj.data_emissao = Convert.ToDateTime(Data_Emissao);
-                            obj.numero_nota = Convert.ToInt32(nota);
-                            obj.serie = serie;
-                            obj.usuario_cadastro_id = POJOS.ConfigRetaguarda.IdUsuario;
-                            obj.nsu = Nsu;
-                            obj.natureza_operacao = nat;
-                            obj.empresa_id = UteisEmpresa.IdEmpresa;
-                            obj.XML = xml;
+                            ManifestacaoNota rmManifestacaoNota = new ManifestacaoNota();
+                            rmManifestacaoNota.chave_nfe = Chave;
+                            rmManifestacaoNota.cpfcnpj_emitente = CNPJ;
+                            rmManifestacaoNota.razao_social = RSocial;
+                            rmManifestacaoNota.ie = IE;
+                            rmManifestacaoNota.tipo_operacao = "Entrada";
+                            rmManifestacaoNota.natureza_operacao = nat;
+                            rmManifestacaoNota.valor_nf = Convert.ToDecimal(valor);
+                            rmManifestacaoNota.data_emissao = Convert.ToDateTime(Data_Emissao);
+                            rmManifestacaoNota.numero_nota = Convert.ToInt32(nota);
+                            rmManifestacaoNota.serie = serie;
+                            rmManifestacaoNota.usuario_cadastro_id = POJOS.ConfigRetaguarda.IdUsuario;
+                            rmManifestacaoNota.nsu = Nsu;
+                            rmManifestacaoNota.natureza_operacao = nat;
+                            rmManifestacaoNota.empresa_id = UteisEmpresa.IdEmpresa;
+                            rmManifestacaoNota.XML = xml;
 
-                            ArrayNotas.Add(obj);
+                            ArrayNotas.Add(rmManifestacaoNota);
 
                             UteisForms.ArquivoLog(ArquivoLogManifest, "LeRetornoManifestacaoPorChave : ArrayNotas.Add array : chave :" + Chave + " NSU:" + Nsu);
                         }

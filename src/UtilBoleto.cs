@@ -540,7 +540,7 @@ namespace ACBrConfig
                         string TocBaxa = "1";
                         decimal ValorJuroMora = 0;
                         string LinhaMensagem = "";
-                        string LinhaMensagem1 = "";
+                        string DataProtesto = "";
                         decimal ValorDesconto = 0;
                         string DataDesconto = "";
                         decimal ValorMultaAtual = 0;
@@ -661,17 +661,17 @@ namespace ACBrConfig
                                     {
                                         writer.WriteLine("DiasDeProtesto=" + rmContaBancaria.dias_protestar.ToString());
 
-                                        LinhaMensagem1 = UTEIS.UteisForms.formataData(DataVencimento.AddDays(rmContaBancaria.dias_protestar).ToString());
+                                        DataProtesto = UTEIS.UteisForms.formataData(DataVencimento.AddDays(rmContaBancaria.dias_protestar).ToString());
 
-                                        writer.WriteLine("DataProtesto=" + LinhaMensagem1);
+                                        writer.WriteLine("DataProtesto=" + DataProtesto);
                                         writer.WriteLine("Instrucao1=" + TocProtest);
                                     }
 
                                     if (rmContaBancaria.baixar_boleto_dias > 0)
                                     {
-                                        string DataBaixa1 = UTEIS.UteisForms.formataData(DataVencimento.AddDays(rmContaBancaria.baixar_boleto_dias).ToString());
+                                        string DataBaixa = UTEIS.UteisForms.formataData(DataVencimento.AddDays(rmContaBancaria.baixar_boleto_dias).ToString());
 
-                                        writer.WriteLine("DataBaixa=" + DataBaixa1);
+                                        writer.WriteLine("DataBaixa=" + DataBaixa);
 
                                         writer.WriteLine("Instrucao2=" + TocBaxa);
                                     }
@@ -892,9 +892,9 @@ namespace ACBrConfig
                                 {
                                     writer.WriteLine("DiasDeProtesto=" + rmContaBancaria.dias_protestar.ToString());
 
-                                    LinhaMensagem1 = UTEIS.UteisForms.formataData(DataVencimento.AddDays(rmContaBancaria.dias_protestar).ToString());
+                                    DataProtesto = UTEIS.UteisForms.formataData(DataVencimento.AddDays(rmContaBancaria.dias_protestar).ToString());
 
-                                    writer.WriteLine("DataProtesto=" + LinhaMensagem1);
+                                    writer.WriteLine("DataProtesto=" + DataProtesto);
 
                                     writer.WriteLine("Instrucao1=" + TocProtest);
                                 }
@@ -902,9 +902,9 @@ namespace ACBrConfig
 
                                 if (rmContaBancaria.baixar_boleto_dias > 0)
                                 {
-                                    string DataBaixa2 = UTEIS.UteisForms.formataData(DataVencimento.AddDays(rmContaBancaria.baixar_boleto_dias).ToString());
+                                    string DataBaixa = UTEIS.UteisForms.formataData(DataVencimento.AddDays(rmContaBancaria.baixar_boleto_dias).ToString());
 
-                                    writer.WriteLine("DataBaixa=" + DataBaixa2);
+                                    writer.WriteLine("DataBaixa=" + DataBaixa);
                                     writer.WriteLine("Instrucao2=" + TocBaxa);
                                 }
 
@@ -1390,9 +1390,9 @@ namespace ACBrConfig
                                 // ignored.
                                 if (Cabesacalho == "[Titulo" + Linha.ToString() + "]")
                                 {
-                                    int C;
-                                    C = line.ToString().Length;
-                                    if (C >= 12)
+                                    int TamanhoLinha;
+                                    TamanhoLinha = line.ToString().Length;
+                                    if (TamanhoLinha >= 12)
                                     {
                                         if (line.ToString().Substring(0, 12) == "Sacado.Nome=")
                                         {
@@ -1400,7 +1400,7 @@ namespace ACBrConfig
                                         }
                                     }
 
-                                    if (C >= 15)
+                                    if (TamanhoLinha >= 15)
                                     {
                                         if (line.ToString().Substring(0, 15) == "Sacado.CNPJCPF=")
                                         {
@@ -1408,7 +1408,7 @@ namespace ACBrConfig
                                         }
                                     }
 
-                                    if (C >= 12)
+                                    if (TamanhoLinha >= 12)
                                     {
                                         if (line.ToString().Substring(0, 12) == "NossoNumero=")
                                         {
@@ -1416,7 +1416,7 @@ namespace ACBrConfig
                                         }
                                     }
 
-                                    if (C >= 15)
+                                    if (TamanhoLinha >= 15)
                                     {
                                         if (line.ToString().Substring(0, 15) == "ValorDocumento=")
                                         {
@@ -1424,7 +1424,7 @@ namespace ACBrConfig
                                         }
                                     }
 
-                                    if (C >= 12)
+                                    if (TamanhoLinha >= 12)
                                     {
                                         if (line.ToString().Substring(0, 12) == "DataCredito=")
                                         {
@@ -1432,7 +1432,7 @@ namespace ACBrConfig
                                         }
                                     }
 
-                                    if (C >= 14)
+                                    if (TamanhoLinha >= 14)
                                     {
                                         if (line.ToString().Substring(0, 14) == "ValorRecebido=")
                                         {
@@ -1440,7 +1440,7 @@ namespace ACBrConfig
                                         }
                                     }
 
-                                    if (C >= 14)
+                                    if (TamanhoLinha >= 14)
                                     {
                                         if (line.ToString().Substring(0, 14) == "ValorDesconto=")
                                         {
@@ -1448,7 +1448,7 @@ namespace ACBrConfig
                                         }
                                     }
 
-                                    if (C >= 15)
+                                    if (TamanhoLinha >= 15)
                                     {
                                         if (line.ToString().Substring(0, 15) == "ValorMoraJuros=")
                                         {
@@ -1456,7 +1456,7 @@ namespace ACBrConfig
                                         }
                                     }
 
-                                    if (C >= 16)
+                                    if (TamanhoLinha >= 16)
                                     {
                                         if (line.ToString().Substring(0, 16) == "NumeroDocumento=")
                                         {
@@ -1464,7 +1464,7 @@ namespace ACBrConfig
                                         }
                                     }
 
-                                    if (C >= 24)
+                                    if (TamanhoLinha >= 24)
                                     {
                                         if (line.ToString().Substring(0, 24) == "DescricaoTipoOcorrencia=")
                                         {
@@ -1493,7 +1493,7 @@ namespace ACBrConfig
                                             // The library writes 30/12/1899 when there is no
                                             // credit date. In that case the server date is used as
                                             // the payment date, and the date is shown as empty.
-                                            if (dataCredito.ToString() == "30/12/1899")
+                                            if (dataCredito == "30/12/1899")
                                             {
                                                 DataPago = UTEIS.UteisForms.DataServidor();
 
@@ -1530,7 +1530,7 @@ namespace ACBrConfig
                                             {
                                                 if (TipoRetorno)
                                                 {
-                                                    BaixaTitulo(Convert.ToDecimal(ValorRecebido), Convert.ToDecimal(ValorDesconto), Convert.ToDecimal(ValorJuros), NsNumero, Convert.ToDateTime(DataPago), Nome, NumeroDocumento);
+                                                    BaixaTitulo(Convert.ToDecimal(ValorRecebido), Convert.ToDecimal(ValorDesconto), Convert.ToDecimal(ValorJuros), NsNumero, DataPago, Nome, NumeroDocumento);
                                                 }
                                             }
 
@@ -1559,7 +1559,7 @@ namespace ACBrConfig
                                                 vencimento = rmDadosTitulo.data_vencimento.ToString();
                                             }
 
-                                            if (dataCredito.ToString() == "30/12/1899")
+                                            if (dataCredito == "30/12/1899")
                                             {
                                                 dataCredito = "";
                                             }
@@ -1570,7 +1570,7 @@ namespace ACBrConfig
                                         }
                                     }
 
-                                    if (C >= 14)
+                                    if (TamanhoLinha >= 14)
                                     {
                                         // The prefix is checked over 14 characters, but the value
                                         // is taken from position 17 onward. A line of 14 to 16
@@ -1616,7 +1616,7 @@ namespace ACBrConfig
                                             vencimento = rmDadosTitulo.data_vencimento.ToString();
                                         }
 
-                                        if (dataCredito.ToString() == "30/12/1899")
+                                        if (dataCredito == "30/12/1899")
                                         {
                                             dataCredito = "";
                                         }
@@ -2034,7 +2034,7 @@ namespace ACBrConfig
         /// </summary>
         public static string RetornaCondicaoInBoletos(int IdNfSaida)
         {
-            string Str = "";
+            string CondicaoInTitulos = "";
 
             string varSql = " WHERE nf_saida_id = " + IdNfSaida.ToString() + " AND tipo_documento_id = 1 AND boleto_impresso = 'N' ";
 
@@ -2050,17 +2050,17 @@ namespace ACBrConfig
                 {
                     if (Cont < totitulos)
                     {
-                        Str += reg.conta_pagar_receber_id.ToString() + " , ";
+                        CondicaoInTitulos += reg.conta_pagar_receber_id.ToString() + " , ";
                     }
                     else
                     {
-                        Str += reg.conta_pagar_receber_id.ToString();
+                        CondicaoInTitulos += reg.conta_pagar_receber_id.ToString();
                     }
                     Cont++;
                 }
             }
 
-            return Str;
+            return CondicaoInTitulos;
         }
 
         /// <summary>
@@ -2076,12 +2076,12 @@ namespace ACBrConfig
                 using (SqlConnection conexao = new ConexaoSql().Open())
                 {
                     ContaPagarReceberDAO contaPagarReceberDAO = new ContaPagarReceberDAO(conexao);
-                    using (SqlCommand conexaoSelect = conexao.CreateCommand())
+                    using (SqlCommand comandoSelect = conexao.CreateCommand())
                     {
-                        conexaoSelect.CommandType = System.Data.CommandType.Text;
-                        conexaoSelect.CommandText = varSql;
-                        conexaoSelect.Parameters.Add("@nf_saida_id", System.Data.SqlDbType.Int).Value = IdNfSaida;
-                        using (SqlDataReader dataReader = conexaoSelect.ExecuteReader())
+                        comandoSelect.CommandType = System.Data.CommandType.Text;
+                        comandoSelect.CommandText = varSql;
+                        comandoSelect.Parameters.Add("@nf_saida_id", System.Data.SqlDbType.Int).Value = IdNfSaida;
+                        using (SqlDataReader dataReader = comandoSelect.ExecuteReader())
                         {
                             if (dataReader.HasRows)
                             {
