@@ -243,7 +243,7 @@ namespace ACBrConfig
             return rrX;
         }
 
-        #region SAT FISCAL 
+        #region XML, IMPRESSAO E INI NFE
 
 
         /// <summary>
