@@ -163,7 +163,7 @@ namespace ACBrConfig
         public RetornoRecuperarXml recuperar_xml_numero_serie(string modelo, string numero, string serie)
         {
             string caminho_xml = "";
-            RetornoRecuperarXml rrX = null;
+            RetornoRecuperarXml retorno = null;
             try
             {
                 if (modelo.Equals("55"))
@@ -204,12 +204,12 @@ namespace ACBrConfig
                             // a wrong key or throws.
                             string chaveNFE = caminho_xml.Substring(caminho_xml.Length - 52, 44);
 
-                            rrX = new RetornoRecuperarXml();
-                            rrX.xml = xml;
+                            retorno = new RetornoRecuperarXml();
+                            retorno.xml = xml;
 
                             string pathname = caminho_xml.ToString();
 
-                            rrX.chaveNfe = chaveNFE;
+                            retorno.chaveNfe = chaveNFE;
 
                             break;
                         }
@@ -221,12 +221,12 @@ namespace ACBrConfig
 
                             string chaveNFE = caminho_xml.Substring(caminho_xml.Length - 52, 44);
 
-                            rrX = new RetornoRecuperarXml();
-                            rrX.xml = "";
+                            retorno = new RetornoRecuperarXml();
+                            retorno.xml = "";
 
                             string pathname = caminho_xml.ToString();
 
-                            rrX.chaveNfe = chaveNFE;
+                            retorno.chaveNfe = chaveNFE;
                             break;
                         }
                     }
@@ -240,7 +240,7 @@ namespace ACBrConfig
                 throw;
             }
 
-            return rrX;
+            return retorno;
         }
 
         #region XML, IMPRESSAO E INI NFE
