@@ -186,8 +186,6 @@ namespace ACBrConfig
                 // used because both branches below break out of the loop.
                 foreach (string file in Directory.GetFiles(caminho_xml, patternBuscaXML, SearchOption.AllDirectories))
                 {
-                    FileInfo fileInfo = new System.IO.FileInfo(file);
-
                     if (System.IO.File.Exists(file))
                     {
                         string xml = UTEIS.UteisForms.LerArquivoTXT(file);
@@ -207,8 +205,6 @@ namespace ACBrConfig
                             retorno = new RetornoRecuperarXml();
                             retorno.xml = xml;
 
-                            string pathname = caminho_xml.ToString();
-
                             retorno.chaveNfe = chaveNFE;
 
                             break;
@@ -223,8 +219,6 @@ namespace ACBrConfig
 
                             retorno = new RetornoRecuperarXml();
                             retorno.xml = "";
-
-                            string pathname = caminho_xml.ToString();
 
                             retorno.chaveNfe = chaveNFE;
                             break;
