@@ -264,10 +264,10 @@ namespace ACBrConfig
                 // Retries only while the query returns no status at all; any answer other than 100
                 // ends the loop at once.
                 bool RepetirLoop = true;
-                int TorageNum = 0;
+                int nVoltas = 0;
                 while (RepetirLoop)
                 {
-                    TorageNum = TorageNum + 1;
+                    nVoltas = nVoltas + 1;
 
                     // Waits before every query, the first included, so each attempt costs at least
                     // two seconds.
@@ -285,7 +285,7 @@ namespace ACBrConfig
                             Motivo = retornoNfe.Motivo;
                         }
 
-                        UteisForms.ArquivoLog(ArquivoMensagem, "RecuperarXml - Voltas = " + TorageNum.ToString() + " IdNfSaida: " + IdNotaFiscal.ToString() + " Chave: " + refNFe.ToString()
+                        UteisForms.ArquivoLog(ArquivoMensagem, "RecuperarXml - Voltas = " + nVoltas.ToString() + " IdNfSaida: " + IdNotaFiscal.ToString() + " Chave: " + refNFe.ToString()
                             + " ConsultaChave =  cSAT = " + cSAT + " -" + Motivo);
                     }
 
@@ -337,7 +337,7 @@ namespace ACBrConfig
 
                     // Caps the work at four queries; the loop ends at this point even while the
                     // status is still empty.
-                    if (TorageNum > 3)
+                    if (nVoltas > 3)
                     {
                         RepetirLoop = false;
                     }
