@@ -17,18 +17,18 @@ namespace ACBrConfig
             // values after the call cover exactly this invoice.
             vBaseICMSSimples = 0;
             vTotNf = 0;
-            DB.ConexaoSql cl = new DB.ConexaoSql();
+            DB.ConexaoSql conexao = new DB.ConexaoSql();
             decimal valorFcp;
             valorFcp = 0;
             // Once any item sets this flag to true, later items skip the NCM lookup, so it stays
             // true for the rest of the invoice.
             AliquotaZertoTributada = false;
-            using (SqlConnection conexaoSQL = cl.Open())
+            using (SqlConnection conexaoSQL = conexao.Open())
             {
-                DAO.NfSaidaItensDAO nfe = new DAO.NfSaidaItensDAO(conexaoSQL);
+                DAO.NfSaidaItensDAO nfSaidaItensDAO = new DAO.NfSaidaItensDAO(conexaoSQL);
                 // The filter is built by concatenating an int, so only a numeric id can reach the
                 // SQL text. The ORDER BY keeps section numbering aligned with numero_item.
-                foreach (POJOS.NfSaidaItens nfItens in nfe.TodosRegistros(" WHERE NS.nf_saida_id = " + IdNotaFiscal.ToString() + " ORDER BY NS.numero_item "))
+                foreach (POJOS.NfSaidaItens nfItens in nfSaidaItensDAO.TodosRegistros(" WHERE NS.nf_saida_id = " + IdNotaFiscal.ToString() + " ORDER BY NS.numero_item "))
                 {
                     string ean = "";
                     string gtin = "";
