@@ -32,7 +32,7 @@ namespace ACBrConfig
                 {
                     string ean = "";
                     string gtin = "";
-                    string valorPis = nfItens.cst_pis_cofins;
+                    string cstPisCofins = nfItens.cst_pis_cofins;
                     // The EAN is kept when either the GTIN check or the EAN_EX check accepts it.
                     // Otherwise it is blanked, and the item is sent as "SEM GTIN".
                     if (UTEIS.UteisNfe.ValidadaGTIN(nfItens.EAN))
@@ -576,11 +576,11 @@ namespace ACBrConfig
                         }
 
                         // PIS and COFINS both use the item's single cst_pis_cofins code.
-                        _vendaIni[PIS]["CST"] = valorPis;
+                        _vendaIni[PIS]["CST"] = cstPisCofins;
                         _vendaIni[PIS]["ValorBase"] = nfItens.base_pis.ToString("N2");
                         _vendaIni[PIS]["Aliquota"] = nfItens.aliquota_pis.ToString("N2");
                         _vendaIni[PIS]["Valor"] = nfItens.valor_pis.ToString("N2");
-                        _vendaIni[COFINS]["CST"] = valorPis;
+                        _vendaIni[COFINS]["CST"] = cstPisCofins;
                         _vendaIni[COFINS]["ValorBase"] = nfItens.base_cofins.ToString("N2");
                         _vendaIni[COFINS]["Aliquota"] = nfItens.aliquota_cofins.ToString("N2");
                         _vendaIni[COFINS]["Valor"] = nfItens.valor_cofins.ToString("N2");
