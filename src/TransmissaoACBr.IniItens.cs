@@ -18,8 +18,8 @@ namespace ACBrConfig
             vBaseICMSSimples = 0;
             vTotNf = 0;
             DB.ConexaoSql conexao = new DB.ConexaoSql();
-            decimal valorFcp;
-            valorFcp = 0;
+            decimal valorICMSDeson;
+            valorICMSDeson = 0;
             // Once any item sets this flag to true, later items skip the NCM lookup, so it stays
             // true for the rest of the invoice.
             AliquotaZertoTributada = false;
@@ -521,9 +521,9 @@ namespace ACBrConfig
                         _vendaIni[ICMS]["pICMSST"] = nfItens.aliquota_icms_st_debito.ToString("N4");
                         _vendaIni[ICMS]["vICMSST"] = nfItens.valor_icms_st.ToString("N4");
 
-                        // valorFcp is reset per item. Despite its name, it holds the ICMS relief
+                        // valorICMSDeson is reset per item. It holds the ICMS relief
                         // (desoneração) amount, and it is subtracted in vItem below.
-                        valorFcp = 0;
+                        valorICMSDeson = 0;
                         if (nfItens.cbenef != "" && nfItens.cfop.Substring(0, 2) != "52" && nfItens.cfop.Substring(0, 1) == "5")
                         {
                             if (nfItens.cst == "020" || nfItens.cst == "040")
@@ -535,11 +535,11 @@ namespace ACBrConfig
                                     // For example, 12 × (100 − 10 + 5) / 100 = 11.40. The total of
                                     // relieved ICMS adds the value rounded to 2 places, so it
                                     // matches the printed field.
-                                    valorFcp = (nfItens.aliquota_icms_desoneracao * (nfItens.valor_total - nfItens.valor_desconto + nfItens.valor_despesas)) / 100;
+                                    valorICMSDeson = (nfItens.aliquota_icms_desoneracao * (nfItens.valor_total - nfItens.valor_desconto + nfItens.valor_despesas)) / 100;
 
-                                    _vendaIni[ICMS]["vICMSDeson"] = valorFcp.ToString("N2");
+                                    _vendaIni[ICMS]["vICMSDeson"] = valorICMSDeson.ToString("N2");
                                     _vendaIni[ICMS]["motDesICMS"] = nfItens.motivo_desoneracao;
-                                    vTotalValorICMSDeson += UTEIS.UteisForms.ArredonaDecimal(valorFcp, 2);
+                                    vTotalValorICMSDeson += UTEIS.UteisForms.ArredonaDecimal(valorICMSDeson, 2);
                                 }
                             }
                         }
@@ -671,7 +671,7 @@ namespace ACBrConfig
                             // 7.60 + 0.10 + 0.90 + 0 = 105.25. vTotNf sums the rounded string
                             // value, so the invoice total matches the printed item values.
                             decimal valorTemp = nfItens.valor_total
-                                - (nfItens.valor_desconto + valorFcp)
+                                - (nfItens.valor_desconto + valorICMSDeson)
                                 + nfItens.valor_frete
                                 + nfItens.valor_despesas
                                 + nfItens.valor_cofins
