@@ -51,8 +51,7 @@ namespace ACBrConfig
 	            {
 	                using (SqlConnection cn = new ConexaoSql().Open())
 	                {
-	                    Object rmObjeto = new PessoaDAO(cn).LocalizarRegistro(CodPessoa);
-	                    rmDestinatario = (POJOS.Pessoa)rmObjeto;                         
+	                    rmDestinatario = new PessoaDAO(cn).LocalizarRegistro(CodPessoa);
 	                }
 	            }
 	            catch (Exception ex)
