@@ -569,13 +569,13 @@ namespace ACBrConfig
 			/// </summary>
 			string LocalizarEmpresaContabilidade()
 	        {
-	            string CodCompras = "";
+	            string CnpjContabilidade = "";
 	            try
 	            {
-	                EmpresaContabilidade RS = UteisForms.LocalizarEmpresaContabilidade();
-	                if (RS != null)
+	                EmpresaContabilidade rmEmpresaContabilidade = UteisForms.LocalizarEmpresaContabilidade();
+	                if (rmEmpresaContabilidade != null)
 	                {
-	                    CodCompras = RS.cnpj_empresa_contabilidade;
+	                    CnpjContabilidade = rmEmpresaContabilidade.cnpj_empresa_contabilidade;
 	                }
 	               
 	            }
@@ -583,7 +583,7 @@ namespace ACBrConfig
 	            {
 	                throw ex;
 	            }
-	            return CodCompras;
+	            return CnpjContabilidade;
 	        }
 	      
 	        /// <summary>
