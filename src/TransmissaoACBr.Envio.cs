@@ -228,9 +228,7 @@ namespace ACBrConfig
                 string numeroProtocolo = "";
                 string recibo = "";
 
-                string erro = ArquivoMensagem;
-                string msg = "[TransmissaoACBr] - VendaNFCe_ACBr  - apos NFe.Enviar - retIni : " + retIni;
-                UteisForms.ArquivoLog(erro, msg);
+                UteisForms.ArquivoLog(ArquivoMensagem, "[TransmissaoACBr] - VendaNFCe_ACBr  - apos NFe.Enviar - retIni : " + retIni);
 
                 // Set when the reply is 539. It keeps the emission date from being rewritten with
                 // the server date when the invoice is saved.
