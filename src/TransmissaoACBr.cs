@@ -708,9 +708,7 @@ namespace ACBrConfig
 
                 resposta = ACBrLib.Core.ACBrIniFile.Parse(evento.Retorno);
 
-                string strRetorno = resposta[0]["XMotivo"];
-
-                Status = strRetorno;
+                Status = resposta[0]["XMotivo"];
             }
             catch
             {
