@@ -28,7 +28,7 @@ namespace ACBrConfig
                 // Cleared before any work; it is set true only after NFe.Enviar returns and
                 // cleared again on each failure path.
                 XmlValidadoEnviadoSefaz = false;
-                string caminho = ToNFCeIni(IdNotaFiscal, CPFCNPJ, NomeCliente, info_complementar, Tipo).ToString();
+                string caminho = ToNFCeIni(IdNotaFiscal, CPFCNPJ, NomeCliente, info_complementar, Tipo);
                 // The list is cleared before loading so the INI for this invoice is the only
                 // document at index 0, which ObterXml(0) and GravarXml(0) rely on.
                 NFe.LimparLista();
@@ -571,7 +571,7 @@ namespace ACBrConfig
             string cStat = "";
             POJOS.ConfigFrenteCaixa.StatusSefazRetorno = 0;
             NFe.LimparLista();
-            string caminho = ToNFCeIni(IdNotaFiscal, CPFCNPJ, NomeCliente, info_complementar, Tipo).ToString();
+            string caminho = ToNFCeIni(IdNotaFiscal, CPFCNPJ, NomeCliente, info_complementar, Tipo);
             NFe.LimparLista();
             NFe.CarregarXML(XmlEnvio);
 

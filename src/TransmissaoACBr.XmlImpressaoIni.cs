@@ -72,7 +72,7 @@ namespace ACBrConfig
                 }
             }
 
-            string xml = UTEIS.UteisForms.LerArquivoTXT(caminho_xml.ToString());
+            string xml = UTEIS.UteisForms.LerArquivoTXT(caminho_xml);
 
             return xml;
         }
