@@ -530,7 +530,6 @@ namespace ACBrConfig
 
 	                using (SqlConnection cn = rmConexao.Open())
 	                {
-	                    Produto p = new Produto();
 	                    DescAnp = new ProdutoDAO(cn).DescricaoAnp(CodAnp);
 	                }
 	                rmConexao.Close();
