@@ -51,8 +51,7 @@ namespace ACBrConfig
 	            {
 	                using (SqlConnection cn = new ConexaoSql().Open())
 	                {
-	                    Object rmObjeto = new PessoaDAO(cn).LocalizarRegistro(CodPessoa);
-	                    rmDestinatario = (POJOS.Pessoa)rmObjeto;                         
+	                    rmDestinatario = new PessoaDAO(cn).LocalizarRegistro(CodPessoa);
 	                }
 	            }
 	            catch (Exception ex)
@@ -531,7 +530,6 @@ namespace ACBrConfig
 
 	                using (SqlConnection cn = rmConexao.Open())
 	                {
-	                    Produto p = new Produto();
 	                    DescAnp = new ProdutoDAO(cn).DescricaoAnp(CodAnp);
 	                }
 	                rmConexao.Close();
@@ -570,13 +568,13 @@ namespace ACBrConfig
 			/// </summary>
 			string LocalizarEmpresaContabilidade()
 	        {
-	            string CodCompras = "";
+	            string CnpjContabilidade = "";
 	            try
 	            {
-	                EmpresaContabilidade RS = UteisForms.LocalizarEmpresaContabilidade();
-	                if (RS != null)
+	                EmpresaContabilidade rmEmpresaContabilidade = UteisForms.LocalizarEmpresaContabilidade();
+	                if (rmEmpresaContabilidade != null)
 	                {
-	                    CodCompras = RS.cnpj_empresa_contabilidade;
+	                    CnpjContabilidade = rmEmpresaContabilidade.cnpj_empresa_contabilidade;
 	                }
 	               
 	            }
@@ -584,7 +582,7 @@ namespace ACBrConfig
 	            {
 	                throw ex;
 	            }
-	            return CodCompras;
+	            return CnpjContabilidade;
 	        }
 	      
 	        /// <summary>

@@ -72,7 +72,7 @@ namespace ACBrConfig
                 }
             }
 
-            string xml = UTEIS.UteisForms.LerArquivoTXT(caminho_xml.ToString());
+            string xml = UTEIS.UteisForms.LerArquivoTXT(caminho_xml);
 
             return xml;
         }
@@ -163,7 +163,7 @@ namespace ACBrConfig
         public RetornoRecuperarXml recuperar_xml_numero_serie(string modelo, string numero, string serie)
         {
             string caminho_xml = "";
-            RetornoRecuperarXml rrX = null;
+            RetornoRecuperarXml retorno = null;
             try
             {
                 if (modelo.Equals("55"))
@@ -186,8 +186,6 @@ namespace ACBrConfig
                 // used because both branches below break out of the loop.
                 foreach (string file in Directory.GetFiles(caminho_xml, patternBuscaXML, SearchOption.AllDirectories))
                 {
-                    FileInfo fileInfo = new System.IO.FileInfo(file);
-
                     if (System.IO.File.Exists(file))
                     {
                         string xml = UTEIS.UteisForms.LerArquivoTXT(file);
@@ -204,12 +202,10 @@ namespace ACBrConfig
                             // a wrong key or throws.
                             string chaveNFE = caminho_xml.Substring(caminho_xml.Length - 52, 44);
 
-                            rrX = new RetornoRecuperarXml();
-                            rrX.xml = xml;
+                            retorno = new RetornoRecuperarXml();
+                            retorno.xml = xml;
 
-                            string pathname = caminho_xml.ToString();
-
-                            rrX.chaveNfe = chaveNFE;
+                            retorno.chaveNfe = chaveNFE;
 
                             break;
                         }
@@ -221,12 +217,10 @@ namespace ACBrConfig
 
                             string chaveNFE = caminho_xml.Substring(caminho_xml.Length - 52, 44);
 
-                            rrX = new RetornoRecuperarXml();
-                            rrX.xml = "";
+                            retorno = new RetornoRecuperarXml();
+                            retorno.xml = "";
 
-                            string pathname = caminho_xml.ToString();
-
-                            rrX.chaveNfe = chaveNFE;
+                            retorno.chaveNfe = chaveNFE;
                             break;
                         }
                     }
@@ -240,10 +234,10 @@ namespace ACBrConfig
                 throw;
             }
 
-            return rrX;
+            return retorno;
         }
 
-        #region SAT FISCAL 
+        #region XML, IMPRESSAO E INI NFE
 
 
         /// <summary>
@@ -270,10 +264,10 @@ namespace ACBrConfig
                 // Retries only while the query returns no status at all; any answer other than 100
                 // ends the loop at once.
                 bool RepetirLoop = true;
-                int TorageNum = 0;
+                int nVoltas = 0;
                 while (RepetirLoop)
                 {
-                    TorageNum = TorageNum + 1;
+                    nVoltas = nVoltas + 1;
 
                     // Waits before every query, the first included, so each attempt costs at least
                     // two seconds.
@@ -291,7 +285,7 @@ namespace ACBrConfig
                             Motivo = retornoNfe.Motivo;
                         }
 
-                        UteisForms.ArquivoLog(ArquivoMensagem, "RecuperarXml - Voltas = " + TorageNum.ToString() + " IdNfSaida: " + IdNotaFiscal.ToString() + " Chave: " + refNFe.ToString()
+                        UteisForms.ArquivoLog(ArquivoMensagem, "RecuperarXml - Voltas = " + nVoltas.ToString() + " IdNfSaida: " + IdNotaFiscal.ToString() + " Chave: " + refNFe.ToString()
                             + " ConsultaChave =  cSAT = " + cSAT + " -" + Motivo);
                     }
 
@@ -343,7 +337,7 @@ namespace ACBrConfig
 
                     // Caps the work at four queries; the loop ends at this point even while the
                     // status is still empty.
-                    if (TorageNum > 3)
+                    if (nVoltas > 3)
                     {
                         RepetirLoop = false;
                     }
